@@ -1,0 +1,53 @@
+/*
+ * Collects a date range from the current selection, then shows the calculator dialog modally with
+ * it and disposes the dialog once it closes.
+ */
+using System;
+using System.Linq;
+using System.Windows.Forms;
+using ExcelDna.Integration;
+using TaldaLor.Core;
+
+namespace TaldaLor.AddIn.Tools
+{
+    /// <summary>営業日計算ツールの起動。セルから日付範囲を拾って初期化する。</summary>
+    internal static class WorkCalendarTool
+    {
+        public static void Run()
+        {
+            DateTime? from = null, to = null;
+
+            try
+            {
+                dynamic src = ExcelIO.UsedSelection();
+
+                // 選択範囲の日付セルから最小〜最大を拾って初期値にする。
+                if (src != null)
+                {
+                    // Cells whose parse result is not Ok are silently dropped, so a selection
+                    // mixing dates and other values still yields a range from the valid dates
+                    // alone.
+                    var dates = ExcelIO.ReadCells((object)src, 50, true)
+                                    .Select(c => SmartDate.Parse(c.Value, c.DateFormat,
+                                        new SmartDateOptions { NumbersAreExcelDates = false }))
+                                    .Where(r => r.Ok)
+                                    .Select(r => r.Date.Value)
+                                    .ToList();
+                    // Min and Max make cell order irrelevant: cells holding 10 March and 2 March
+                    // give from = 2 March, to = 10 March.
+                    if (dates.Count >= 2) { from = dates.Min(); to = dates.Max(); }
+                    else if (dates.Count == 1) { from = dates[0]; }
+                }
+            }
+            catch { /* 選択取得失敗＝ソース未指定扱い */ }
+
+            // from and to stay null if anything above throws, because the catch swallows every
+            // exception.
+            using (var dlg = new WorkCalendarDialog(from, to))
+            {
+                // ShowDialog blocks until the dialog closes; the using block then disposes it.
+                dlg.ShowDialog(new ExcelIO.Owner());
+            }
+        }
+    }
+}

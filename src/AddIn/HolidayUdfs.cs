@@ -86,7 +86,7 @@ namespace TaldaLor.AddIn
                 // Official holidays always count; Friday counts only when the second argument
                 // switched it on.
                 return IranHolidays.IsHoliday(g) || (fri && g.DayOfWeek == DayOfWeek.Friday);
-            }, lift2d: true, args: new[] { date, friday });
+            }, blankIfFirstEmpty: true, args: new[] { date, friday });
         }
 
         /// <summary>J_HOLIDAYNAME(date): نام تعطیل رسمی این روز (اگر تعطیل نباشد متن خالی)</summary>
@@ -120,7 +120,7 @@ namespace TaldaLor.AddIn
             // Only start and end are lifted; mask and hol are captured from outside. The count is
             // returned as a double because Excel numbers are doubles.
             return Util.Lift(v => (double)IranHolidays.NetworkDays(G(v[0]), G(v[1]), mask, hol),
-                lift2d: false, args: new[] { start, end });
+                blankIfFirstEmpty: false, args: new[] { start, end });
         }
 
         /// <summary>J_WORKDAY.IR(start, days, [weekend], [holidays], [mode]): سررسید با رد کردن تعطیلات رسمی و تعطیل هفتگی.</summary>
@@ -146,7 +146,7 @@ namespace TaldaLor.AddIn
                 // A mode of exactly 1 gives a four-digit year; any other value gives the two-digit
                 // form described in ModeHelp.
                 return DateInput.FormatSlash(r.Year, r.Month, r.Day, Util.Int(v[2]) == 1);
-            }, lift2d: false, args: new[] { start, days, mode });
+            }, blankIfFirstEmpty: false, args: new[] { start, days, mode });
         }
 
         /// <summary>J_HOLIDAYS(year_or_start, [end_date]): فهرست تعطیلات رسمی یک سال (یا بازهٔ شمسی دلخواه) — جدول.</summary>

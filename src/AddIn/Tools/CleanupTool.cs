@@ -117,7 +117,7 @@ namespace TaldaLor.AddIn.Tools
 
         /// <summary>
         /// The options are built fresh on each read. For digits, Latin is checked first, then
-        /// Persian, and otherwise None.
+        /// Persian, and otherwise Off.
         /// </summary>
         CleanOptions Options
         {
@@ -127,7 +127,7 @@ namespace TaldaLor.AddIn.Tools
                 {
                     ArabicLetters = cArabic.Checked, Spaces = cSpaces.Checked, Invisible = cInvisible.Checked,
                     TextToNumber = cNumber.Checked, CodeMelli = cCode.Checked, Mobile = cMobile.Checked,
-                    Digits = dLatin.Checked ? DigitTarget.Latin : dPersian.Checked ? DigitTarget.Persian : DigitTarget.None
+                    Digits = dLatin.Checked ? DigitTarget.Latin : dPersian.Checked ? DigitTarget.Persian : DigitTarget.Off
                 };
             }
         }

@@ -10,8 +10,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.InteropServices;
 using ExcelDna.Integration;
-using TaldaLor.AddIn.Core;
-using TaldaLor.AddIn.Interop;
 using TaldaLor.AddIn.UI;
 
 namespace TaldaLor.AddIn.Tools

@@ -11,7 +11,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using TaldaLor.AddIn.UI;
-using static TaldaLor.AddIn.ThisAddIn;
 
 namespace TaldaLor.AddIn.Tools;
 

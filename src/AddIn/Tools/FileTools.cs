@@ -7,9 +7,9 @@ using TaldaLor.AddIn.UI;
 
 namespace TaldaLor.AddIn.Tools
 {
-    internal static class FileTools
+    internal static partial class FileTools
     {
-        private static object App => ExcelIO.App;
+        private static dynamic App => ExcelIO.App;
 
         private static bool Confirm(string text)
         {
@@ -19,7 +19,7 @@ namespace TaldaLor.AddIn.Tools
                 MessageBoxOptions.RightAlign | MessageBoxOptions.RtlReading) == DialogResult.OK;
         }
 
-        private static object Book()
+        private static dynamic Book()
         {
             // An error while reading ActiveWorkbook counts as no workbook, so callers get null
             // after Msg.Info.

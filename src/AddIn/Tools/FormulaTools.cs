@@ -70,9 +70,9 @@ namespace TaldaLor.AddIn.Tools
                 {
                     dynamic g = cell.HasFormula; if (g is bool) hf = (bool)g;
                     if (hf)
-                        cells.Add(Tuple.Create((dynamic)cell, true));
+                        cells.Add(Tuple.Create((object)cell, true));
                     else if (constantsToo)
-                        try { if (((dynamic)cell.Value2) is double) cells.Add(Tuple.Create((dynamic)cell, false)); } catch { }
+                        try { if (((dynamic)cell.Value2) is double) cells.Add(Tuple.Create((object)cell, false)); } catch { }
                 }
                 catch { }
             }
@@ -81,10 +81,10 @@ namespace TaldaLor.AddIn.Tools
                 // SpecialCells throws when no cell matches, so each search has its own try and
                 // simply adds nothing. Formula cells and numeric constants never overlap, so no
                 // cell is listed twice.
-                try { foreach (dynamic c in (System.Collections.IEnumerable)sel.SpecialCells(-4123 /*فرمول‌ها*/).Cells) cells.Add(Tuple.Create((dynamic)c, true)); } catch { }
+                try { foreach (dynamic c in (System.Collections.IEnumerable)sel.SpecialCells(-4123 /*فرمول‌ها*/).Cells) cells.Add(Tuple.Create((object)c, true)); } catch { }
                 if (constantsToo)
                 {
-                    try { foreach (dynamic c in (System.Collections.IEnumerable)sel.SpecialCells(2 /*ثابت‌ها*/, 1 /*عدد*/).Cells) cells.Add(Tuple.Create((dynamic)c, false)); }
+                    try { foreach (dynamic c in (System.Collections.IEnumerable)sel.SpecialCells(2 /*ثابت‌ها*/, 1 /*عدد*/).Cells) cells.Add(Tuple.Create((object)c, false)); }
                     catch { }
                 }
             }

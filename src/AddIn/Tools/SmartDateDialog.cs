@@ -169,7 +169,7 @@ namespace TaldaLor.AddIn.Tools
                     if (wantsFormat) plan.FormatCells.Add((target.Row, target.Col));
                     plan.Converted++;
                 }
-                else if (r.Kind != SmartDateKind.Empty)
+                else if (r.Kind != SmartKind.Empty)
                 {
                     plan.Unknown++;
                     // Highlighting marks the source cell, even when results go to the next column.

@@ -42,7 +42,7 @@ namespace TaldaLor.AddIn.UI
         /// فرم را روی سلولِ فعال باز می‌کند. اگر <paramref name="fromContextMenu"/>
         /// درست باشد، پنجره کنار نشانگر ماوس باز می‌شود.
         /// </summary>
-        public static void Show(bool fromContextMenu,
+        public static void Show(bool fromContextMenu = false,
             Point? anchorOverride = null)
         {
             // -------- تشخیص سلول --------

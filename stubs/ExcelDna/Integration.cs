@@ -1,0 +1,149 @@
+/*
+ * Stand-in for the Excel-DNA packages (ExcelDna.Integration, ExcelDna.IntelliSense): only the members
+ * the add-in calls. The host program stubs/ExcelHost plays Excel's part through them.
+ */
+using System;
+using System.Collections.Generic;
+
+namespace ExcelDna.Integration
+{
+    public interface IExcelAddIn
+    {
+        void AutoOpen();
+        void AutoClose();
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ExcelFunctionAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public string Category { get; set; }
+        public string Description { get; set; }
+        public bool IsThreadSafe { get; set; }
+        public bool IsVolatile { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Parameter)]
+    public class ExcelArgumentAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+    }
+
+    [AttributeUsage(AttributeTargets.Method)]
+    public class ExcelCommandAttribute : Attribute
+    {
+        public string Name { get; set; }
+        public string Description { get; set; }
+        public string ShortCut { get; set; }
+    }
+
+    public enum ExcelError
+    {
+        ExcelErrorNull = 0,
+        ExcelErrorDiv0 = 7,
+        ExcelErrorValue = 15,
+        ExcelErrorRef = 23,
+        ExcelErrorName = 29,
+        ExcelErrorNum = 36,
+        ExcelErrorNA = 42,
+    }
+
+    public sealed class ExcelMissing
+    {
+        public static readonly ExcelMissing Value = new ExcelMissing();
+        private ExcelMissing() { }
+    }
+
+    public sealed class ExcelEmpty
+    {
+        public static readonly ExcelEmpty Value = new ExcelEmpty();
+        private ExcelEmpty() { }
+    }
+
+    public delegate void ExcelAction();
+
+    /// <summary>Macros queued from any thread; the host runs them in order when it is idle.</summary>
+    public static class ExcelAsyncUtil
+    {
+        private static readonly Queue<ExcelAction> queue = new Queue<ExcelAction>();
+
+        public static void QueueAsMacro(ExcelAction action)
+        {
+            lock (queue) queue.Enqueue(action);
+        }
+
+        /// <summary>Takes the next queued macro, or null; called by the host.</summary>
+        public static ExcelAction Dequeue()
+        {
+            lock (queue) return queue.Count == 0 ? null : queue.Dequeue();
+        }
+    }
+
+    public static class ExcelDnaUtil
+    {
+        /// <summary>Excel's Application object; the host sets it to the in-memory model.</summary>
+        public static object Application { get; set; }
+        public static string XllPath { get; set; }
+    }
+
+    /// <summary>A block of cells (0-based) on the sheet that SheetId names.</summary>
+    public class ExcelReference
+    {
+        public ExcelReference(int rowFirst, int rowLast, int columnFirst, int columnLast, IntPtr sheetId)
+        {
+            RowFirst = rowFirst; RowLast = rowLast; ColumnFirst = columnFirst; ColumnLast = columnLast; SheetId = sheetId;
+        }
+
+        public int RowFirst { get; }
+        public int RowLast { get; }
+        public int ColumnFirst { get; }
+        public int ColumnLast { get; }
+        public IntPtr SheetId { get; }
+
+        public bool SetValue(object value)
+        {
+            throw new NotImplementedException();
+        }
+    }
+
+    public static class XlCall
+    {
+        public const int xlfActiveCell = 94;
+        public const int xlfSelection = 95;
+        public const int xlfVolatile = 372;
+
+        public static object Excel(int function, params object[] arguments)
+        {
+            throw new NotImplementedException();
+        }
+    }
+}
+
+namespace ExcelDna.Integration.CustomUI
+{
+    public interface IRibbonControl
+    {
+        string Id { get; }
+    }
+
+    public interface IRibbonUI
+    {
+        void InvalidateControl(string controlId);
+    }
+
+    public abstract class ExcelRibbon
+    {
+        public virtual string GetCustomUI(string ribbonId) => null;
+    }
+}
+
+namespace ExcelDna.IntelliSense
+{
+    /// <summary>Excel-DNA's IntelliSense server shows argument tips inside Excel; the host has no formula bar, so there is nothing to install.</summary>
+    public static class IntelliSenseServer
+    {
+        public static void Install() { }
+        public static void Uninstall() { }
+    }
+}

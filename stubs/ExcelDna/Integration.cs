@@ -101,9 +101,22 @@ namespace ExcelDna.Integration
         public int ColumnLast { get; }
         public IntPtr SheetId { get; }
 
+        /// <summary>Writes a value (a scalar into every cell, or an array from the top-left) into the sheet SheetId names.</summary>
         public bool SetValue(object value)
         {
-            throw new NotImplementedException();
+            var sheet = ExcelStandIn.Worksheet.FromId(SheetId) ?? throw new InvalidOperationException("ExcelReference: no sheet with id " + SheetId);
+            for (int r = RowFirst; r <= RowLast; r++)
+                for (int c = ColumnFirst; c <= ColumnLast; c++)
+                {
+                    object v = value;
+                    if (value is Array a && a.Rank == 2)
+                    {
+                        int i = r - RowFirst, j = c - ColumnFirst;
+                        v = i < a.GetLength(0) && j < a.GetLength(1) ? a.GetValue(a.GetLowerBound(0) + i, a.GetLowerBound(1) + j) : ExcelError.ExcelErrorNA;
+                    }
+                    sheet.SetValue(r + 1, c + 1, v);
+                }
+            return true;
         }
     }
 
@@ -113,9 +126,23 @@ namespace ExcelDna.Integration
         public const int xlfSelection = 95;
         public const int xlfVolatile = 372;
 
+        /// <summary>xlfActiveCell: the active cell; xlfSelection: the selection's first area (both on the active sheet); xlfVolatile: true.</summary>
         public static object Excel(int function, params object[] arguments)
         {
-            throw new NotImplementedException();
+            var app = ExcelDnaUtil.Application as ExcelStandIn.Application;
+            var sheet = app?.ActiveSheet;
+            switch (function)
+            {
+                case xlfVolatile:
+                    return true;
+                case xlfActiveCell when sheet != null:
+                    var cell = app.ActiveCell;
+                    return new ExcelReference(cell.Row - 1, cell.Row - 1, cell.Column - 1, cell.Column - 1, sheet.Id);
+                case xlfSelection when sheet != null:
+                    var area = app.Selection.Areas[1];
+                    return new ExcelReference(area.Row - 1, area.Row + area.Rows.Count - 2, area.Column - 1, area.Column + area.Columns.Count - 2, sheet.Id);
+            }
+            throw new InvalidOperationException("XlCall.Excel(" + function + ") failed");
         }
     }
 }

@@ -20,6 +20,53 @@ namespace TaldaLor.AddIn.Tools
         readonly CheckBox cChart = new CheckBox{Text="نمودار هم بساز",AutoSize=true};
         readonly JalaliPivotTool.Source src;
         /// <summary>
+        /// Lays out one label/field row per setting. Without pivot only the date column is asked
+        /// for, as only DateCol is used then. The combos list the headers in order, so a combo
+        /// index is the header index (the category combo has "none" first).
+        /// </summary>
+        public JalaliPivotDialog(JalaliPivotTool.Source src, bool pivot)
+            : base(pivot ? "خلاصهٔ شمسی" : "ستون‌های شمسی",
+                   pivot ? "جدول محوری بر اساس سال، فصل و ماه شمسی — ستون‌های شمسی کنار جدول اضافه می‌شوند" : "افزودن ستون‌های سال، فصل و ماه شمسی کنار جدول",
+                   560, pivot ? 400 : 210)
+        {
+            this.src = src;
+            cbDate.Items.AddRange(src.Headers); cbValue.Items.AddRange(src.Headers);
+            cbCat.Items.Add("— ندارد —"); cbCat.Items.AddRange(src.Headers);
+            cbAgg.Items.AddRange(new object[] { "جمع", "تعداد", "میانگین" });
+            cbDate.SelectedIndex = Math.Max(0, GuessDateColumn()); cbValue.SelectedIndex = Math.Max(0, GuessValueColumn());
+            cbCat.SelectedIndex = 0; cbAgg.SelectedIndex = 0;
+
+            var t = new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=2,RightToLeft=RightToLeft.Yes};
+            t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Px(150))); t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
+            void Line(string label, Control c)
+            {
+                t.Controls.Add(Plain(new Label{Text=label,AutoSize=true,Anchor=AnchorStyles.Right,Margin=new Padding(Px(2),Px(8),Px(2),0)}), 0, t.RowCount);
+                t.Controls.Add(Plain(c), 1, t.RowCount++);
+            }
+            Line("ستون تاریخ:", cbDate);
+            if (pivot)
+            {
+                Line("ستون مقدار:", cbValue);
+                Line("دسته‌بندی (ستون‌ها):", cbCat);
+                Line("نوع خلاصه:", cbAgg);
+                // One panel holds the four radios, so they form one group.
+                var g = new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.TopDown,WrapContents=false,Dock=DockStyle.Fill};
+                g.Controls.AddRange(new Control[] { Plain(gYM), Plain(gYQ), Plain(gY), Plain(gM) });
+                Line("گروه‌بندی:", g);
+                Line("", cChart);
+            }
+            Body.Controls.Add(t);
+            Body.Controls.Add(Note("تاریخ‌ها به هر شکلی نوشته شده باشند (شمسی، میلادی، تاریخ اکسل) خوانده می‌شوند."));
+            Body.Controls[Body.Controls.Count - 1].Dock = DockStyle.Bottom;
+
+            AddButton(pivot ? "ساخت خلاصه" : "افزودن ستون‌ها", true, (s, e) =>
+            {
+                if (cbDate.SelectedIndex < 0 || (pivot && cbValue.SelectedIndex < 0)) { Msg.Info("ستون تاریخ و ستون مقدار را انتخاب کنید."); return; }
+                DialogResult = DialogResult.OK; Close();
+            }, 130);
+            AddButton("انصراف", false, (s, e) => { DialogResult = DialogResult.Cancel; Close(); }, 110);
+        }
+        /// <summary>
         /// Column indices are 0-based, and CategoryCol subtracts one, so the first category entry
         /// gives -1. Grouping is 0 for year-month, 1 for year-quarter, 2 for year and 3 for month.
         /// </summary>

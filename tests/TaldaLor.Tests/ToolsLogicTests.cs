@@ -1,0 +1,185 @@
+/*
+ * Tests for the engines behind the ribbon tools: Reconciler (amount reading and one-to-one
+ * matching), SubsetSum (combinations of amounts that reach a target) and JalaliGrouping (the
+ * Jalali period columns of the pivot tool).
+ */
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Linq;
+using System.Threading;
+using TaldaLor.Core;
+using Xunit;
+
+namespace TaldaLor.Tests
+{
+    public class ToolsLogicTests
+    {
+        // ---------------------------------------------------------------- Reconciler
+
+        [Theory]
+        [InlineData("12,500,000", "12500000")]
+        [InlineData("۱۲٬۵۰۰٬۰۰۰", "12500000")]
+        [InlineData("۱۲٫۵", "12.5")]
+        [InlineData(" -1,000 ", "-1000")]
+        [InlineData(1234.5, "1234.5")]
+        [InlineData("", null)]
+        [InlineData("   ", null)]
+        [InlineData(null, null)]
+        [InlineData("abc", null)]
+        [InlineData("1403/05/12", null)]
+        [InlineData(true, null)]
+        [InlineData(-2146826281, null)]   // a COM error code as Excel hands it over
+        [InlineData(double.NaN, null)]
+        public void Amount_ReadsNumbersAndDigitTextAndGivesNullOtherwise(object value, string expected)
+        {
+            Assert.Equal(expected == null ? (decimal?)null : decimal.Parse(expected, System.Globalization.CultureInfo.InvariantCulture),
+                Reconciler.Amount(value));
+        }
+
+        private static readonly DateTime D0 = new DateTime(2024, 7, 22);   // 1403/05/01
+
+        private static RecItem It(int index, decimal amount, int? day = null, string text = null)
+            => new RecItem { Index = index, Amount = amount, Date = day == null ? (DateTime?)null : D0.AddDays(day.Value), Text = text };
+
+        private static string Pairs(RecResult r) => string.Join(" ", r.Matched.Select(p => p.A.Index + "-" + p.B.Index));
+        private static string Idx(List<RecItem> l) => string.Join(",", l.Select(x => x.Index));
+
+        // V-J8: bank rows (1403/05/01 1,000,000), (05/03 −5,000), (05/10 250,000); books rows
+        // (05/02 1,000,000), (05/20 250,000); the date window decides whether 250,000 pairs.
+        [Theory]
+        [InlineData(3, "2-2", "3,4", "3")]
+        [InlineData(10, "2-2 4-3", "3", "")]
+        public void Match_BankAgainstBooks_DateWindowDecides(int days, string matched, string onlyA, string onlyB)
+        {
+            var bank = new List<RecItem> { It(2, 1000000, 0, "واریز"), It(3, -5000, 2, "کارمزد"), It(4, 250000, 9, "چک") };
+            var books = new List<RecItem> { It(2, 1000000, 1, "دریافت"), It(3, 250000, 19, "چک") };
+            var r = Reconciler.Match(bank, books, new RecOptions { Sign = SignMode.Same, UseDate = true, DateToleranceDays = days });
+            Assert.Equal(matched, Pairs(r));
+            Assert.Equal(onlyA, Idx(r.OnlyA));
+            Assert.Equal(onlyB, Idx(r.OnlyB));
+            Assert.Equal(days == 3 ? 245000m : -5000m, r.OnlyA.Sum(x => x.Amount));
+        }
+
+        [Theory]
+        [InlineData(500, 500, 0 /*Same*/, 0, true)]
+        [InlineData(500, -500, 0 /*Same*/, 0, false)]
+        [InlineData(500, -500, 1 /*Opposite*/, 0, true)]
+        [InlineData(500, 500, 1 /*Opposite*/, 0, false)]
+        [InlineData(-500, 500, 2 /*Ignore*/, 0, true)]
+        [InlineData(1000, 1004, 0 /*Same*/, 5, true)]
+        [InlineData(1000, 1004, 0 /*Same*/, 3, false)]
+        [InlineData(1000, -1004, 1 /*Opposite*/, 5, true)]
+        [InlineData(-1000, 996, 2 /*Ignore*/, 4, true)]
+        public void Match_SignRuleAndTolerance(int a, int b, int sign, int tol, bool pairs)
+        {
+            var r = Reconciler.Match(new List<RecItem> { It(2, a) }, new List<RecItem> { It(2, b) },
+                new RecOptions { Sign = (SignMode)sign, AmountTolerance = tol });
+            Assert.Equal(pairs ? 1 : 0, r.Matched.Count);
+            Assert.Equal(pairs ? 0 : 1, r.OnlyA.Count);
+            Assert.Equal(pairs ? 0 : 1, r.OnlyB.Count);
+        }
+
+        [Fact]
+        public void Match_IsOneToOneAndTakesTheNearestFirst()
+        {
+            // Two equal bank amounts, one book entry: the one nearer in date gets it.
+            var r = Reconciler.Match(new List<RecItem> { It(2, 100, 0), It(3, 100, 5) }, new List<RecItem> { It(2, 100, 4) },
+                new RecOptions { UseDate = true, DateToleranceDays = 10 });
+            Assert.Equal("3-2", Pairs(r));
+            Assert.Equal("2", Idx(r.OnlyA));
+            // Without dates and with a tolerance, the closer amount wins; the other stays over.
+            r = Reconciler.Match(new List<RecItem> { It(2, 100) }, new List<RecItem> { It(2, 103), It(3, 101) },
+                new RecOptions { AmountTolerance = 5 });
+            Assert.Equal("2-3", Pairs(r));
+            Assert.Equal("2", Idx(r.OnlyB));
+        }
+
+        [Fact]
+        public void Match_NothingMatched_KeepsInputOrderAndSkipsUndatedRowsWhenDatesCount()
+        {
+            var a = new List<RecItem> { It(4, 30, 0), It(2, 10, 0), It(3, 20, null) };
+            var b = new List<RecItem> { It(3, 99, 0), It(2, 20, 0) };
+            var r = Reconciler.Match(a, b, new RecOptions { UseDate = true, DateToleranceDays = 365 });
+            Assert.Empty(r.Matched);
+            Assert.Equal("4,2,3", Idx(r.OnlyA));
+            Assert.Equal("3,2", Idx(r.OnlyB));
+            // Dates not checked: the undated 20 pairs.
+            Assert.Equal("3-2", Pairs(Reconciler.Match(a, b, new RecOptions())));
+            Assert.Empty(Reconciler.Match(new List<RecItem>(), b, new RecOptions()).Matched);
+        }
+
+        // ---------------------------------------------------------------- SubsetSum
+
+        private static List<decimal> V(string csv) => csv.Split(',').Select(s => decimal.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToList();
+        private static string Combos(SubsetSumResult r) => string.Join("|", r.Combinations.Select(c => string.Join(",", c)));
+
+        [Theory]
+        // V-J9: fewest items first; indices ascending inside a combination.
+        [InlineData("100,250,400,150,50", "400", "0", 0, 50, "2|1,3|0,1,4", true)]
+        [InlineData("100,250,400,150,50", "1", "0", 0, 50, "", true)]
+        [InlineData("10,21,33", "32", "1", 0, 50, "2|0,1", true)]
+        [InlineData("10,21,33", "32", "0", 0, 50, "", true)]
+        [InlineData("-50,100,30", "50", "0", 0, 50, "0,1", true)]
+        [InlineData("100,100,50,50", "100", "0", 0, 50, "0|1|2,3", true)]
+        // caps: at most 2 items; at most 2 results (a third exists, so not complete); exactly 3.
+        [InlineData("100,250,400,150,50", "400", "0", 2, 50, "2|1,3", true)]
+        [InlineData("100,250,400,150,50", "400", "0", 0, 2, "2|1,3", false)]
+        [InlineData("100,250,400,150,50", "400", "0", 0, 3, "2|1,3|0,1,4", true)]
+        public void Find_EveryCombinationWithinToleranceAndCaps(string values, string target, string tol, int maxItems, int maxResults, string expected, bool complete)
+        {
+            var r = SubsetSum.Find(V(values), decimal.Parse(target), decimal.Parse(tol), maxResults, maxItems, TimeSpan.FromSeconds(10), CancellationToken.None);
+            Assert.Equal(expected, Combos(r));
+            Assert.Equal(complete, r.Complete);
+        }
+
+        [Fact]
+        public void Find_StopsOnTheTimeLimitAndOnCancellation()
+        {
+            // Even amounts never reach an odd target, so only the limits end this search.
+            var values = Enumerable.Range(1, 60).Select(i => (decimal)(2 * i)).ToList();
+            var sw = Stopwatch.StartNew();
+            var r = SubsetSum.Find(values, 1001, 0, 50, 0, TimeSpan.FromMilliseconds(300), CancellationToken.None);
+            Assert.False(r.Complete);
+            Assert.Empty(r.Combinations);
+            Assert.True(sw.Elapsed < TimeSpan.FromSeconds(5));
+
+            using (var cts = new CancellationTokenSource())
+            {
+                cts.CancelAfter(200);
+                sw.Restart();
+                r = SubsetSum.Find(values, 1001, 0, 50, 0, TimeSpan.FromMinutes(5), cts.Token);
+                Assert.False(r.Complete);
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(5));
+            }
+        }
+
+        // ---------------------------------------------------------------- JalaliGrouping
+
+        [Theory]
+        [InlineData(2024, 3, 20, 1403, "1-بهار", "01-فروردین")]
+        [InlineData(2024, 7, 22, 1403, "2-تابستان", "05-مرداد")]
+        [InlineData(2024, 10, 22, 1403, "3-پاییز", "08-آبان")]
+        [InlineData(2025, 3, 20, 1403, "4-زمستان", "12-اسفند")]
+        [InlineData(2025, 3, 21, 1404, "1-بهار", "01-فروردین")]
+        public void Grouping_YearSeasonMonth(int y, int m, int d, int jy, string season, string month)
+        {
+            Assert.Equal(new object[] { (double)jy, season, month }, JalaliGrouping.Values(new DateTime(y, m, d)));
+        }
+
+        [Fact]
+        public void Grouping_TextValuesSortInCalendarOrder()
+        {
+            // A pivot sorts text alphabetically: the twelve months (and four seasons) of a year
+            // must come out in calendar order.
+            var days = Enumerable.Range(0, 365).Select(i => new DateTime(2024, 3, 20).AddDays(i)).ToList();
+            var months = days.Select(d => (string)JalaliGrouping.Values(d)[2]).Distinct().ToList();
+            var seasons = days.Select(d => (string)JalaliGrouping.Values(d)[1]).Distinct().ToList();
+            Assert.Equal(12, months.Count);
+            Assert.Equal(months, months.OrderBy(s => s, StringComparer.Ordinal));
+            Assert.Equal(months, months.OrderBy(s => s, StringComparer.CurrentCulture));
+            Assert.Equal(4, seasons.Count);
+            Assert.Equal(seasons, seasons.OrderBy(s => s, StringComparer.Ordinal));
+        }
+    }
+}

@@ -124,11 +124,7 @@ namespace TaldaLor.Core
             return Packed(g.Year, g.Month, g.Day, IsLong(mode));
         }
 
-        /// <summary>Today as long Jalali text for Ctrl+Shift+J: «جمعه، 20 آذر 1405».</summary>
-        public static string TodayLongText(DateTime today)
-        {
-            JDate j = JalaliCalendar.FromGregorian(today);
-            return JalaliCalendar.WeekdayNames[JalaliCalendar.PersianWeekday(today)] + "، " + TbH(j, 0, 0);
-        }
+        /// <summary>Today as Jalali text with the long (4-digit) year for Ctrl+Shift+J: "1405/09/20".</summary>
+        public static string TodayLongText(DateTime today) { return J_TODAY(1, today); }
     }
 }

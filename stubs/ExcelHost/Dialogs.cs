@@ -2,8 +2,12 @@
  * Stand-in for the person in front of Excel, for scripted runs: every modal window the add-in
  * opens (message boxes, dialogs, the input box) is described on stdout when it appears, and an
  * answer queued with the host's `answer` command fills its fields and presses one of its buttons.
- * Without a queued answer the window simply waits for a person, as in Excel.
- *   answer [FIELD=VALUE ...] BUTTON   FIELD is a control's Name or #n, the n-th input field (1-based)
+ * Answers are queued before the command that opens the windows and go, in order, to the newest
+ * open window (one that stays open gets the next answer too); those the command leaves unused are
+ * dropped. Without an answer a window waits for a person, as in Excel.
+ *   answer [FIELD=VALUE ...] BUTTON   FIELD is a control's Name or #n, the n-th input field (1-based);
+ *   answer path=DIR                   chooses DIR in a folder browser
+ * A list field takes the items to check or select separated by ";" ("*" = all).
  */
 using System;
 using System.Collections.Generic;
@@ -27,7 +31,12 @@ namespace ExcelHost
         }
 
         public static void Queue(string text) => answers.Enqueue(Split(text));
-        public static int Pending => answers.Count;
+        /// <summary>Answers belong to the command that follows them; what it left unused is dropped (and told).</summary>
+        public static void DropUnused()
+        {
+            foreach (var a in answers) Console.Error.WriteLine("answer not used (no window opened for it): " + string.Join(" ", a));
+            answers.Clear();
+        }
 
         /// <summary>Words separated by spaces; "double quotes" keep spaces (also after NAME=).</summary>
         static List<string> Split(string text)
@@ -45,17 +54,31 @@ namespace ExcelHost
             return list;
         }
 
+        static readonly Dictionary<Form, DateTime> answered = new Dictionary<Form, DateTime>();
+
         static void Tick()
         {
             seen.RemoveWhere(f => f.IsDisposed);
-            foreach (var form in Application.OpenForms.Cast<Form>().ToList())
+            foreach (var f in answered.Keys.Where(f => f.IsDisposed).ToList()) answered.Remove(f);
+            var open = Application.OpenForms.Cast<Form>().Where(f => f.Visible && f.Modal).ToList();
+            foreach (var form in open.Where(f => !seen.Contains(f)))
             {
-                if (!form.Visible || !form.Modal || seen.Contains(form)) continue;
                 seen.Add(form);
                 Console.WriteLine("[window] " + Describe(form));
                 Console.Out.Flush();
-                if (answers.Count > 0) Answer(form, answers.Dequeue());
             }
+            // the newest window gets the next answer; a window that stays open after an answer
+            // (a search button, say) gets the next one a moment later, described again
+            var top = open.LastOrDefault();
+            if (top == null || answers.Count == 0) return;
+            if (answered.TryGetValue(top, out DateTime at))
+            {
+                if ((DateTime.Now - at).TotalMilliseconds < 800) return;
+                Console.WriteLine("[window] " + Describe(top));
+            }
+            answered[top] = DateTime.Now;
+            Answer(top, answers.Dequeue());
+            Console.Out.Flush();
         }
 
         static IEnumerable<Control> All(Control c)
@@ -67,7 +90,7 @@ namespace ExcelHost
             }
         }
 
-        static bool IsInput(Control c) => c is TextBoxBase || c is ComboBox || c is NumericUpDown || c is CheckBox || c is RadioButton || c is DateTimePicker;
+        static bool IsInput(Control c) => c is TextBoxBase || c is ComboBox || c is NumericUpDown || c is CheckBox || c is RadioButton || c is DateTimePicker || c is ListBox;
 
         static string Describe(Form form)
         {
@@ -83,7 +106,10 @@ namespace ExcelHost
                 else if (IsInput(c))
                 {
                     string v = c is CheckBox cb ? (cb.Checked ? "on" : "off") + " " + cb.Text : c is RadioButton rb ? (rb.Checked ? "(o) " : "( ) ") + rb.Text
-                             : c is NumericUpDown nu ? nu.Value.ToString(System.Globalization.CultureInfo.InvariantCulture) : c.Text;
+                             : c is NumericUpDown nu ? nu.Value.ToString(System.Globalization.CultureInfo.InvariantCulture)
+                             : c is CheckedListBox cl ? string.Join("; ", cl.Items.Cast<object>().Select((x, i) => (cl.GetItemChecked(i) ? "[x] " : "[ ] ") + x))
+                             : c is ListBox lb ? string.Join("; ", lb.Items.Cast<object>().Select((x, i) => (lb.GetSelected(i) ? "[x] " : "[ ] ") + x))
+                             : c.Text;
                     parts.Add("#" + ++n + (string.IsNullOrEmpty(c.Name) ? "" : " " + c.Name) + "=" + v);
                 }
             }
@@ -95,11 +121,19 @@ namespace ExcelHost
         static void Answer(Form form, List<string> words)
         {
             var inputs = All(form).Where(c => c.Visible && IsInput(c)).ToList();
-            foreach (var w in words.Take(words.Count - 1))
+            foreach (var w in words.Where(x => x.IndexOf('=') > 0))
             {
                 int eq = w.IndexOf('=');
-                if (eq <= 0) { Console.Error.WriteLine("answer: '" + w + "' is not FIELD=VALUE"); continue; }
                 string name = w.Substring(0, eq), value = w.Substring(eq + 1);
+                // a folder browser has no text field: path=DIR chooses the folder and closes it with OK
+                var owner = form.GetType().GetField("owner", BindingFlags.NonPublic | BindingFlags.Instance)?.GetValue(form);
+                if (name == "path" && owner is FolderBrowserDialog fbd)
+                {
+                    fbd.SelectedPath = value;
+                    Console.WriteLine("[answer] " + string.Join(" ", words));
+                    form.DialogResult = DialogResult.OK;
+                    return;
+                }
                 Control c = name.StartsWith("#") && int.TryParse(name.Substring(1), out int k) && k >= 1 && k <= inputs.Count
                     ? inputs[k - 1] : All(form).FirstOrDefault(x => x.Name == name);
                 if (c == null) { Console.Error.WriteLine("answer: no field '" + name + "'"); continue; }
@@ -108,6 +142,15 @@ namespace ExcelHost
                 {
                     case CheckBox cb: cb.Checked = on; break;
                     case RadioButton rb: rb.Checked = on; break;
+                    case ListBox list:
+                        // the items named (separated by ;) are checked / selected, the others not
+                        var wanted = value.Split(';').Select(x => x.Trim()).ToList();
+                        for (int i = 0; i < list.Items.Count; i++)
+                        {
+                            bool want = wanted.Contains(Convert.ToString(list.Items[i])) || value == "*";
+                            if (list is CheckedListBox chk) chk.SetItemChecked(i, want); else list.SetSelected(i, want);
+                        }
+                        break;
                     case NumericUpDown nu: nu.Value = decimal.Parse(value, System.Globalization.CultureInfo.InvariantCulture); break;
                     case ComboBox combo:
                         int idx = combo.FindStringExact(value);
@@ -117,7 +160,7 @@ namespace ExcelHost
                     default: c.Text = value; break;
                 }
             }
-            string button = words.Count > 0 ? words[words.Count - 1] : "OK";
+            string button = words.LastOrDefault(x => x.IndexOf('=') <= 0) ?? "OK";
             var target = All(form).OfType<ButtonBase>().Where(b => b.Visible && !(b is CheckBox) && !(b is RadioButton))
                                   .FirstOrDefault(b => string.Equals(b.Text.Replace("&", "").Trim(), button, StringComparison.OrdinalIgnoreCase))
                       ?? All(form).OfType<ButtonBase>().Where(b => b.Visible && !(b is CheckBox) && !(b is RadioButton))

@@ -57,6 +57,7 @@ namespace ExcelHost
             catch (Exception ex) { Console.Error.WriteLine("cannot load add-in " + addinPath + ": " + ex.Message); return 1; }
             RunMacros();
             Dialogs.Start();
+            Idle(300);
 
             TextReader input = script != null ? new StreamReader(script) : Console.In;
             bool echo = script != null;
@@ -68,10 +69,13 @@ namespace ExcelHost
                 line = line.Trim();
                 if (line.Length == 0 || line.StartsWith("#")) continue;
                 if (echo) Console.WriteLine("> " + line);
+                string cmd = line.Split(' ')[0].ToLowerInvariant();
                 try { Execute(line); }
                 catch (Exception ex) { Console.Error.WriteLine("error: " + (ex is TargetInvocationException t && t.InnerException != null ? t.InnerException.Message : ex.Message)); }
                 RunMacros();
+                Idle(0);
                 Recalculate();
+                if (cmd != "answer") Dialogs.DropUnused();
                 Console.Out.Flush();
             }
             Quit();
@@ -155,6 +159,18 @@ namespace ExcelHost
                 if (macro == null) return;
                 Guard("queued macro", () => { macro(); return null; });
             }
+        }
+
+        /// <summary>Excel idles between commands: window messages and the add-in's timers run (for at least ms).
+        /// What a timer throws is printed once, as Excel survives it.</summary>
+        static void Idle(int ms)
+        {
+            var until = DateTime.UtcNow.AddMilliseconds(ms);
+            do
+            {
+                try { WinForms.Application.DoEvents(); } catch (Exception ex) { Report("UI event", ex); }
+                if (ms > 0) Thread.Sleep(20);
+            } while (DateTime.UtcNow < until);
         }
 
         static void Recalculate()
@@ -253,7 +269,7 @@ namespace ExcelHost
                     var until = DateTime.UtcNow.AddSeconds(secs);
                     while (DateTime.UtcNow < until)
                     {
-                        WinForms.Application.DoEvents();
+                        Idle(0);
                         RunMacros();
                         Thread.Sleep(50);
                     }

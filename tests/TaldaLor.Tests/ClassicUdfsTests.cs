@@ -49,12 +49,6 @@ namespace TaldaLor.Tests
             Assert.Equal(Call("J_JALALDATE", DateTime.Today.ToOADate()), Call("J_TODAY"));
         }
 
-        [Fact]
-        public void TodayLongText_is_weekday_day_month_year()
-        {
-            Assert.Equal("جمعه، 20 آذر 1405", ClassicFunctions.TodayLongText(new DateTime(2026, 12, 11)));
-        }
-
         // A blank mode gives a two-digit year (the four-digit forms are in the test above).
         [Theory]
         [InlineData("J_ADDDAY", "1403/12/30", 1.0, "04/01/01")]

@@ -1,5 +1,6 @@
 /*
- * The start-up licence state, the gated date functions, the trial rules, the licence calls that
+ * The start-up licence state, the gated date functions, Ctrl+Shift+J and Ctrl+Shift+D on the Excel
+ * stand-in (the picker answered as a person would, by its buttons), the trial rules, the licence calls that
  * need no key, ServerApi and Updater.Check against the site stand-in, and ProGate. Expired trials
  * are made with Trial's own seal; every test that changes the trial record or the licence values
  * puts the raw copies back afterwards, and the collection runs alone so no other test sees them.
@@ -9,6 +10,7 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Reflection;
+using System.Windows.Forms;
 using ExcelDna.Integration;
 using Microsoft.Win32;
 using SiteServer;
@@ -87,6 +89,58 @@ namespace TaldaLor.Tests
             Assert.Equal(false, Udf(typeof(JalaliUdfs), "J_ISVALID", "1404/12/30"));
         }
 
+        static ExcelStandIn.Application NewExcel()
+        {
+            var app = new ExcelStandIn.Application();
+            ExcelDnaUtil.Application = app;
+            app.Workbooks.Add();
+            return app;
+        }
+
+        static void RunMacros() { for (var m = ExcelAsyncUtil.Dequeue(); m != null; m = ExcelAsyncUtil.Dequeue()) m(); }
+
+        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
+
+        [Fact]
+        public void CtrlShiftJ_writes_today_into_the_active_cell()
+        {
+            var app = NewExcel();
+            app.Range("B2").Select();
+            Commands.InsertJalaliDate();
+            var j = JalaliCalendar.FromGregorian(DateTime.Today);
+            Assert.Equal(DateInput.FormatSlash(j.Year, j.Month, j.Day, true), app.Range("B2").Value2);
+        }
+
+        // the picker opens on the active cell's date (Mordad 1403); a day button, Clear or Cancel is pressed
+        [Theory]
+        [InlineData("۲۰", false, "1403/05/20", "1403/05/20", "General")]
+        [InlineData("۱۲", true, 45506.0, 45506.0, "[$-fa-IR,16]yyyy/mm/dd;@")]
+        [InlineData("پاک کردن", false, null, null, "General")]
+        [InlineData("انصراف", false, "1403/05/12", null, "General")]
+        public void CtrlShiftD_writes_the_picked_day_into_the_selection(string button, bool realDate, object a1, object b2, string format)
+        {
+            var app = NewExcel();
+            app.Range("A1").Value2 = "1403/05/12";
+            app.Range("A1:B2").Select();
+            var t = new Timer { Interval = 50 };
+            t.Tick += delegate
+            {
+                var f = Application.OpenForms.OfType<PersianDatePickerForm>().FirstOrDefault(x => x.Visible);
+                if (f == null) return;
+                t.Stop();
+                Assert.Contains(All(f), c => c is Label && c.Text == "مرداد ۱۴۰۳");
+                if (realDate) All(f).OfType<RadioButton>().Single(r => r.Name == "real").Checked = true;
+                All(f).OfType<Button>().First(b => b.Visible && b.Text == button).PerformClick();
+            };
+            t.Start();
+            DatePickerLauncher.Show(false, new System.Drawing.Point(100, 100));
+            t.Dispose();
+            RunMacros();
+            Assert.Equal(a1, app.Range("A1").Value2);
+            Assert.Equal(b2, app.Range("B2").Value2);
+            Assert.Equal(format, app.Range("B2").NumberFormat);
+        }
+
         // 0: first use 15 days ago; 1: a copy that fails the seal, the other gone; 2: the clock set back 3 days
         [Theory]
         [InlineData(0)]
@@ -106,7 +160,8 @@ namespace TaldaLor.Tests
                 Assert.StartsWith("دورهٔ آزمایشی تمام شده است.", LicenseManager.StatusText);
                 Assert.Equal("نیاز به لایسنس TaldaLor", Udf(typeof(JalaliUdfs), "J_YEAR", "1403/05/12"));
                 Assert.Equal("نیاز به لایسنس TaldaLor", Udf(typeof(ExcelTwinUdfs), "J_DATEVALUE", "1403/05/12"));
-                Assert.Equal(ClassicFunctions.TodayLongText(DateTime.Today), Udf(typeof(ClassicUdfs), "J_TODAY", 1.0));
+                var j = JalaliCalendar.FromGregorian(DateTime.Today);
+                Assert.Equal(DateInput.FormatSlash(j.Year, j.Month, j.Day, true), Udf(typeof(ClassicUdfs), "J_TODAY", 1.0));
             }
         }
 

@@ -25,11 +25,11 @@ namespace TaldaLor.AddIn.UI
                 dlg.ShowDialog(new ExcelIO.Owner());
         }
 
-        LicenseDialog() : base("لایسنس", "وضعیت دورهٔ آزمایشی یا لایسنس، فعال‌سازی و خرید", 460, 360)
+        LicenseDialog() : base("لایسنس", "وضعیت دورهٔ آزمایشی یا لایسنس، فعال‌سازی و خرید", 520, 360)
         {
             var s = Stack();
             status = Plain(new Label { AutoSize = true, Font = UiFonts.Fa(10f, true) });
-            s.Controls.Add(status);
+            s.Controls.Add(Row(null, status));
             var id = Plain(new TextBox { Text = MachineId.Display, ReadOnly = true, Width = Px(220), BackColor = Palette.Footer, TextAlign = HorizontalAlignment.Center });
             s.Controls.Add(Row("شناسهٔ این رایانه:", id));
             key = Plain(new Label { AutoSize = true, Margin = new Padding(Px(2), Px(6), Px(2), 0) });
@@ -37,15 +37,15 @@ namespace TaldaLor.AddIn.UI
 
             var g = Group("فعال‌سازی");
             var gs = Stack();
-            keyBox = Box("", 230);
+            keyBox = Box("", 200);
             var activate = new Button { Text = "فعال‌سازی", Width = Px(100), Height = Px(28), FlatStyle = FlatStyle.Flat, BackColor = Palette.Primary, ForeColor = Color.White, UseVisualStyleBackColor = false, Font = UiFonts.Fa(9.5f, true) };
             activate.FlatAppearance.BorderColor = Palette.Primary;
             activate.Click += delegate { ActivateKey(); };
             gs.Controls.Add(Row("کلید لایسنس:", keyBox, activate));
-            gs.Controls.Add(Note("کلید را از ایمیل خرید کپی کنید. فعال‌سازی به اینترنت نیاز دارد."));
+            gs.Controls.Add(Row(null, Note("کلید را از ایمیل خرید کپی کنید. فعال‌سازی به اینترنت نیاز دارد.")));
             g.Controls.Add(gs);
             g.Dock = DockStyle.None;
-            g.Size = new Size(Px(420), Px(96));
+            g.Size = new Size(Px(470), Px(96));
             s.Controls.Add(g);
             Body.Controls.Add(s);
 
@@ -54,6 +54,7 @@ namespace TaldaLor.AddIn.UI
             AddButton("بررسی دوباره", false, delegate { CheckAgain(); });
             release = AddButton("آزادسازی این رایانه", false, delegate { Release(); }, 130);
             AcceptButton = activate;
+            ActiveControl = keyBox;
 
             ShowStatus();
             LicenseManager.Changed += OnChanged;

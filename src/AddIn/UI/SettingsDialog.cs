@@ -17,13 +17,13 @@ namespace TaldaLor.AddIn.UI
         readonly DataGridView holidays;
         readonly Label diagnostics;
 
-        public SettingsDialog() : base("تنظیمات", "تعطیلی پنجشنبه، تعطیلات اختصاصی شرکت و رفتار تقویم", 500, 600)
+        public SettingsDialog() : base("تنظیمات", "تعطیلی پنجشنبه، تعطیلات اختصاصی شرکت و رفتار تقویم", 500, 590)
         {
             var s = Stack();
 
-            var cal = Sized(Group("تقویم"), 130);
+            var cal = Sized(Group("تقویم"), 100);
             var cs = Stack();
-            var thursday = Check("پنجشنبه‌ها تعطیل است (در تقویم کاری و جدول‌های تقویم)", PickerSettings.ThursdayOff);
+            var thursday = Check("پنجشنبه‌ها تعطیل است، در تقویم کاری و جدول‌های تقویم", PickerSettings.ThursdayOff);
             thursday.CheckedChanged += delegate { PickerSettings.ThursdayOff = thursday.Checked; };
             var hover = Check("آیکون تقویم روی سلول‌های تاریخ شمسی", HoverIconService.Enabled);
             hover.CheckedChanged += delegate { HoverIconService.Enabled = hover.Checked; };
@@ -33,27 +33,27 @@ namespace TaldaLor.AddIn.UI
             cal.Controls.Add(cs);
             s.Controls.Add(cal);
 
-            var company = Sized(Group("تعطیلات اختصاصی شرکت"), 250);
+            var company = Sized(Group("تعطیلات اختصاصی شرکت"), 230);
             var hs = Stack();
             var day = new DateField(null, S);
             var name = Box("", 150);
-            var add = new Button { Text = "افزودن", Width = Px(70), Height = Px(28), FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false };
+            var add = Plain(new Button { Text = "افزودن", Width = Px(70), Height = Px(28), FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false });
             add.Click += delegate
             {
                 if (!day.Value.HasValue) { Msg.Error("تاریخ را درست وارد کنید (مثلاً ۱۴۰۵/۰۱/۱۴)."); return; }
                 IranHolidays.AddCompanyHoliday(day.Value.Value, name.Text);
-                name.Text = "";
+                day.Value = null; name.Text = "";
                 FillHolidays();
             };
             hs.Controls.Add(Row("تاریخ:", day, name, add));
             holidays = Grid();
             holidays.Dock = DockStyle.None;
-            holidays.Size = new Size(Px(420), Px(120));
+            holidays.Size = new Size(Px(420), Px(110));
             holidays.Columns.Add("date", "تاریخ");
             holidays.Columns.Add("name", "نام");
             holidays.Columns[0].FillWeight = 35;
             hs.Controls.Add(holidays);
-            var remove = new Button { Text = "حذف روز انتخاب‌شده", AutoSize = true, FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false };
+            var remove = Plain(new Button { Text = "حذف روز انتخاب‌شده", AutoSize = true, FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false });
             remove.Click += delegate
             {
                 if (holidays.CurrentRow == null || !(holidays.CurrentRow.Tag is DateTime d)) return;
@@ -64,10 +64,10 @@ namespace TaldaLor.AddIn.UI
             company.Controls.Add(hs);
             s.Controls.Add(company);
 
-            var diag = Sized(Group("عیب‌یابی آیکون تاریخ"), 120);
+            var diag = Sized(Group("عیب‌یابی آیکون تاریخ"), 110);
             var ds = Stack();
             diagnostics = Note(HoverIconService.Diagnostics);
-            var test = new Button { Text = "تست روی سلول فعال", AutoSize = true, FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false };
+            var test = Plain(new Button { Text = "تست روی سلول فعال", AutoSize = true, FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false });
             test.Click += delegate { Msg.Info(HoverIconService.TestOnActiveCell()); diagnostics.Text = HoverIconService.Diagnostics; };
             ds.Controls.Add(diagnostics);
             ds.Controls.Add(Row(null, test));

@@ -55,9 +55,9 @@ namespace TaldaLor.AddIn.UI
             {
                 this.rel = rel;
                 var s = Stack();
-                s.Controls.Add(Plain(new Label { Text = "نسخهٔ تازه: " + rel.Version + "    نسخهٔ نصب‌شده: " + Updater.CurrentVersion, AutoSize = true }));
-                if (!string.IsNullOrEmpty(rel.Date)) s.Controls.Add(Plain(new Label { Text = "تاریخ انتشار: " + rel.Date, AutoSize = true }));
-                s.Controls.Add(Plain(new Label { Text = "حجم: " + SizeText(rel.Size), AutoSize = true }));
+                s.Controls.Add(Row(null, Plain(new Label { Text = "نسخهٔ تازه: " + rel.Version + "    نسخهٔ نصب‌شده: " + Updater.CurrentVersion, AutoSize = true })));
+                if (!string.IsNullOrEmpty(rel.Date)) s.Controls.Add(Row(null, Plain(new Label { Text = "تاریخ انتشار: " + rel.Date, AutoSize = true })));
+                s.Controls.Add(Row(null, Plain(new Label { Text = "حجم: " + SizeText(rel.Size), AutoSize = true })));
                 if (!string.IsNullOrEmpty(rel.Notes))
                     s.Controls.Add(Plain(new TextBox
                     {
@@ -74,6 +74,7 @@ namespace TaldaLor.AddIn.UI
                 skip = AddButton("از این نسخه بگذر", false, delegate { Updater.Skip(this.rel.Version); Close(); }, 130);
                 later = AddButton("بعداً", false, delegate { Close(); });
                 AcceptButton = install;
+                ActiveControl = install;
             }
 
             void Install()

@@ -227,7 +227,7 @@ namespace ExcelStandIn
             switch (v)
             {
                 case null: return "";
-                case double d: return d.ToString("R", CultureInfo.InvariantCulture);
+                case double d: return d.ToString("G15", CultureInfo.InvariantCulture);
                 case bool b: return b ? "TRUE" : "FALSE";
                 case ExcelError e: return ErrorText(e);
                 default: return Convert.ToString(v, CultureInfo.InvariantCulture);

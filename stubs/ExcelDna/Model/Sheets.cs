@@ -90,9 +90,9 @@ namespace ExcelStandIn
                            object TextVisualLayout = null, object Local = null)
         {
             string path = System.IO.Path.GetFullPath(Convert.ToString(Filename));
-            File.WriteAllText(path, Listing.Book(this));
             Name = System.IO.Path.GetFileName(path);
             Path = System.IO.Path.GetDirectoryName(path);
+            File.WriteAllText(path, Listing.Book(this));
             Saved = true;
         }
 
@@ -110,7 +110,9 @@ namespace ExcelStandIn
 
         public PivotCaches PivotCaches() => new PivotCaches(this);
 
-        static readonly Regex LinkRx = new Regex(@"'?([^'=(,!\[]*)\[([^\]]+)\]([^'!]*)'?!");
+        // '[C:\dir\][Book.xlsx]Sheet 1'!A1 (quoted) or [Book.xlsx]Sheet1!A1 / C:\dir\[Book.xlsx]Sheet1!A1
+        static readonly Regex LinkRx = new Regex(@"'((?:[^'\[]|'')*)\[([^\]]+)\](?:[^']|'')*'!|(?<![A-Za-z0-9_\]])([^'=(,!\[\s+\-*/&<>;{}""]*)\[([^\]]+)\][^'!()\s,+\-*/&=<>;\[\]]*!");
+        static string LinkName(Match m) => m.Groups[2].Success ? m.Groups[1].Value + m.Groups[2].Value : m.Groups[3].Value + m.Groups[4].Value;
 
         /// <summary>LinkSources(xlExcelLinks): the workbooks that formulas refer to, or null when none.</summary>
         public object LinkSources(object Type = null)
@@ -121,7 +123,7 @@ namespace ExcelStandIn
                     if (cell.Formula != null)
                         foreach (Match m in LinkRx.Matches(cell.Formula))
                         {
-                            string link = m.Groups[1].Value + m.Groups[2].Value;
+                            string link = LinkName(m);
                             if (!found.Contains(link, StringComparer.OrdinalIgnoreCase)) found.Add(link);
                         }
             if (found.Count == 0) return null;
@@ -138,7 +140,7 @@ namespace ExcelStandIn
                 foreach (var cell in ws.Store.Values)
                     if (cell.Formula != null)
                         foreach (Match m in LinkRx.Matches(cell.Formula))
-                            if (string.Equals(m.Groups[1].Value + m.Groups[2].Value, name, StringComparison.OrdinalIgnoreCase))
+                            if (string.Equals(LinkName(m), name, StringComparison.OrdinalIgnoreCase))
                             { cell.Formula = null; break; }
         }
     }
@@ -334,8 +336,14 @@ namespace ExcelStandIn
 
         public void Select(object Replace = null)
         {
-            if (Replace is bool b && !b && Parent.selected != null) { if (!Parent.selected.Contains(this)) Parent.selected.Add(this); }
-            else Parent.selected = null;
+            // Select(false) adds the sheet to the group and leaves the active sheet as it is
+            if (Replace is bool b && !b && Parent.active != null)
+            {
+                if (Parent.selected == null) Parent.selected = new List<Worksheet> { Parent.active };
+                if (!Parent.selected.Contains(this)) Parent.selected.Add(this);
+                return;
+            }
+            Parent.selected = null;
             Parent.active = this;
             Application.activeBook = Parent;
         }

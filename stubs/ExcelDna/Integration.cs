@@ -1,6 +1,7 @@
 /*
  * Stand-in for the Excel-DNA packages (ExcelDna.Integration, ExcelDna.IntelliSense): only the members
- * the add-in calls. The host program stubs/ExcelHost plays Excel's part through them.
+ * the add-in calls. The host program stubs/ExcelHost plays Excel's part through them;
+ * ExcelReference.SetValue and XlCall.Excel act on the in-memory Excel stand-in in Model/.
  */
 using System;
 using System.Collections.Generic;

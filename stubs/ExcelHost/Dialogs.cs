@@ -77,8 +77,9 @@ namespace ExcelHost
                 Console.WriteLine("[window] " + Describe(top));
             }
             answered[top] = DateTime.Now;
-            Answer(top, answers.Dequeue());
-            Console.Out.Flush();
+            var words = answers.Dequeue();
+            // pressed after this tick returns: a window the button opens then gets its answer from the next ticks
+            top.BeginInvoke((Action)(() => { Answer(top, words); Console.Out.Flush(); }));
         }
 
         static IEnumerable<Control> All(Control c)

@@ -1,13 +1,20 @@
 /*
  * Tests for the engines behind the ribbon tools: Reconciler (amount reading and one-to-one
  * matching), SubsetSum (combinations of amounts that reach a target) and JalaliGrouping (the
- * Jalali period columns of the pivot tool).
+ * Jalali period columns of the pivot tool); then, on the Excel stand-in, the tools' own code for
+ * each job group that needs no dialog: the formula rewriting of FormulaTools, the number-format
+ * toggle, swap, the calendar tables and the function sheet. Their message boxes are answered OK
+ * and their texts kept.
  */
 using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
+using System.Reflection;
 using System.Threading;
+using ExcelDna.Integration;
+using TaldaLor.AddIn;
+using TaldaLor.AddIn.Tools;
 using TaldaLor.Core;
 using Xunit;
 
@@ -31,7 +38,7 @@ namespace TaldaLor.Tests
         [InlineData(true, null)]
         [InlineData(-2146826281, null)]   // a COM error code as Excel hands it over
         [InlineData(double.NaN, null)]
-        public void Amount_ReadsNumbersAndDigitTextAndGivesNullOtherwise(object value, string expected)
+        public void Amount_ReadsNumbersAndDigitTextAndGivesNullOtherwise(object? value, string? expected)
         {
             Assert.Equal(expected == null ? (decimal?)null : decimal.Parse(expected, System.Globalization.CultureInfo.InvariantCulture),
                 Reconciler.Amount(value));
@@ -180,6 +187,211 @@ namespace TaldaLor.Tests
             Assert.Equal(months, months.OrderBy(s => s, StringComparer.CurrentCulture));
             Assert.Equal(4, seasons.Count);
             Assert.Equal(seasons, seasons.OrderBy(s => s, StringComparer.Ordinal));
+        }
+    }
+
+    [CollectionDefinition("ExcelTools", DisableParallelization = true)]
+    public class ExcelToolsCollection { }
+
+    [Collection("ExcelTools")]
+    public class ToolsOnExcelTests
+    {
+        static ExcelStandIn.Application NewExcel()
+        {
+            var app = new ExcelStandIn.Application();
+            ExcelDnaUtil.Application = app;
+            app.Workbooks.Add();
+            return app;
+        }
+
+        static void RunMacros() { for (var m = ExcelAsyncUtil.Dequeue(); m != null; m = ExcelAsyncUtil.Dequeue()) m(); }
+
+        /// <summary>Runs act, pressing OK on every modal window it opens; returns the windows' texts.</summary>
+        static List<string> Answering(Action act)
+        {
+            var seen = new List<string>();
+            var t = new System.Windows.Forms.Timer { Interval = 30 };
+            t.Tick += delegate
+            {
+                foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(x => x.Visible && x.Modal).ToList())
+                {
+                    // a message box draws its text itself and keeps it in a private field
+                    var fld = f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
+                        .FirstOrDefault(x => x.FieldType == typeof(string) && x.Name.IndexOf("text", StringComparison.OrdinalIgnoreCase) >= 0);
+                    seen.Add(fld?.GetValue(f) as string ?? f.Text);
+                    f.DialogResult = System.Windows.Forms.DialogResult.OK;
+                }
+            };
+            t.Start();
+            try { act(); } finally { t.Dispose(); }
+            return seen;
+        }
+
+        // One formula in A3 (A1 = 10, A2 = 0), selected alone; each tool rewrites it or keeps it.
+        [Theory]
+        [InlineData("err0", "=A1/A2", "=IFERROR(A1/A2,\"\")")]
+        [InlineData("err1", "=A1/A2", "=IFERROR(A1/A2,0)")]
+        [InlineData("err2", "=A1/A2", "=IFNA(A1/A2,\"\")")]
+        [InlineData("err0", "=iferror(A1/A2,1)", null)]
+        [InlineData("err1", "=IFNA(A1/A2,1)", null)]
+        [InlineData("ref1", "=A1+A2", "=$A$1+$A$2")]
+        [InlineData("ref2", "=A1+$A2", "=A$1+A$2")]
+        [InlineData("ref3", "=A1+A$2", "=$A1+$A2")]
+        [InlineData("ref4", "=$A$1+A$2", "=A1+A2")]
+        [InlineData("ref1", "=$A$1", null)]
+        [InlineData("roundK", "=A1*1.5", "=ROUND(A1*1.5,-3)")]
+        [InlineData("round2", "=A1/3", "=ROUND(A1/3,2)")]
+        [InlineData("round2", "=ROUND(A1/3,0)", null)]
+        [InlineData("div10", "=A1*2", "=(A1*2)/10")]
+        [InlineData("mul1000", "=A1+A2", "=(A1+A2)*1000")]
+        [InlineData("pct15", "=A1*2", "=(A1*2)*(1+15%)")]
+        [InlineData("pct-10", "=A1", "=(A1)*(1+-10%)")]
+        [InlineData("zero", "=A1-A2", "=LET(_st,A1-A2,IF(_st=0,\"\",_st))")]
+        [InlineData("zero", "=LET(_st,A1-A2,IF(_st=0,\"\",_st))", null)]
+        [InlineData("zero", "=IF((A1-A2)=0,\"\",A1-A2)", null)]
+        public void FormulaTools_RewriteTheSelectedFormula(string tool, string formula, string? expected)
+        {
+            var app = NewExcel();
+            app.Range("A1").Value2 = 10.0;
+            app.Range("A2").Value2 = 0.0;
+            app.Range("A3").Formula = formula;
+            app.Range("A3").Select();
+            var msgs = Answering(Run(tool));
+            Assert.Equal(expected ?? formula, app.Range("A3").Formula);
+            Assert.Equal(10.0, app.Range("A1").Value2);
+            var lines = Assert.Single(msgs).Split('\n');
+            Assert.EndsWith(": " + (expected == null ? 0 : 1) + " سلول تغییر کرد.", lines[0]);
+            Assert.Equal(expected == null ? 3 : 2, lines.Length);   // the "kept" line only when kept
+        }
+
+        static Action Run(string tool)
+        {
+            switch (tool)
+            {
+                case "err0": return () => FormulaTools.WrapError(0);
+                case "err1": return () => FormulaTools.WrapError(1);
+                case "err2": return () => FormulaTools.WrapError(2);
+                case "ref0": return () => FormulaTools.References(0);
+                case "ref1": return () => FormulaTools.References(1);
+                case "ref2": return () => FormulaTools.References(2);
+                case "ref3": return () => FormulaTools.References(3);
+                case "ref4": return () => FormulaTools.References(4);
+                case "roundK": return () => FormulaTools.Round(-3);
+                case "round0": return () => FormulaTools.Round(0);
+                case "round2": return () => FormulaTools.Round(2);
+                case "div10": return () => FormulaTools.Arithmetic("/", 10, "ریال به تومان");
+                case "div0": return () => FormulaTools.Arithmetic("/", 0, "تقسیم");
+                case "mul1000": return () => FormulaTools.Arithmetic("*", 1000, "ضرب در ۱۰۰۰");
+                case "pct15": return () => FormulaTools.Arithmetic("%", 15, "درصد تغییر");
+                case "pct-10": return () => FormulaTools.Arithmetic("%", -10, "درصد تغییر");
+                default: return FormulaTools.ZeroToBlank;
+            }
+        }
+
+        // Constants: rounding away from zero (kept when already round), to thousands; arithmetic.
+        [Theory]
+        [InlineData("round0", 2.5, 3.0)]
+        [InlineData("round0", -2.5, -3.0)]
+        [InlineData("round0", 7.0, 7.0)]
+        [InlineData("roundK", 1234567.0, 1235000.0)]
+        [InlineData("roundK", -1500.0, -2000.0)]
+        [InlineData("div10", 1000.0, 100.0)]
+        [InlineData("pct-10", 200.0, 180.0)]
+        [InlineData("div0", 200.0, 200.0)]
+        public void FormulaTools_ChangeNumericConstants(string tool, double value, double expected)
+        {
+            var app = NewExcel();
+            app.Range("B1").Value2 = value;
+            app.Range("B2").Value2 = "text";
+            app.Range("B1:B2").Select();
+            var msgs = Answering(Run(tool));
+            Assert.Equal(expected, (double)app.Range("B1").Value2, 9);
+            Assert.Equal("text", app.Range("B2").Value2);
+            string first = Assert.Single(msgs).Split('\n')[0];
+            if (tool == "div0") Assert.Equal("تقسیم بر صفر ممکن نیست.", first);
+            else Assert.EndsWith(": " + (value == expected ? 0 : 1) + " سلول تغییر کرد.", first);
+        }
+
+        [Fact]
+        public void FormulaTools_WithoutFormulasInTheSelection_OnlyTellsSo()
+        {
+            var app = NewExcel();
+            app.Range("A1").Value2 = 5.0;
+            app.Range("A2").Value2 = "x";
+            app.Range("A1:A2").Select();
+            Assert.Equal(new[] { "در محدودهٔ انتخاب‌شده فرمولی نیست." }, Answering(() => FormulaTools.WrapError(1)));
+            app.Range("A2").Select();
+            Assert.Equal(new[] { "در محدودهٔ انتخاب‌شده فرمول یا عددی نیست." }, Answering(() => FormulaTools.Round(0)));
+            Assert.Equal(5.0, app.Range("A1").Value2);
+        }
+
+        // V-J13/V-J14: a format is set; the same format again goes back to #,##0.
+        [Fact]
+        public void SetFormat_TogglesBackToThousands()
+        {
+            var app = NewExcel();
+            app.Range("B2:B3").Value2 = 1234567.0;
+            app.Range("B2:B3").Select();
+            FormulaTools.SetFormat(FormulaTools.Thousands);
+            Assert.Equal(FormulaTools.Thousands, app.Range("B2:B3").NumberFormat);
+            FormulaTools.SetFormat(FormulaTools.Thousands);
+            Assert.Equal("#,##0", app.Range("B3").NumberFormat);
+            FormulaTools.ApplyFormat(8);
+            Assert.Equal("0.0%", app.Range("B2").NumberFormat);
+        }
+
+        // V-J30: two equal areas swap formulas (unshifted) and their uniform formats.
+        [Fact]
+        public void Swap_ExchangesTwoAreas()
+        {
+            var app = NewExcel();
+            app.Range("A1").Value2 = 1.0;
+            app.Range("A2").Formula = "=A1*2";
+            app.Range("A1:A2").NumberFormat = "0.00";
+            app.Range("C1").Value2 = "x";
+            app.Range("C2").Value2 = 5.0;
+            app.Range("A1:A2,C1:C2").Select();
+            FormulaTools.Swap();
+            Assert.Equal("x", app.Range("A1").Value2);
+            Assert.Equal(5.0, app.Range("A2").Value2);
+            Assert.Equal(1.0, app.Range("C1").Value2);
+            Assert.Equal("=A1*2", app.Range("C2").Formula);
+            Assert.Equal("General", app.Range("A1:A2").NumberFormat);
+            Assert.Equal("0.00", app.Range("C1:C2").NumberFormat);
+            app.Range("A1:A2,C1:C3").Select();
+            Assert.Equal(new[] { "دو محدوده باید هم‌اندازه باشند." }, Answering(FormulaTools.Swap));
+        }
+
+        // V-J3 for 1403 (a leap year), Friday only.
+        [Fact]
+        public void CalendarTables_DateTableAndMonthlyFor1403()
+        {
+            var mask = TaldaLor.Core.JalaliExcelFunctions.WeekendMask(null);
+            var d = CalendarTables.DateTable(1403, 1403, mask);
+            Assert.Equal(367, d.GetLength(0));
+            Assert.Equal(16, d.GetLength(1));
+            Assert.Equal(new object[] { 45371.0, "1403/01/01", 1403.0, 1.0, "فروردین", 1.0, "بهار", "1403-01", 5.0, "چهارشنبه", 1.0 },
+                Enumerable.Range(0, 11).Select(c => d[1, c]));
+            Assert.Equal(2.0, d[4, 10]);            // Saturday 1403/01/04 starts week 2
+            Assert.Equal(1.0, d[3, 13]);            // 1403/01/03 is a Friday
+            Assert.Equal(new[] { 0.0, 0.0, 1.0, 1.0 }, new[] { 11, 13, 14, 15 }.Select(c => Convert.ToDouble(d[5, c])));   // 1403/01/05
+            var m = CalendarTables.Monthly(1403, 1403, mask);
+            Assert.Equal(13, m.GetLength(0));
+            for (int r = 1; r <= 12; r++)
+                Assert.Equal(Convert.ToDouble(m[r, 5]), Convert.ToDouble(m[r, 6]) + Convert.ToDouble(m[r, 7]) + Convert.ToDouble(m[r, 8]));
+            Assert.Equal(366.0, Enumerable.Range(1, 12).Sum(r => Convert.ToDouble(m[r, 5])));
+            Assert.Equal(new object[] { 30.0, "1403/12/01", "1403/12/30" }, new[] { 5, 9, 10 }.Select(c => c == 5 ? (object)Convert.ToDouble(m[12, c]) : m[12, c]));
+        }
+
+        [Fact]
+        public void WriteFunctionSheet_AddsTheHelpSheet()
+        {
+            var app = NewExcel();
+            SelectionTools.WriteFunctionSheet();
+            RunMacros();
+            Assert.Equal("راهنمای توابع TaldaLor", app.ActiveSheet.Name);
+            Assert.Equal(FunctionCatalog.Items.Length + 1, (int)app.ActiveSheet.UsedRange.Rows.Count);
+            Assert.Equal(FunctionCatalog.Header[0], app.Range("A1").Value2);
         }
     }
 }

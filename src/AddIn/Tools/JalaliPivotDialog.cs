@@ -27,7 +27,7 @@ namespace TaldaLor.AddIn.Tools
         public JalaliPivotDialog(JalaliPivotTool.Source src, bool pivot)
             : base(pivot ? "خلاصهٔ شمسی" : "ستون‌های شمسی",
                    pivot ? "جدول محوری بر اساس سال، فصل و ماه شمسی — ستون‌های شمسی کنار جدول اضافه می‌شوند" : "افزودن ستون‌های سال، فصل و ماه شمسی کنار جدول",
-                   560, pivot ? 400 : 210)
+                   560, pivot ? 430 : 210)
         {
             this.src = src;
             cbDate.Items.AddRange(src.Headers); cbValue.Items.AddRange(src.Headers);
@@ -36,28 +36,22 @@ namespace TaldaLor.AddIn.Tools
             cbDate.SelectedIndex = Math.Max(0, GuessDateColumn()); cbValue.SelectedIndex = Math.Max(0, GuessValueColumn());
             cbCat.SelectedIndex = 0; cbAgg.SelectedIndex = 0;
 
-            var t = new TableLayoutPanel{Dock=DockStyle.Top,AutoSize=true,ColumnCount=2,RightToLeft=RightToLeft.Yes};
-            t.ColumnStyles.Add(new ColumnStyle(SizeType.Absolute, Px(150))); t.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 100f));
-            void Line(string label, Control c)
-            {
-                t.Controls.Add(Plain(new Label{Text=label,AutoSize=true,Anchor=AnchorStyles.Right,Margin=new Padding(Px(2),Px(8),Px(2),0)}), 0, t.RowCount);
-                t.Controls.Add(Plain(c), 1, t.RowCount++);
-            }
-            Line("ستون تاریخ:", cbDate);
+            var st = Stack();
+            foreach (var c in new[] { cbDate, cbValue, cbCat, cbAgg }) { c.Dock = DockStyle.None; c.Width = Px(260); Plain(c); }
+            st.Controls.Add(Row("ستون تاریخ:", cbDate));
             if (pivot)
             {
-                Line("ستون مقدار:", cbValue);
-                Line("دسته‌بندی (ستون‌ها):", cbCat);
-                Line("نوع خلاصه:", cbAgg);
+                st.Controls.Add(Row("ستون مقدار:", cbValue));
+                st.Controls.Add(Row("دسته‌بندی (ستون‌ها):", cbCat));
+                st.Controls.Add(Row("نوع خلاصه:", cbAgg));
                 // One panel holds the four radios, so they form one group.
-                var g = new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.TopDown,WrapContents=false,Dock=DockStyle.Fill};
-                g.Controls.AddRange(new Control[] { Plain(gYM), Plain(gYQ), Plain(gY), Plain(gM) });
-                Line("گروه‌بندی:", g);
-                Line("", cChart);
+                var g = new FlowLayoutPanel{AutoSize=true,FlowDirection=FlowDirection.TopDown,WrapContents=false};
+                foreach (var r in new[] { gYM, gYQ, gY, gM }) { r.Anchor = AnchorStyles.Right; g.Controls.Add(Plain(r)); }
+                st.Controls.Add(Row("گروه‌بندی:", g));
+                st.Controls.Add(Row(null, Plain(cChart)));
             }
-            Body.Controls.Add(t);
-            Body.Controls.Add(Note("تاریخ‌ها به هر شکلی نوشته شده باشند (شمسی، میلادی، تاریخ اکسل) خوانده می‌شوند."));
-            Body.Controls[Body.Controls.Count - 1].Dock = DockStyle.Bottom;
+            st.Controls.Add(Note("تاریخ‌ها به هر شکلی نوشته شده باشند (شمسی، میلادی، تاریخ اکسل) خوانده می‌شوند."));
+            Body.Controls.Add(st);
 
             AddButton(pivot ? "ساخت خلاصه" : "افزودن ستون‌ها", true, (s, e) =>
             {

@@ -83,11 +83,13 @@ namespace TaldaLor.AddIn.UI
         void Run(Func<string> action)
         {
             string msg = null;
+            Exception error = null;
             try { Cursor = Cursors.WaitCursor; msg = action(); }
-            catch (Exception ex) { Cursor = Cursors.Default; Msg.Error(ServerApi.NetworkMessage(ex)); }
+            catch (Exception ex) { error = ex; }
             Cursor = Cursors.Default;
             ShowStatus();
-            if (msg != null) Msg.Info(msg);
+            if (error != null) Msg.Error(ServerApi.NetworkMessage(error));
+            else Msg.Info(msg);
         }
 
         void ActivateKey()

@@ -30,9 +30,9 @@ namespace ExcelStandIn
             {
                 int r = Worksheet.KeyRow(kv.Key), c = Worksheet.KeyCol(kv.Key);
                 var cell = kv.Value;
-                if (cell.IsDefault) continue;
+                if (!cell.HasContent) continue;   // one line per non-empty cell
                 if (only != null && !only.Areas_.Any(a => a.Contains(r, c))) continue;
-                var parts = new List<string> { A1.Cell(r, c), cell.Value == null ? (cell.Formula == null ? "(empty)" : "-") : Values.Text(cell.Value) };
+                var parts = new List<string> { A1.Cell(r, c), cell.Value == null ? "-" : Values.Text(cell.Value) };
                 if (cell.Formula != null) parts.Add(cell.Formula);
                 if (cell.NumberFormat != null) parts.Add("[" + cell.NumberFormat + "]");
                 if (cell.Fill != null) parts.Add("fill " + Color(cell.Fill.Value));

@@ -114,7 +114,7 @@ namespace ExcelStandIn
         static readonly Regex LinkRx = new Regex(@"'((?:[^'\[]|'')*)\[([^\]]+)\](?:[^']|'')*'!|(?<![A-Za-z0-9_\]])([^'=(,!\[\s+\-*/&<>;{}""]*)\[([^\]]+)\][^'!()\s,+\-*/&=<>;\[\]]*!");
         static string LinkName(Match m) => m.Groups[2].Success ? m.Groups[1].Value + m.Groups[2].Value : m.Groups[3].Value + m.Groups[4].Value;
 
-        /// <summary>LinkSources(xlExcelLinks): the workbooks that formulas refer to, or null when none.</summary>
+        /// <summary>LinkSources(xlExcelLinks): the workbooks that formulas refer to, or null (Empty) when none.</summary>
         public object LinkSources(object Type = null)
         {
             var found = new List<string>();
@@ -126,10 +126,8 @@ namespace ExcelStandIn
                             string link = LinkName(m);
                             if (!found.Contains(link, StringComparer.OrdinalIgnoreCase)) found.Add(link);
                         }
-            if (found.Count == 0) return null;
-            var arr = (object[])Array.CreateInstance(typeof(object), new[] { found.Count }, new[] { 1 });
-            for (int i = 0; i < found.Count; i++) arr.SetValue(found[i], i + 1);
-            return arr;
+            // Excel hands a 1-based array; Mono's LINQ aborts the runtime on a 1-based object[*], so it is 0-based here
+            return found.Count == 0 ? null : found.Cast<object>().ToArray();
         }
 
         /// <summary>BreakLink: every formula naming that workbook becomes its value.</summary>

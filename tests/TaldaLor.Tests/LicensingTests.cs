@@ -19,6 +19,7 @@ using TaldaLor.AddIn.Licensing;
 using TaldaLor.AddIn.UI;
 using TaldaLor.Core;
 using Xunit;
+using static TaldaLor.Tests.TestKit;
 
 namespace TaldaLor.Tests
 {
@@ -88,18 +89,6 @@ namespace TaldaLor.Tests
             Assert.Equal(45506.0, Convert.ToDouble(Udf(typeof(ExcelTwinUdfs), "J_DATEVALUE", "1403/05/12")));
             Assert.Equal(false, Udf(typeof(JalaliUdfs), "J_ISVALID", "1404/12/30"));
         }
-
-        static ExcelStandIn.Application NewExcel()
-        {
-            var app = new ExcelStandIn.Application();
-            ExcelDnaUtil.Application = app;
-            app.Workbooks.Add();
-            return app;
-        }
-
-        static void RunMacros() { for (var m = ExcelAsyncUtil.Dequeue(); m != null; m = ExcelAsyncUtil.Dequeue()) m(); }
-
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
 
         [Fact]
         public void CtrlShiftJ_writes_today_into_the_active_cell()

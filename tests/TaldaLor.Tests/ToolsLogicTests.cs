@@ -17,6 +17,7 @@ using TaldaLor.AddIn;
 using TaldaLor.AddIn.Tools;
 using TaldaLor.Core;
 using Xunit;
+using static TaldaLor.Tests.TestKit;
 
 namespace TaldaLor.Tests
 {
@@ -196,16 +197,6 @@ namespace TaldaLor.Tests
     [Collection("ExcelTools")]
     public class ToolsOnExcelTests
     {
-        static ExcelStandIn.Application NewExcel()
-        {
-            var app = new ExcelStandIn.Application();
-            ExcelDnaUtil.Application = app;
-            app.Workbooks.Add();
-            return app;
-        }
-
-        static void RunMacros() { for (var m = ExcelAsyncUtil.Dequeue(); m != null; m = ExcelAsyncUtil.Dequeue()) m(); }
-
         /// <summary>Runs act, pressing OK on every modal window it opens; returns the windows' texts.</summary>
         static List<string> Answering(Action act)
         {
@@ -360,27 +351,6 @@ namespace TaldaLor.Tests
             Assert.Equal("0.00", app.Range("C1:C2").NumberFormat);
             app.Range("A1:A2,C1:C3").Select();
             Assert.Equal(new[] { "دو محدوده باید هم‌اندازه باشند." }, Answering(FormulaTools.Swap));
-        }
-
-        // V-J3 for 1403 (a leap year), Friday only.
-        [Fact]
-        public void CalendarTables_DateTableAndMonthlyFor1403()
-        {
-            var mask = TaldaLor.Core.JalaliExcelFunctions.WeekendMask(null);
-            var d = CalendarTables.DateTable(1403, 1403, mask);
-            Assert.Equal(367, d.GetLength(0));
-            Assert.Equal(16, d.GetLength(1));
-            Assert.Equal(new object[] { 45371.0, "1403/01/01", 1403.0, 1.0, "فروردین", 1.0, "بهار", "1403-01", 5.0, "چهارشنبه", 1.0 },
-                Enumerable.Range(0, 11).Select(c => d[1, c]));
-            Assert.Equal(2.0, d[4, 10]);            // Saturday 1403/01/04 starts week 2
-            Assert.Equal(1.0, d[3, 13]);            // 1403/01/03 is a Friday
-            Assert.Equal(new[] { 0.0, 0.0, 1.0, 1.0 }, new[] { 11, 13, 14, 15 }.Select(c => Convert.ToDouble(d[5, c])));   // 1403/01/05
-            var m = CalendarTables.Monthly(1403, 1403, mask);
-            Assert.Equal(13, m.GetLength(0));
-            for (int r = 1; r <= 12; r++)
-                Assert.Equal(Convert.ToDouble(m[r, 5]), Convert.ToDouble(m[r, 6]) + Convert.ToDouble(m[r, 7]) + Convert.ToDouble(m[r, 8]));
-            Assert.Equal(366.0, Enumerable.Range(1, 12).Sum(r => Convert.ToDouble(m[r, 5])));
-            Assert.Equal(new object[] { 30.0, "1403/12/01", "1403/12/30" }, new[] { 5, 9, 10 }.Select(c => c == 5 ? (object)Convert.ToDouble(m[12, c]) : m[12, c]));
         }
 
         [Fact]

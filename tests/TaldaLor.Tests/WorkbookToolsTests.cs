@@ -15,6 +15,7 @@ using ExcelDna.Integration;
 using ExcelStandIn;
 using TaldaLor.AddIn.Tools;
 using Xunit;
+using static TaldaLor.Tests.TestKit;
 
 namespace TaldaLor.Tests
 {
@@ -22,18 +23,6 @@ namespace TaldaLor.Tests
     public class WorkbookToolsTests
     {
         // ---------------------------------------------------------------- helpers
-        static ExcelStandIn.Application NewExcel()
-        {
-            var app = new ExcelStandIn.Application();
-            ExcelDnaUtil.Application = app;
-            app.Workbooks.Add();
-            return app;
-        }
-
-        static void RunMacros() { for (var m = ExcelAsyncUtil.Dequeue(); m != null; m = ExcelAsyncUtil.Dequeue()) m(); }
-
-        static IEnumerable<Control> All(Control c) => c.Controls.Cast<Control>().SelectMany(x => new[] { x }.Concat(All(x)));
-
         /// <summary>The visible input fields in the order the host's `answer` numbers them.</summary>
         static List<Control> Inputs(Form f) => All(f).Where(c => c.Visible && (c is TextBoxBase || c is ComboBox || c is NumericUpDown
                                                    || c is CheckBox || c is RadioButton || c is ListBox)).ToList();

@@ -95,6 +95,9 @@ namespace TaldaLor.AddIn
             // than -1 lets Run report that nothing was found.
             try { constants = selection.SpecialCells(xlCellTypeConstants, valueTypes); }
             catch { return 0; } // nothing of that kind in the selection
+            // SpecialCells on a one-cell selection searches the whole sheet, so the result is cut
+            // back to that cell.
+            if (Convert.ToInt64(selection.Cells.CountLarge) == 1 && (constants = App.Intersect(selection, constants)) == null) return 0;
 
             IntPtr sheetId = ((ExcelReference)XlCall.Excel(XlCall.xlfSelection)).SheetId;
             int changed = 0;

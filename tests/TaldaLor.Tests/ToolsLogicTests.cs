@@ -303,6 +303,21 @@ namespace TaldaLor.Tests
             else Assert.EndsWith(": " + (value == expected ? 0 : 1) + " سلول تغییر کرد.", first);
         }
 
+        // V-J5/V-J6: the conversions touch the selection only, a lone selected cell too.
+        [Fact]
+        public void TextToDateAndBack_ConvertOnlyTheSelectedCells()
+        {
+            var app = NewExcel();
+            app.Range("A1").Value2 = "1403/05/12";
+            app.Range("A5").Value2 = "1403/05/13";
+            app.Range("A1").Select();
+            Answering(() => { SelectionTools.TextToDate(); RunMacros(); });
+            Assert.Equal((45506.0, "1403/05/13"), (app.Range("A1").Value2, app.Range("A5").Value2));
+            app.Range("A1:A5").Select();
+            Answering(() => { SelectionTools.DateToText(); RunMacros(); });
+            Assert.Equal("1403/05/12", app.Range("A1").Value2);
+        }
+
         [Fact]
         public void FormulaTools_WithoutFormulasInTheSelection_OnlyTellsSo()
         {

@@ -65,7 +65,7 @@ namespace TaldaLor.Tests
                 top.BeginInvoke((Action)(() => a(top)));
             };
             t.Start();
-            try { act(); } finally { t.Dispose(); }
+            try { OnThisThread(act); } finally { t.Dispose(); }
             Assert.Empty(queue);
             return texts;
         }

@@ -80,8 +80,7 @@ namespace TaldaLor.Core
         /// <summary>Jalali "yyyy/MM/dd" of the serial rounded to the nearest day.</summary>
         public static string Jalali(double serial)
         {
-            JDate j = JalaliCalendar.FromGregorian(DateTime.FromOADate(RoundDay(serial)));
-            return DateInput.FormatSlash(j.Year, j.Month, j.Day, true);
+            return JalaliCalendar.FromGregorian(DateTime.FromOADate(RoundDay(serial))).ToString();
         }
 
         /// <summary>

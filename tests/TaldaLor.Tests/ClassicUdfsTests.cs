@@ -5,23 +5,17 @@
  */
 using System;
 using System.Linq;
-using System.Reflection;
 using ExcelDna.Integration;
 using TaldaLor.AddIn;
 using TaldaLor.Core;
 using Xunit;
+using static TaldaLor.Tests.TestKit;
 
 namespace TaldaLor.Tests
 {
     public class ClassicUdfsTests
     {
-        // Calls the [ExcelFunction] registered under name; omitted (or null) arguments come as ExcelMissing.
-        static object Call(string name, params object[] args)
-        {
-            var m = typeof(ClassicUdfs).GetMethods().Single(x => x.GetCustomAttribute<ExcelFunctionAttribute>()?.Name == name);
-            var all = m.GetParameters().Select((p, i) => i < args.Length && args[i] != null ? args[i] : ExcelMissing.Value).ToArray();
-            return m.Invoke(null, all);
-        }
+        static object Call(string name, params object[] args) => Udf(typeof(ClassicUdfs), name, args);
 
         [Theory]
         [InlineData("J_ADDDAY", "1403/12/30", 1.0, 1.0, "1404/01/01")]

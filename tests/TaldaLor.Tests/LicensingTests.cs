@@ -33,12 +33,6 @@ namespace TaldaLor.Tests
         static string TrialFile => (string)typeof(Trial).GetProperty("FilePath", Private).GetValue(null);
         static string Seal(DateTime first, DateTime last) => (string)typeof(Trial).GetMethod("Seal", Private).Invoke(null, new object[] { first, last });
 
-        static object Udf(Type t, string name, params object[] args)
-        {
-            var m = t.GetMethods().Single(x => x.GetCustomAttribute<ExcelFunctionAttribute>()?.Name == name);
-            return m.Invoke(null, m.GetParameters().Select((p, i) => i < args.Length ? args[i] : ExcelMissing.Value).ToArray());
-        }
-
         /// <summary>Keeps the raw trial copies, the licence values and the Server setting, and puts them back.</summary>
         sealed class Saved : IDisposable
         {

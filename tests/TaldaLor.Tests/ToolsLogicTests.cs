@@ -10,7 +10,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Linq;
-using System.Reflection;
 using System.Threading;
 using ExcelDna.Integration;
 using TaldaLor.AddIn;
@@ -206,10 +205,7 @@ namespace TaldaLor.Tests
             {
                 foreach (var f in System.Windows.Forms.Application.OpenForms.Cast<System.Windows.Forms.Form>().Where(x => x.Visible && x.Modal).ToList())
                 {
-                    // a message box draws its text itself and keeps it in a private field
-                    var fld = f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
-                        .FirstOrDefault(x => x.FieldType == typeof(string) && x.Name.IndexOf("text", StringComparison.OrdinalIgnoreCase) >= 0);
-                    seen.Add(fld?.GetValue(f) as string ?? f.Text);
+                    seen.Add(TextOf(f));
                     f.DialogResult = System.Windows.Forms.DialogResult.OK;
                 }
             };

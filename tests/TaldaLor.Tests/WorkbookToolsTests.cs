@@ -36,14 +36,6 @@ namespace TaldaLor.Tests
         static Action<Form> When(Func<Form, bool> ready, Action<Form> then) { guards[then] = ready; return then; }
         static readonly Dictionary<Action<Form>, Func<Form, bool>> guards = new Dictionary<Action<Form>, Func<Form, bool>>();
 
-        static string TextOf(Form f)
-        {
-            // a message box draws its text itself and keeps it in a private field
-            var fld = f.GetType().GetFields(BindingFlags.NonPublic | BindingFlags.Instance)
-                       .FirstOrDefault(x => x.FieldType == typeof(string) && x.Name.IndexOf("text", StringComparison.OrdinalIgnoreCase) >= 0);
-            return fld?.GetValue(f) as string ?? f.Text;
-        }
-
         /// <summary>Runs act, giving each answer to the newest open modal window in turn (a window that stays open
         /// gets the next one a moment later); a window left without an answer is cancelled. Returns the windows' texts.</summary>
         static List<string> Drive(Action act, params Action<Form>[] answers)

@@ -227,7 +227,7 @@ namespace TaldaLor.AddIn.Licensing
         /// Returns null for a missing key, a missing value or any read error, so callers treat all
         /// three as not set.
         /// </summary>
-        private static string Reg(string name)
+        internal static string Reg(string name)
         {
             try
             {
@@ -240,7 +240,7 @@ namespace TaldaLor.AddIn.Licensing
         /// <summary>
         /// Throws on failure; every caller wraps it in try/catch.
         /// </summary>
-        private static void SetReg(string name, string value)
+        internal static void SetReg(string name, string value)
         {
             using (var k = Microsoft.Win32.Registry.CurrentUser.CreateSubKey("Software\\TaldaLor"))
                 k.SetValue(name, value);

@@ -1,9 +1,9 @@
 /*
  * Per-user calendar settings: the hover icon and Thursday as a day off. Each is a "0"/"1" string
- * under HKCU\Software\TaldaLor, the key where Updater keeps its settings; a missing value, or any
- * read error, reads as false, and a failed write is ignored.
+ * under HKCU\Software\TaldaLor, kept through Updater's own settings access; a missing value, or
+ * any read error, reads as false, and a failed write is ignored.
  */
-using Microsoft.Win32;
+using TaldaLor.AddIn.Licensing;
 
 namespace TaldaLor.AddIn.UI
 {
@@ -21,23 +21,11 @@ namespace TaldaLor.AddIn.UI
             set { Set("ThursdayOff", value); }
         }
 
-        static bool Get(string name)
-        {
-            try
-            {
-                using (var k = Registry.CurrentUser.OpenSubKey("Software\\TaldaLor"))
-                    return k != null && (k.GetValue(name) as string) == "1";
-            }
-            catch { return false; }
-        }
+        static bool Get(string name) { return Updater.Reg(name) == "1"; }
 
         static void Set(string name, bool value)
         {
-            try
-            {
-                using (var k = Registry.CurrentUser.CreateSubKey("Software\\TaldaLor"))
-                    k.SetValue(name, value ? "1" : "0");
-            }
+            try { Updater.SetReg(name, value ? "1" : "0"); }
             catch { }
         }
     }

@@ -92,7 +92,7 @@ namespace TaldaLor.AddIn.UI
             foreach (var h in IranHolidays.CompanyHolidays())
             {
                 var j = JalaliCalendar.FromGregorian(h.Date);
-                int i = holidays.Rows.Add(Draw.Fa(DateInput.FormatSlash(j.Year, j.Month, j.Day, true)), h.Name);
+                int i = holidays.Rows.Add(Draw.Fa(j.ToString()), h.Name);
                 holidays.Rows[i].Tag = h.Date;
             }
         }

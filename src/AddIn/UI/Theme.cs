@@ -8,7 +8,7 @@ using System.Drawing;
 using System.Drawing.Text;
 using System.Globalization;
 using System.Linq;
-using System.Text;
+using TaldaLor.Core;
 
 namespace TaldaLor.AddIn.UI
 {
@@ -64,14 +64,8 @@ namespace TaldaLor.AddIn.UI
     {
         public static string Fa(int n) { return Fa(n.ToString(CultureInfo.InvariantCulture)); }
 
-        /// <summary>ASCII digits become Persian digits (U+06F0–U+06F9); everything else stays.</summary>
-        public static string Fa(string s)
-        {
-            if (s == null) return null;
-            var sb = new StringBuilder(s.Length);
-            foreach (char c in s) sb.Append(c >= '0' && c <= '9' ? (char)('\u06F0' + (c - '0')) : c);
-            return sb.ToString();
-        }
+        /// <summary>Digits become Persian digits (U+06F0–U+06F9); everything else stays.</summary>
+        public static string Fa(string s) { return s == null ? null : TextCleaner.DigitsTo(s, DigitTarget.Persian); }
 
         /// <summary>
         /// One line of text in rect, vertically centred, cut with an ellipsis. align -1 puts it at

@@ -150,15 +150,16 @@ namespace TaldaLor.Core
                     int at = IndexOfWord(s, name);
                     if (at < 0) continue;
                     var rest = Numbers(s.Remove(at, name.Length));
-                    int year = -1, day = 1;
+                    int year = -1, day = 0;
                     foreach (string n in rest)
                     {
                         // The first run of three or more digits is the year. The first run of one
                         // or two digits between 1 and 31 is the day. If no day is found, the day
-                        // stays 1.
+                        // is 1.
                         if (n.Length >= 3 && year < 0) year = int.Parse(n);
-                        else if (n.Length <= 2 && day == 1 && int.Parse(n) >= 1 && int.Parse(n) <= 31) day = int.Parse(n);
+                        else if (n.Length <= 2 && day == 0 && int.Parse(n) >= 1 && int.Parse(n) <= 31) day = int.Parse(n);
                     }
+                    if (day == 0) day = 1;
                     if (year < 0)
                     {
                         // With no long year, exactly two runs whose second run has two digits are

@@ -251,6 +251,24 @@ namespace TaldaLor.Tests
             Assert.Equal(expected == null ? 3 : 2, lines.Length);   // the "kept" line only when kept
         }
 
+        // ref0: each result stays as a constant, an error as that error and not as its Int32 code.
+        [Fact]
+        public void FormulaTools_ToValues_KeepsResultsAndErrors()
+        {
+            var app = NewExcel();
+            app.Engine = new Results();
+            app.Range("A3").Formula = "=A1/A2";
+            app.Range("A4").Formula = "=A1*2";
+            app.Range("A3:A4").Select();
+            Answering(Run("ref0"));
+            Assert.Equal(("#DIV/0!", "20", false), (app.Range("A3").Text, app.Range("A4").Text, app.Range("A3:A4").HasFormula));
+        }
+
+        sealed class Results : ExcelStandIn.IFormulaEngine
+        {
+            public bool TryEvaluate(ExcelStandIn.Worksheet s, int r, int c, string f, out object v) { v = f.Contains("/") ? ExcelError.ExcelErrorDiv0 : (object)20.0; return true; }
+        }
+
         static Action Run(string tool)
         {
             switch (tool)

@@ -1,7 +1,7 @@
 /*
  * Tests for the ribbon tools that build or change whole sheets and files, run on the Excel
  * stand-in through the tools' own code: the calendar tables, reconciliation, subset sum, the loan
- * table and formula, the Jalali columns and pivot, the table of contents, merging sheets, export,
+ * table and formula, the Jalali columns and pivot, smart date, the table of contents, merging sheets, export,
  * breaking links and slimming. Their dialogs, input boxes and message boxes are real WinForms
  * windows; Drive answers them in turn, as the person in front of Excel would.
  */
@@ -364,6 +364,20 @@ namespace TaldaLor.Tests
             Assert.StartsWith("2 لینک خارجی پیدا شد:\n\nOther.xlsx\nPrices.xlsx\n", texts[0]);
             Assert.Equal("2 لینک قطع شد.", texts[1]);
             Assert.Equal(new object[] { false, false, true }, new[] { "A1", "A2", "A3" }.Select(a => ws.Range(a).HasFormula));
+        }
+
+        // ---------------------------------------------------------------- smart date
+        [Fact]
+        public void SmartDate_WritesJalaliTextAndMarksWhatItCannotRead()
+        {
+            var app = NewExcel();
+            var ws = app.ActiveSheet;
+            Fill(ws, "A1:A3", new object[,] { { "1 تیر 04" }, { 14030512.0 }, { "xyz" } });
+            ws.Range("A1:A3").Select();
+            var texts = Drive(() => { SmartDateTool.Run(); RunMacros(); }, Ok, Ok);
+            Assert.Equal(new[] { "1404/04/01", "1403/05/12", "xyz" }, Lines(ws, "A1:A3"));
+            Assert.Equal(10087423, Convert.ToInt32(ws.Range("A3").Interior.Color));
+            Assert.Equal("2 تاریخ تبدیل شد.\n1 سلول تشخیص داده نشد و زرد شد.", texts.Last());
         }
 
         // V-J29: data in A1:C5 and one formatted cell further out; the surplus rows / columns go.

@@ -188,8 +188,10 @@ namespace TaldaLor.AddIn.Tools
                 ForSelection("تبدیل فرمول به مقدار", false, (cell, isF) =>
                 {
                     // Writing the computed Value2 back over the cell replaces its formula with the
-                    // current result.
-                    cell.Value2 = (object)cell.Value2;
+                    // current result. An error comes as its Int32 code, so its text (#DIV/0!) is
+                    // written instead, which Excel enters as that error.
+                    object v = cell.Value2;
+                    cell.Value2 = v is int ? cell.Text : v;
                     return true;
                 });
             }

@@ -116,8 +116,10 @@ namespace TaldaLor.AddIn.Tools
             // Every option change re-parses all cells, not just the rows shown in the grid.
             results = cells.Select(c => SmartDate.Parse(c.Value, c.DateFormat, opts)).ToArray();
 
-            int unknown = results.Count(r => !r.Ok);
-            int ok = results.Length - unknown;
+            // Cells that hold nothing to read (Empty) count neither as dates nor as unknown, as in
+            // BuildPlan.
+            int unknown = results.Count(r => r.Kind == SmartKind.Unknown);
+            int ok = results.Count(r => r.Ok);
             summary.Text = $"{cells.Count:N0} سلول  —  {ok:N0} تاریخ تشخیص داده شد" + (unknown > 0 ? $"  —  {unknown:N0} ناشناخته" : "");
             // The summary counts every cell, while the grid below shows at most 400 rows.
             summary.ForeColor = unknown > 0 ? Palette.Friday : Palette.Primary;
@@ -134,7 +136,7 @@ namespace TaldaLor.AddIn.Tools
                 // a dash. A null note becomes an empty string.
                 int ri = grid.Rows.Add(cells[i].Address, Show(cells[i].Value), SmartDate.KindNames[r.Kind],
                                        r.Ok ? SmartDate.OutputPreview(r.Date.Value, output) : "—", r.Note ?? "");
-                if (!r.Ok) grid.Rows[ri].DefaultCellStyle.ForeColor = Palette.Friday;
+                if (r.Kind == SmartKind.Unknown) grid.Rows[ri].DefaultCellStyle.ForeColor = Palette.Friday;
             }
             grid.ResumeLayout();
         }

@@ -48,7 +48,8 @@ namespace TaldaLor.AddIn.UI
             // Without the embedded icon, the button falls back to an ellipsis label.
             Stream s = typeof(DateField).Assembly.GetManifestResourceStream("TaldaLor.AddIn.Icons.picker.png");
             if (s != null)
-                btn.Image = new Bitmap(Image.FromStream(s), new Size((int)(18 * scale), (int)(18 * scale)));
+                using (s) using (Image full = Image.FromStream(s))
+                    btn.Image = new Bitmap(full, new Size((int)(18 * scale), (int)(18 * scale)));
             else btn.Text = "…";
 
             Controls.Add(box);

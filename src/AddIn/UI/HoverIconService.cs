@@ -110,6 +110,8 @@ namespace TaldaLor.AddIn.UI
 
         public static void Stop()
         {
+            // Forgets the cell under the icon, so a later Start shows the icon there again.
+            Hide();
             if (timer != null) { timer.Stop(); timer.Dispose(); timer = null; }
             // The next ShowIcon recreates the icon window on demand.
             if (icon != null) { icon.Dispose(); icon = null; }

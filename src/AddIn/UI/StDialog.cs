@@ -81,6 +81,8 @@ namespace TaldaLor.AddIn.UI
                 Dock = DockStyle.Bottom,
                 Height = Px(54),
                 FlowDirection = FlowDirection.RightToLeft,
+                // As in Row: a right-to-left bar would mirror the flow back to left-to-right.
+                RightToLeft = RightToLeft.No,
                 Padding = new Padding(Px(12), Px(10), Px(12), Px(10)),
                 BackColor = Palette.Footer
             };
@@ -198,6 +200,7 @@ namespace TaldaLor.AddIn.UI
                 AutoSize = true,
                 Font = UiFonts.Fa(8.5f, false),
                 ForeColor = color ?? Palette.Muted,
+                RightToLeft = RightToLeft.Yes,
                 Margin = new Padding(Px(2))
             };
         }

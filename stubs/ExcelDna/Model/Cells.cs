@@ -195,13 +195,14 @@ namespace ExcelStandIn
             }
         }
 
-        /// <summary>Text typed or assigned through Value/Formula: "=.." a formula, a number, else text (NumberFormat "@" keeps text).</summary>
+        /// <summary>Text typed or assigned through Value/Formula: "=.." a formula, a number, an error (#N/A), else text (NumberFormat "@" keeps text).</summary>
         public static object ParseEntry(string s, string numberFormat)
         {
             if (numberFormat == "@") return s;
             if (double.TryParse(s, NumberStyles.Float, CultureInfo.InvariantCulture, out double d) && s.Trim().Length > 0) return d;
             if (string.Equals(s, "TRUE", StringComparison.OrdinalIgnoreCase)) return true;
             if (string.Equals(s, "FALSE", StringComparison.OrdinalIgnoreCase)) return false;
+            foreach (ExcelError e in Enum.GetValues(typeof(ExcelError))) if (s == ErrorText(e)) return e;
             return s;
         }
 

@@ -1,8 +1,6 @@
 /*
  * Holds one worksheet cell's position, value and flags, and builds its A1-style address.
  */
-using ExcelDna.Integration;
-
 namespace TaldaLor.AddIn
 {
     internal sealed class CellItem
@@ -11,7 +9,7 @@ namespace TaldaLor.AddIn
         public int Col;
         public object Value;     // عدد، متن، یا ExcelError
         public bool IsFormula;
-        public bool DateFormat;
+        public bool HasDateFormat;
         public string Address => ColName(Col) + Row.ToString();
 
         public static string ColName(int c)

@@ -25,11 +25,11 @@ namespace TaldaLor.AddIn
         {
             try
             {
-                dynamic ws = ((dynamic)App).Selection;
+                dynamic selection = App.Selection;
                 // Reading Address throws when the selection has no such property, so control moves
                 // to the catch and null is returned.
-                _ = (string)ws.Address;
-                return ((dynamic)App).Intersect(ws, ws.Worksheet.UsedRange);
+                _ = (string)selection.Address;
+                return App.Intersect(selection, selection.Worksheet.UsedRange);
             }
             catch { return null; }
         }
@@ -39,8 +39,7 @@ namespace TaldaLor.AddIn
         {
             var list = new List<CellItem>();
             if (rangeObj == null) return list;
-            dynamic r = rangeObj!;
-            foreach (dynamic area in (System.Collections.IEnumerable)r.Areas)
+            foreach (dynamic area in (System.Collections.IEnumerable)rangeObj.Areas)
             {
                 int row0 = (int)area.Row;
                 int col0 = (int)area.Column;
@@ -50,7 +49,7 @@ namespace TaldaLor.AddIn
                 // HasFormula is true, false or null for a mix, so only an explicit false skips
                 // reading Formula.
                 object hasFormula = area.HasFormula;       // false = אין נוסחאות באזור -> לא קוראים Formula
-                object? anyFormulas = hasFormula is bool hf && !hf ? null : area.Formula;
+                object? formulas = hasFormula is bool hf && !hf ? null : area.Formula;
                 object? fmtsObj = needFormats ? (object?)area.NumberFormat : null;
                 // NumberFormat is a single string only when every cell in the area shares one
                 // format; otherwise each cell's format is read on its own.
@@ -62,7 +61,7 @@ namespace TaldaLor.AddIn
                         // Value2 is a 1-based two-dimensional array for a multi-cell area and a
                         // plain value for a single cell.
                         object v = vals is object[,] a2 ? a2[rr + 1, cc + 1]! : vals;
-                        bool f = (anyFormulas is object[,] f2 ? f2[rr + 1, cc + 1] : anyFormulas) is string fa && fa.StartsWith("=");
+                        bool f = (formulas is object[,] f2 ? f2[rr + 1, cc + 1] : formulas) is string fa && fa.StartsWith("=");
                         bool d = false;
                         // Value2 gives dates as serial doubles, so only doubles are checked
                         // against their format.
@@ -71,7 +70,7 @@ namespace TaldaLor.AddIn
                             string fmt = !mixedFormats ? (string)fmtsObj! : Convert.ToString(area.Cells[rr + 1, cc + 1].NumberFormat);
                             d = LooksLikeDate(fmt);
                         }
-                        list.Add(new CellItem { Row = row0 + rr, Col = col0 + cc, Value = v, IsFormula = f, DateFormat = d });
+                        list.Add(new CellItem { Row = row0 + rr, Col = col0 + cc, Value = v, IsFormula = f, HasDateFormat = d });
                         // The cap counts across all areas: with max 3 and a 2x2 area, the list
                         // returns after the third cell.
                         if (list.Count >= max) return list;
@@ -160,10 +159,10 @@ namespace TaldaLor.AddIn
         /// <summary>גליון חדש בסוף החוברת, עם שם פנוי וכיוון מימין לשמאל</summary>
         public static dynamic NewSheet(string baseName)
         {
-            dynamic ws = ((dynamic)App).ActiveWorkbook;
+            dynamic book = App.ActiveWorkbook;
             // Adding after the last worksheet puts the new sheet at the end.
-            dynamic sheet = ws.Worksheets[ws.Worksheets.Count];
-            dynamic added = ws.Worksheets.Add(After: sheet);
+            dynamic sheet = book.Worksheets[book.Worksheets.Count];
+            dynamic added = book.Worksheets.Add(After: sheet);
             string name = baseName;
             int n = 2;
             while (true)
@@ -194,7 +193,7 @@ namespace TaldaLor.AddIn
             /// <summary>
             /// Wraps Excel's main window handle as a dialog owner, or zero when it cannot be read.
             /// </summary>
-            public Owner() { try { Handle = new IntPtr(Convert.ToInt64(((dynamic)App).Hwnd)); } catch { Handle = IntPtr.Zero; } }
+            public Owner() { try { Handle = new IntPtr(Convert.ToInt64(App.Hwnd)); } catch { Handle = IntPtr.Zero; } }
         }
     }
 }

@@ -270,14 +270,14 @@ namespace TaldaLor.AddIn
                 // In Excel number formats, a trailing comma divides the displayed value by 1000.
                 // With this format, 1,234,567 shows as 1,235, -1,234,567 shows as (1,235), and
                 // zero shows as a dash. Only the cell format changes, not the stored value.
-                Safe(() => Tools.FormulaTools.SetFormat("#,##0,;(#,##0,);\"-\""));
+                Safe(() => Tools.FormulaTools.SetFormat(Tools.FormulaTools.Thousands));
                 return;
             }
             if (control.Id == "fmtM")
             {
                 // Two trailing commas divide the display by a million, so 1,234,567,890 shows as
                 // 1,235. Negatives and zero are shown the same way as in the thousands format.
-                Safe(() => Tools.FormulaTools.SetFormat("#,##0,,;(#,##0,,);\"-\""));
+                Safe(() => Tools.FormulaTools.SetFormat(Tools.FormulaTools.Millions));
                 return;
             }
             // Handles fmt0 to fmt8: the text after "fmt" becomes the index passed to ApplyFormat.
@@ -487,8 +487,8 @@ namespace TaldaLor.AddIn
             // Groups and menus listed in GroupIcons borrow another control's image; for example,
             // workCalMenu resolves to workCal. Any other id, such as convMenu, looks for a file
             // under its own name.
-            if (GroupIcons.TryGetValue(id, out string real))
-                id = real;
+            if (GroupIcons.TryGetValue(id, out string iconId))
+                id = iconId;
             // The resource name is built from the resolved id; for example, hoverIcon becomes
             // TaldaLor.AddIn.Icons.hoverIcon.png. Manifest resource names are case sensitive, so
             // the file name must match the id exactly.

@@ -121,7 +121,7 @@ namespace TaldaLor.AddIn
                         {
                             // A one-cell area gives a scalar Value2 instead of a 1-based array, so
                             // the same value serves for the only r and c.
-                            object value = values is object[,] two ? two[r + 1, c + 1] : values;
+                            object value = values is object[,] grid ? grid[r + 1, c + 1] : values;
                             if (value == null) continue;
                             object replacement;
                             // Any exception from the converter skips just that cell, for example
@@ -199,10 +199,9 @@ namespace TaldaLor.AddIn
                     return ForEachConstant(xlTextValues, delegate(object value, object cell)
                     {
                         string text = value as string;
-                        string unused1, unused2, unused3;
                         // TrySplit serves only as a gate for date-shaped text; its three parts are
                         // thrown away and the whole text is parsed again.
-                        if (text == null || !DateInput.TrySplit(text, out unused1, out unused2, out unused3)) return null;
+                        if (text == null || !DateInput.TrySplit(text, out _, out _, out _)) return null;
                         // Writes the OA serial number, and ShamsiFormat is then applied to the
                         // cell so the serial displays as a Jalali date.
                         return DateInput.ParseJalali(text).ToGregorian().ToOADate();

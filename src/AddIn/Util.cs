@@ -58,7 +58,7 @@ namespace TaldaLor.AddIn
 
         // Result for an empty input, both for a single cell and inside a returned
         // array. Excel displays "" as an empty cell; error values continue to propagate.
-        private static readonly object input0Empty = "";
+        private static readonly object BlankResult = "";
 
         public static object Map(object input, Func<object, object> f)
         {
@@ -111,7 +111,7 @@ namespace TaldaLor.AddIn
             var vals = new object[v.Length];
             for (var k = 0; k < v.Length; k++) vals[k] = Val(v[k]);
             // Only a blank first argument gives "". Blank later arguments reach f as null.
-            if (blankIfFirstEmpty && vals.Length > 0 && vals[0] is null) return input0Empty;   // first argument empty -> blank (Excel shows "")
+            if (blankIfFirstEmpty && vals.Length > 0 && vals[0] is null) return BlankResult;   // first argument empty -> blank (Excel shows "")
             try { return f(vals) ?? ExcelError.ExcelErrorNA; } catch { return ExcelError.ExcelErrorValue; }
         }
 
@@ -119,7 +119,7 @@ namespace TaldaLor.AddIn
         {
             if (v is ExcelError) return v;      // propagate Excel errors
             var u = Val(v);
-            if (u is null) return input0Empty;  // empty cell (single or inside a range) -> blank
+            if (u is null) return BlankResult;  // empty cell (single or inside a range) -> blank
             try { return f(u) ?? ExcelError.ExcelErrorNA; }
             catch { return ExcelError.ExcelErrorValue; }
         }

@@ -114,7 +114,7 @@ namespace TaldaLor.AddIn.Tools
             var opts = Options;
             var output = Output;
             // Every option change re-parses all cells, not just the rows shown in the grid.
-            results = cells.Select(c => SmartDate.Parse(c.Value, c.DateFormat, opts)).ToArray();
+            results = cells.Select(c => SmartDate.Parse(c.Value, c.HasDateFormat, opts)).ToArray();
 
             // Cells that hold nothing to read (Empty) count neither as dates nor as unknown, as in
             // BuildPlan.
@@ -155,7 +155,7 @@ namespace TaldaLor.AddIn.Tools
             // Only the two real-date outputs need a cell number format. The text outputs leave
             // plan.Format null.
             bool wantsFormat = output == SmartOutput.JalaliDate || output == SmartOutput.GregorianDate;
-            plan.Format = output == SmartOutput.JalaliDate ? "[$-fa-IR,16]yyyy/mm/dd;@" :
+            plan.Format = output == SmartOutput.JalaliDate ? SelectionTools.ShamsiFormat :
                           output == SmartOutput.GregorianDate ? "yyyy/mm/dd" : null;
 
             for (int i = 0; i < cells.Count; i++)

@@ -28,7 +28,7 @@ namespace TaldaLor.AddIn.Tools
                     // mixing dates and other values still yields a range from the valid dates
                     // alone.
                     var dates = ExcelIO.ReadCells((object)src, 50, true)
-                                    .Select(c => SmartDate.Parse(c.Value, c.DateFormat,
+                                    .Select(c => SmartDate.Parse(c.Value, c.HasDateFormat,
                                         new SmartDateOptions { NumbersAreExcelDates = false }))
                                     .Where(r => r.Ok)
                                     .Select(r => r.Date.Value)

@@ -220,7 +220,7 @@ namespace TaldaLor.AddIn.UI
                     try
                     {
                         // قالب نمایشی شمسی به‌صورت نمای سلول؛ مقدار همچنان تاریخ میلادی است
-                        area.NumberFormat = "[$-fa-IR,16]yyyy/mm/dd;@";
+                        area.NumberFormat = SelectionTools.ShamsiFormat;
                     }
                     catch
                     {

@@ -110,12 +110,12 @@ namespace TaldaLor.AddIn
                 {
                     // An error value passed as the date is returned unchanged; any other value
                     // goes through DateInput.ParseJalali and is converted to a Gregorian DateTime.
-                    if (asOf is ExcelError e1) return e1;
+                    if (asOf is ExcelError asOfError) return asOfError;
                     asOfDate = DateInput.ParseJalali(Util.Val(asOf)).ToGregorian();
                 }
 
                 object rCell = Util.Val(receivable);
-                if (rCell is ExcelError e0) return e0;
+                if (rCell is ExcelError receivableError) return receivableError;
                 // A blank receivable counts as zero and a number is used directly. Anything else
                 // is cleaned with DateInput.Clean and parsed with the invariant culture, so text
                 // that cannot be parsed ends in the general catch as #VALUE!.
@@ -222,13 +222,13 @@ namespace TaldaLor.AddIn
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             return Util.Safe(() =>
             {
-                var f1 = Flow(invDates, invAmounts);
-                var f2 = Flow(chqDates, chqAmounts);
-                if (!f1.HasValue || !f2.HasValue) return ExcelError.ExcelErrorDiv0;
+                var invoices = Flow(invDates, invAmounts);
+                var cheques = Flow(chqDates, chqAmounts);
+                if (!invoices.HasValue || !cheques.HasValue) return ExcelError.ExcelErrorDiv0;
                 // The result is cheque RAS minus invoice RAS, unrounded. Invoices averaging serial
                 // 45000 and cheques averaging 45045.5 give 45.5, and a negative result means the
                 // cheques fall before the invoices.
-                return f2.Ras - f1.Ras;
+                return cheques.Ras - invoices.Ras;
             });
         }
 
@@ -250,14 +250,14 @@ namespace TaldaLor.AddIn
                 // Unlike J_RAS, invoice amounts are required here, because the remaining amount is
                 // total invoices minus total cheques; blank amounts throw inside Util.Safe.
                 if (Util.Val(invAmounts) == null) throw new ArgumentException();
-                var f1 = Flow(invDates, invAmounts);
-                var f2 = Flow(chqDates, chqAmounts, optional: true);
+                var invoices = Flow(invDates, invAmounts);
+                var cheques = Flow(chqDates, chqAmounts, optional: true);
                 // Blank terms are passed to Analyze as 0.0 days.
-                object mult = Util.Val(terms) ?? (object)0.0;
-                var rep = ChequeDue.Analyze(f1, f2, mult);
+                object termsValue = Util.Val(terms) ?? 0.0;
+                var rep = ChequeDue.Analyze(invoices, cheques, termsValue);
                 // Analyze runs before the HasValue check. With no invoice value the result is
                 // #DIV/0!, and with no RemainingDate (the fully paid case) it is #N/A.
-                if (!f1.HasValue) return ExcelError.ExcelErrorDiv0;
+                if (!invoices.HasValue) return ExcelError.ExcelErrorDiv0;
                 if (rep.RemainingDate == null) return ExcelError.ExcelErrorNA; // پرداخت کامل
                 return Out(rep.RemainingDate.Value, result);
             });
@@ -278,24 +278,24 @@ namespace TaldaLor.AddIn
             return Util.Safe(() =>
             {
                 if (Util.Val(invAmounts) == null) throw new ArgumentException();
-                var f1 = Flow(invDates, invAmounts);
-                var f2 = Flow(chqDates, chqAmounts, optional: true);
+                var invoices = Flow(invDates, invAmounts);
+                var cheques = Flow(chqDates, chqAmounts, optional: true);
                 // Unlike J_RAS_CHEQUE, blank terms stay null here, and the rows for the target and
                 // the remaining date are then left out.
-                object mult = Util.Val(terms);
-                var rep = ChequeDue.Analyze(f1, f2, mult);
+                object termsValue = Util.Val(terms);
+                var rep = ChequeDue.Analyze(invoices, cheques, termsValue);
 
                 // Rows are collected as label/value pairs under a header row and then copied into
                 // a two-column array for Excel to spill. Because the terms rows are optional, the
                 // height of the spill varies.
                 var rows = new List<object[]>();
                 rows.Add(new object[] { "شرح", "مقدار" });
-                rows.Add(new object[] { "جمع فاکتورها", f1.Total });
+                rows.Add(new object[] { "جمع فاکتورها", invoices.Total });
                 // Counts are cast to double because Excel stores cell numbers as double.
-                rows.Add(new object[] { "تعداد فاکتور", (double)f1.Count });
+                rows.Add(new object[] { "تعداد فاکتور", (double)invoices.Count });
                 rows.Add(new object[] { "رأس فاکتورها", DateOrDash(rep.InvoiceRas) });
-                rows.Add(new object[] { "جمع چک‌ها", f2.Total });
-                rows.Add(new object[] { "تعداد چک", (double)f2.Count });
+                rows.Add(new object[] { "جمع چک‌ها", cheques.Total });
+                rows.Add(new object[] { "تعداد چک", (double)cheques.Count });
                 rows.Add(new object[] { "رأس چک‌ها", DateOrDash(rep.ChequeRas) });
                 rows.Add(new object[] { "روز اعتبار داده‌شده (رأس چک − رأس فاکتور)",
                     rep.CreditDays == null ? (object)"—" : Math.Round(rep.CreditDays.Value, 1) });
@@ -330,8 +330,8 @@ namespace TaldaLor.AddIn
         /// Jalali text, as in result mode 0.
         /// </summary>
         internal static object DateOrDash(double? v) =>
-            v == null ? (object)"—" : ChequeDue.Jalali(v.Value);
+            v == null ? "—" : ChequeDue.Jalali(v.Value);
         internal static object NumberOrDash(double? v) =>
-            v == null ? (object)"—" : (object)v.Value;
+            v == null ? (object)"—" : v.Value;
     }
 }

@@ -35,7 +35,7 @@ namespace TaldaLor.AddIn
         /// </summary>
         [ExcelFunction(
             Name = "J_TODAY",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsVolatile = true,
             IsThreadSafe = true,
             Description = "معادل TODAY: تاریخ شمسی امروز")]
@@ -49,7 +49,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "J_WEEKDAY",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "معادل WEEKDAY: خالی = 0 (شنبه) تا 6، 1 = نام روز، 16 = شنبه=1 تا جمعه=7، و کدهای 2، 3، 11 تا 17 مثل اکسل")]
         public static object J_WEEKDAY(
@@ -64,7 +64,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "J_NORMDATE",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "تبدیل 1403/5/2 به 14030502")]
         public static object J_NORMDATE(
@@ -77,7 +77,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "J_ADDDAY",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "اضافه کردن چند روز به تاریخ شمسی")]
         public static object J_ADDDAY(
@@ -92,7 +92,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "J_SUBDAY",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "کم کردن چند روز از تاریخ شمسی")]
         public static object J_SUBDAY(
@@ -105,21 +105,20 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "J_DIFF",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "تعداد روز از تاریخ اول تا تاریخ دوم")]
         public static object J_DIFF(
             [ExcelArgument(Name = "Jdate1", Description = "تاریخ شروع")] object jdate1,
             [ExcelArgument(Name = "JDate2", Description = "تاریخ پایان")] object jdate2)
         {
-            // Unlike the other Lift calls, this one passes false and no mode argument, and the
-            // result is cast to object.
-            return Util.Lift(v => (object)ClassicFunctions.J_DIFF(v[0], v[1]), false, jdate1, jdate2);
+            // Unlike the other Lift calls, this one passes false and no mode argument.
+            return Util.Lift(v => ClassicFunctions.J_DIFF(v[0], v[1]), false, jdate1, jdate2);
         }
 
         [ExcelFunction(
             Name = "J_JALALDATE",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "میلادی به شمسی (ورودی: 2024/08/02 یا یک تاریخ واقعی اکسل)")]
         public static object J_JALALDATE(
@@ -131,7 +130,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "J_GREGORIANDATE",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "شمسی به میلادی (به\u200Cصورت متن)")]
         public static object J_GREGORIANDATE(
@@ -145,7 +144,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "TbH",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "تاریخ به حروف: 0 = «12 مرداد 1403»، 1 = «دوازدهم مرداد یک هزار و ...»، 2 = همراه نام روز")]
         public static object TbH(
@@ -160,7 +159,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "FDate",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "14030512 → 1403/05/12")]
         public static object FDate(object jdate)
@@ -170,7 +169,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "JalaliDate",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "20240802 → 14030512 (بدون اسلش)")]
         public static object JalaliDate(
@@ -184,7 +183,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "GregorianDate",
-            Category = "TaldaLor - تاریخ (کلاسیک)",
+            Category = Util.CatClassic,
             IsThreadSafe = true,
             Description = "14030512 → 20240802 (بدون اسلش)")]
         public static object GregorianDate(
@@ -196,7 +195,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "Horof",
-            Category = "TaldaLor - عدد به حروف",
+            Category = Util.CatWords,
             IsThreadSafe = true,
             Description = "عدد صحیح به حروف فارسی")]
         public static object Horof(
@@ -208,7 +207,7 @@ namespace TaldaLor.AddIn
 
         [ExcelFunction(
             Name = "AbH",
-            Category = "TaldaLor - عدد به حروف",
+            Category = Util.CatWords,
             IsThreadSafe = true,
             Description = "عدد (با اعشار تا ۵ رقم) به حروف فارسی؛ مثلاً «دوازده ممیز پنج دهم»")]
         public static object AbH(

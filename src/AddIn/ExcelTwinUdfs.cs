@@ -81,7 +81,7 @@ namespace TaldaLor.AddIn
         /// IsVolatile makes Excel recalculate this on every recalculation, as it does for NOW, so
         /// the displayed time stays current.
         /// </summary>
-        [ExcelFunction(Name = "J_NOW", Category = "TaldaLor - تاریخ شمسی", IsVolatile = true,
+        [ExcelFunction(Name = "J_NOW", Category = Util.CatJalali, IsVolatile = true,
                        IsThreadSafe = true,
                        Description = "معادل NOW: تاریخ و ساعت شمسی الان، مثل 1405/09/20 17:57")]
         public static object J_NOW([ExcelArgument(Name = "mode", Description = ModeHelp)] object mode)
@@ -94,16 +94,16 @@ namespace TaldaLor.AddIn
             return Util.Safe(() => JalaliExcelFunctions.J_NOW(Util.Int(mode), DateTime.Now));
         }
 
-        [ExcelFunction(Name = "J_DATEVALUE", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_DATEVALUE", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل DATEVALUE: متن تاریخ شمسی را به تاریخ واقعی اکسل (عدد سریال) تبدیل می‌کند")]
         public static object J_DATEVALUE([ExcelArgument(Name = "date_text", Description = DateHelp)] object dateText)
         {
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             // Util.Map applies the conversion to dateText and returns whatever Map produces.
-            return Util.Map(dateText, x => (object)JalaliExcelFunctions.J_DATEVALUE(x));
+            return Util.Map(dateText, x => JalaliExcelFunctions.J_DATEVALUE(x));
         }
 
-        [ExcelFunction(Name = "J_DAYS", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_DAYS", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل DAYS: تعداد روز بین دو تاریخ شمسی (ترتیب مثل اکسل: اول تاریخ پایان)")]
         public static object J_DAYS(
             [ExcelArgument(Name = "end_date", Description = "تاریخ پایان")] object endDate,
@@ -113,11 +113,11 @@ namespace TaldaLor.AddIn
             // Argument order follows Excel's DAYS, end first. v[0] is end and v[1] is start,
             // passed in that same order, so swapping them here would flip the sign of every
             // result.
-            return Util.Lift(v => (object)JalaliExcelFunctions.J_DAYS(v[0], v[1]), false, endDate, startDate);
+            return Util.Lift(v => JalaliExcelFunctions.J_DAYS(v[0], v[1]), false, endDate, startDate);
         }
 
         // = J_DAYS360("1405/09/20","1405/10/03",0)              → 13 روز
-        [ExcelFunction(Name = "J_DAYS360", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_DAYS360", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل DAYS360: تعداد روز با فرض ماه‌های ۳۰ روزه (سال ۳۶۰ روزه)")]
         public static object J_DAYS360(
             [ExcelArgument(Name = "start_date", Description = "تاریخ شروع")] object start,
@@ -127,12 +127,12 @@ namespace TaldaLor.AddIn
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             // method goes through Bool, so only TRUE, "TRUE", "1" or a nonzero number select the
             // European method. Any other value selects the American one.
-            return Util.Lift(v => (object)JalaliExcelFunctions.J_DAYS360(v[0], v[1], Bool(v[2])),
+            return Util.Lift(v => JalaliExcelFunctions.J_DAYS360(v[0], v[1], Bool(v[2])),
                              false, start, end, method);
         }
 
         // = J_EDATE("1405/09/20",3)                             → 1405/12/20
-        [ExcelFunction(Name = "J_EDATE", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_EDATE", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل EDATE: تاریخ شمسی چند ماه بعد یا قبل (آخر ماه رعایت می‌شود)")]
         public static object J_EDATE(
             [ExcelArgument(Name = "start_date", Description = DateHelp)] object start,
@@ -141,13 +141,12 @@ namespace TaldaLor.AddIn
         {
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             // The month shift is delegated to JalaliFunctions.J_ADDMONTH, not
-            // JalaliExcelFunctions. Its result is already an object and goes back without a cast.
-            // The month count and mode are both read with Util.Int.
+            // JalaliExcelFunctions. The month count and mode are both read with Util.Int.
             return Util.Lift(v => JalaliFunctions.J_ADDMONTH(v[0], Util.Int(v[1]), Util.Int(v[2])),
                              true, start, months, mode);
         }
 
-        [ExcelFunction(Name = "J_WEEKNUM", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_WEEKNUM", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل WEEKNUM: شمارهٔ هفته در سال شمسی (هفتهٔ شامل ۱ فروردین = هفتهٔ ۱)")]
         public static object J_WEEKNUM(
             [ExcelArgument(Name = "serial_number", Description = DateHelp)] object date,
@@ -157,11 +156,11 @@ namespace TaldaLor.AddIn
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             // return_type is read with Util.Int, and that integer is all
             // JalaliExcelFunctions.J_WEEKNUM receives to choose the week's first day.
-            return Util.Lift(v => (object)JalaliExcelFunctions.J_WEEKNUM(v[0], Util.Int(v[1])),
+            return Util.Lift(v => JalaliExcelFunctions.J_WEEKNUM(v[0], Util.Int(v[1])),
                              true, date, returnType);
         }
 
-        [ExcelFunction(Name = "J_ISOWEEKNUM", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_ISOWEEKNUM", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل ISOWEEKNUM: هفته از شنبه؛ هفتهٔ ۱ = اولین هفته‌ای که حداقل ۴ روزش در سال جدید است")]
         public static object J_ISOWEEKNUM(
             [ExcelArgument(Name = "date", Description = DateHelp)] object date)
@@ -169,10 +168,10 @@ namespace TaldaLor.AddIn
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             // There is only one input, so this uses Util.Map instead of Util.Lift, just as
             // J_DATEVALUE does.
-            return Util.Map(date, x => (object)JalaliExcelFunctions.J_ISOWEEKNUM(x));
+            return Util.Map(date, x => JalaliExcelFunctions.J_ISOWEEKNUM(x));
         }
 
-        [ExcelFunction(Name = "J_NETWORKDAYS", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_NETWORKDAYS", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل NETWORKDAYS: تعداد روزهای کاری بین دو تاریخ شمسی (تعطیل هفتگی: جمعه)")]
         public static object J_NETWORKDAYS(
             [ExcelArgument(Name = "start_date", Description = "تاریخ شروع")] object start,
@@ -187,10 +186,10 @@ namespace TaldaLor.AddIn
             // by every call inside Util.Lift.
             try { mask = JalaliExcelFunctions.WeekendMask(null); hol = JalaliExcelFunctions.Holidays(CleanRange(holidays)); }
             catch { return ExcelError.ExcelErrorValue; }
-            return Util.Lift(v => (object)JalaliExcelFunctions.NetworkDays(v[0], v[1], mask, hol), false, start, end);
+            return Util.Lift(v => JalaliExcelFunctions.NetworkDays(v[0], v[1], mask, hol), false, start, end);
         }
 
-        [ExcelFunction(Name = "J_NETWORKDAYS.INTL", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_NETWORKDAYS.INTL", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل NETWORKDAYS.INTL: روزهای کاری با تعطیلات هفتگی دلخواه (مثلاً پنجشنبه و جمعه = 6)")]
         public static object J_NETWORKDAYS_INTL(
             [ExcelArgument(Name = "start_date", Description = "تاریخ شروع")] object start,
@@ -207,10 +206,10 @@ namespace TaldaLor.AddIn
             // is read.
             try { mask = JalaliExcelFunctions.WeekendMask(Clean(weekend)); hol = JalaliExcelFunctions.Holidays(CleanRange(holidays)); }
             catch { return ExcelError.ExcelErrorValue; }
-            return Util.Lift(v => (object)JalaliExcelFunctions.NetworkDays(v[0], v[1], mask, hol), false, start, end);
+            return Util.Lift(v => JalaliExcelFunctions.NetworkDays(v[0], v[1], mask, hol), false, start, end);
         }
 
-        [ExcelFunction(Name = "J_WORKDAY", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_WORKDAY", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل WORKDAY: تاریخ شمسی بعد از چند روز کاری (تعطیل هفتگی: جمعه)")]
         public static object J_WORKDAY(
             [ExcelArgument(Name = "start_date", Description = DateHelp)] object start,
@@ -231,7 +230,7 @@ namespace TaldaLor.AddIn
                              false, start, days, mode);
         }
 
-        [ExcelFunction(Name = "J_WORKDAY.INTL", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_WORKDAY.INTL", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل WORKDAY.INTL: تاریخ بعد از چند روز کاری با تعطیلات هفتگی دلخواه")]
         public static object J_WORKDAY_INTL(
             [ExcelArgument(Name = "start_date", Description = DateHelp)] object start,
@@ -251,7 +250,7 @@ namespace TaldaLor.AddIn
                              false, start, days, mode);
         }
 
-        [ExcelFunction(Name = "J_YEARFRAC", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_YEARFRAC", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل YEARFRAC: کسری از سال شمسی بین دو تاریخ")]
         public static object J_YEARFRAC(
             [ExcelArgument(Name = "start_date", Description = "تاریخ شروع")] object start,
@@ -261,11 +260,11 @@ namespace TaldaLor.AddIn
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             // basis is read with Util.Int, and that integer is all JalaliExcelFunctions.J_YEARFRAC
             // receives to choose the day-count convention.
-            return Util.Lift(v => (object)JalaliExcelFunctions.J_YEARFRAC(v[0], v[1], Util.Int(v[2])),
+            return Util.Lift(v => JalaliExcelFunctions.J_YEARFRAC(v[0], v[1], Util.Int(v[2])),
                              false, start, end, basis);
         }
 
-        [ExcelFunction(Name = "J_TEXT", Category = "TaldaLor - تاریخ شمسی", IsThreadSafe = true,
+        [ExcelFunction(Name = "J_TEXT", Category = Util.CatJalali, IsThreadSafe = true,
                        Description = "معادل TEXT برای تاریخ شمسی: J_TEXT(A1;\"dddd d mmmm yyyy\") → «جمعه 12 مرداد 1403»")]
         public static object J_TEXT(
             [ExcelArgument(Name = "value", Description = DateHelp)] object value,

@@ -43,7 +43,7 @@ namespace TaldaLor.AddIn
         /// Builds the set of extra holiday dates from an optional argument that may be a single
         /// value or a 2D range.
         /// </summary>
-        static System.Collections.Generic.HashSet<System.DateTime> Extra(object holidays)
+        static HashSet<DateTime> Extra(object holidays)
         {
             holidays = Util.Val(holidays);
             if (holidays is object[,] a)
@@ -63,7 +63,7 @@ namespace TaldaLor.AddIn
         /// Parses a Persian date argument and returns its Gregorian equivalent for the IranHolidays
         /// methods; an error or unparsable input throws.
         /// </summary>
-        static System.DateTime G(object d) => DateInput.ParseJalali(Clean(d)).ToGregorian();
+        static DateTime Gregorian(object d) => DateInput.ParseJalali(Clean(d)).ToGregorian();
 
         /// <summary>J_ISHOLIDAY(date, [include_friday]): آیا این روز تعطیل رسمی است؟</summary>
         [ExcelFunction(Name = "J_ISHOLIDAY", Category = CatHol, IsThreadSafe = true,
@@ -111,7 +111,7 @@ namespace TaldaLor.AddIn
         {
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             bool[] mask;
-            System.Collections.Generic.HashSet<System.DateTime> hol;
+            HashSet<DateTime> hol;
             // The weekend mask and the extra holidays are built once for the whole call, before
             // any per-cell work. A bad weekend code or an error in the holiday range returns
             // #VALUE! for the entire formula.
@@ -119,7 +119,7 @@ namespace TaldaLor.AddIn
             catch { return ExcelError.ExcelErrorValue; }
             // Only start and end are lifted; mask and hol are captured from outside. The count is
             // returned as a double because Excel numbers are doubles.
-            return Util.Lift(v => (double)IranHolidays.NetworkDays(G(v[0]), G(v[1]), mask, hol),
+            return Util.Lift(v => (double)IranHolidays.NetworkDays(Gregorian(v[0]), Gregorian(v[1]), mask, hol),
                 blankIfFirstEmpty: false, args: new[] { start, end });
         }
 
@@ -135,14 +135,14 @@ namespace TaldaLor.AddIn
         {
             if (!LicenseManager.IsPro) return "نیاز به لایسنس TaldaLor";
             bool[] mask;
-            System.Collections.Generic.HashSet<System.DateTime> hol;
+            HashSet<DateTime> hol;
             try { mask = JalaliExcelFunctions.WeekendMask(Clean(weekend)); hol = Extra(holidays); }
             catch { return ExcelError.ExcelErrorValue; }
             return Util.Lift(v =>
             {
                 // Steps the working days on the Gregorian calendar with the same mask and holiday
                 // set, then converts the resulting day back to Persian.
-                var r = JalaliCalendar.FromGregorian(IranHolidays.WorkDay(G(v[0]), Util.Int(v[1]), mask, hol));
+                var r = JalaliCalendar.FromGregorian(IranHolidays.WorkDay(Gregorian(v[0]), Util.Int(v[1]), mask, hol));
                 // A mode of exactly 1 gives a four-digit year; any other value gives the two-digit
                 // form described in ModeHelp.
                 return DateInput.FormatSlash(r.Year, r.Month, r.Day, Util.Int(v[2]) == 1);
@@ -160,7 +160,7 @@ namespace TaldaLor.AddIn
             return Util.Safe(() =>
             {
                 object x = Clean(a), y = Clean(b);
-                System.DateTime s, e;
+                DateTime s, e;
                 // A whole number from 1000 to 3000 with no end date is read as a year. For
                 // example, 1405 covers 1405/01/01 through the last day of Esfand, which has 29 or
                 // 30 days according to DaysInMonth. Anything else is read as a start date.
@@ -171,10 +171,10 @@ namespace TaldaLor.AddIn
                 }
                 else
                 {
-                    s = G(x);
+                    s = Gregorian(x);
                     // With no end date the range is the start day alone, so the result lists at
                     // most that one day's holidays.
-                    e = y == null ? s : G(y);
+                    e = y == null ? s : Gregorian(y);
                 }
                 var list = IranHolidays.Between(s, e);
                 // Row 0 holds the headers, so the array has one more row than there are holidays;

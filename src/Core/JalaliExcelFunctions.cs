@@ -36,15 +36,15 @@ namespace TaldaLor.Core
         /// Shared converter used by every day count below: it parses any accepted Jalali input and
         /// returns the matching Gregorian DateTime.
         /// </summary>
-        private static DateTime G(object jdate) { return DateInput.ParseJalali(jdate, null).ToGregorian(); }
+        private static DateTime Gregorian(object jdate) { return DateInput.ParseJalali(jdate, null).ToGregorian(); }
 
         // ---- DATEVALUE / DAYS ----
-        public static double J_DATEVALUE(object jdate) { return G(jdate).ToOADate(); }
+        public static double J_DATEVALUE(object jdate) { return Gregorian(jdate).ToOADate(); }
         public static int J_DAYS(object endDate, object startDate)
         {
             // TimeSpan.Days drops any fractional day, and the result is negative when the end
             // comes before the start.
-            return (int)(G(endDate) - G(startDate)).Days;
+            return (int)(Gregorian(endDate) - Gregorian(startDate)).Days;
         }
 
         // DATE(y,m,d) worksheet semantics.
@@ -215,7 +215,7 @@ namespace TaldaLor.Core
                         // Null cells and empty strings are skipped. Any other value that fails to
                         // parse throws out of the whole call.
                         if (o == null || (o as string) != null && ((string)o).Length == 0) continue;
-                        set.Add(G(o));
+                        set.Add(Gregorian(o));
                     }
                 return set;
             }
@@ -225,13 +225,13 @@ namespace TaldaLor.Core
                 foreach (object o in arr)
                 {
                     if (o == null || (o as string) != null && ((string)o).Length == 0) continue;
-                    set.Add(G(o));
+                    set.Add(Gregorian(o));
                 }
                 return set;
             }
             // Anything that is not an array is taken as a single date. Because the result is a
             // set, duplicate dates collapse.
-            set.Add(G(holidays));
+            set.Add(Gregorian(holidays));
             return set;
         }
 
@@ -243,7 +243,7 @@ namespace TaldaLor.Core
         // Excel: positive if end >= start (count workdays in [start,end] inclusive); negative otherwise.
         public static int NetworkDays(object start, object end, bool[] mask, HashSet<DateTime> hol)
         {
-            DateTime s = G(start), e = G(end);
+            DateTime s = Gregorian(start), e = Gregorian(end);
             int sign = 1;
             // The endpoints are swapped so the loop always runs forward, and the sign is restored
             // at the end.
@@ -263,7 +263,7 @@ namespace TaldaLor.Core
             bool anyWorking = false;
             foreach (bool b in mask) if (!b) { anyWorking = true; break; }
             if (!anyWorking) throw new ArgumentException("no working days");
-            DateTime d = G(start);
+            DateTime d = Gregorian(start);
             // The sign picks the direction and the magnitude counts workdays still to pass. With
             // days = 0 the start is returned unchanged, even if it is not a workday.
             int step = Math.Sign(days);

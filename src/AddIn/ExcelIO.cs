@@ -20,7 +20,7 @@ namespace TaldaLor.AddIn
     {
         public static dynamic App => ExcelDnaUtil.Application;
 
-        /// <summary>הבחירה הנוכחית בחיתוך עם הטווח שבשימוש בגליון שלה</summary>
+        /// <summary>The current selection intersected with the used range of its sheet</summary>
         public static dynamic? UsedSelection()
         {
             try
@@ -34,7 +34,7 @@ namespace TaldaLor.AddIn
             catch { return null; }
         }
 
-        /// <summary>קריאה של כל הטווח בקצה אחד + רישום תאים (עד max) עם סימון נוסחאות ותאריכים</summary>
+        /// <summary>Reads the whole range in one pass and lists its cells (up to max), marking formulas and dates</summary>
         public static List<CellItem> ReadCells(dynamic rangeObj, int max, bool needFormats)
         {
             var list = new List<CellItem>();
@@ -48,12 +48,12 @@ namespace TaldaLor.AddIn
                 object vals = area.Value2;
                 // HasFormula is true, false or null for a mix, so only an explicit false skips
                 // reading Formula.
-                object hasFormula = area.HasFormula;       // false = אין נוסחאות באזור -> לא קוראים Formula
+                object hasFormula = area.HasFormula;       // false = no formulas in the area -> Formula is not read
                 object? formulas = hasFormula is bool hf && !hf ? null : area.Formula;
                 object? fmtsObj = needFormats ? (object?)area.NumberFormat : null;
                 // NumberFormat is a single string only when every cell in the area shares one
                 // format; otherwise each cell's format is read on its own.
-                bool mixedFormats = needFormats && fmtsObj is not string;   // NumberFormat טבלתי: תא-תא בלבד
+                bool mixedFormats = needFormats && fmtsObj is not string;   // NumberFormat as a table: cell by cell only
                 for (int rr = 0; rr < rows; rr++)
                 {
                     for (int cc = 0; cc < cols; cc++)
@@ -89,7 +89,7 @@ namespace TaldaLor.AddIn
             return f.Contains("yy") || f.Contains(",16]") || f.Contains("d") && f.Contains("m");
         }
 
-        /// <summary>כתיבת ערכים ברצפים אנכיים דרך ExcelReference בגליון הפעיל</summary>
+        /// <summary>Writes values in vertical runs through ExcelReference on the active sheet</summary>
         public static void WriteValues(IEnumerable<KeyValuePair<CellItem, object>> changes)
         {
             // The sheet id comes from the active cell, so values land on the active sheet whatever
@@ -108,7 +108,7 @@ namespace TaldaLor.AddIn
             }
         }
 
-        /// <summary>כתיבת בלוק ערכים החל מתא ידוע</summary>
+        /// <summary>Writes a block of values starting at a given cell</summary>
         public static void WriteBlock(int row, int col, object[,] data)
         {
             // An empty array returns early, before a reference with a last row below its first
@@ -123,7 +123,7 @@ namespace TaldaLor.AddIn
             target.SetValue(data);
         }
 
-        /// <summary>הפעלת פעולה על כל רצף אנכי של תאים בגליון</summary>
+        /// <summary>Runs an action on each vertical run of cells on the sheet</summary>
         public static void ForRuns(object sheetObj, IEnumerable<(int row, int col)> cells, Action<dynamic> action)
         {
             dynamic ws = sheetObj;
@@ -156,7 +156,7 @@ namespace TaldaLor.AddIn
             }
         }
 
-        /// <summary>גליון חדש בסוף החוברת, עם שם פנוי וכיוון מימין לשמאל</summary>
+        /// <summary>A new sheet at the end of the workbook, with a free name and right-to-left direction</summary>
         public static dynamic NewSheet(string baseName)
         {
             dynamic book = App.ActiveWorkbook;

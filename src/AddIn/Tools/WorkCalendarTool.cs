@@ -4,13 +4,11 @@
  */
 using System;
 using System.Linq;
-using System.Windows.Forms;
-using ExcelDna.Integration;
 using TaldaLor.Core;
 
 namespace TaldaLor.AddIn.Tools
 {
-    /// <summary>営業日計算ツールの起動。セルから日付範囲を拾って初期化する。</summary>
+    /// <summary>Starts the work-day calculator, taking its date range from the selected cells.</summary>
     internal static class WorkCalendarTool
     {
         public static void Run()
@@ -21,7 +19,7 @@ namespace TaldaLor.AddIn.Tools
             {
                 dynamic src = ExcelIO.UsedSelection();
 
-                // 選択範囲の日付セルから最小〜最大を拾って初期値にする。
+                // The earliest and latest date cells of the selection become the starting values.
                 if (src != null)
                 {
                     // Cells whose parse result is not Ok are silently dropped, so a selection
@@ -39,7 +37,7 @@ namespace TaldaLor.AddIn.Tools
                     else if (dates.Count == 1) { from = dates[0]; }
                 }
             }
-            catch { /* 選択取得失敗＝ソース未指定扱い */ }
+            catch { /* a selection that cannot be read counts as no source */ }
 
             // from and to stay null if anything above throws, because the catch swallows every
             // exception.

@@ -6,8 +6,6 @@
  * official.
  */
 using System;
-using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Forms;
 using TaldaLor.AddIn.UI;
 using TaldaLor.Core;
@@ -39,14 +37,14 @@ namespace TaldaLor.AddIn.Tools
         public CalendarTableDialog(CalendarTableKind kind)
             : base(Titles[(int)kind], Subs[(int)kind], 520, 300)
         {
-            var today = JalaliCalendar.FromGregorian(DateTime.Today).Year;
+            var thisYear = JalaliCalendar.FromGregorian(DateTime.Today).Year;
             // Non-positive FirstYear or LastYear values fall back to 1390..1420.
             var lo = IranHolidays.FirstYear > 0 ? IranHolidays.FirstYear : 1390;
             var hi = IranHolidays.LastYear > 0 ? IranHolidays.LastYear : 1420;
             // The current Persian year is clamped into lo..hi, so both spinners start on a valid
             // value.
-            nFrom = Number(Math.Max(lo, Math.Min(hi, today)), lo, hi, 80);
-            nTo = Number(Math.Max(lo, Math.Min(hi, today)), lo, hi, 80);
+            nFrom = Number(Math.Max(lo, Math.Min(hi, thisYear)), lo, hi, 80);
+            nTo = Number(Math.Max(lo, Math.Min(hi, thisYear)), lo, hi, 80);
             var g = Stack();
             g.Controls.Add(Row("از سال:", nFrom, Plain(new Label { Text = "تا سال:", AutoSize = true, Margin = new Padding(Px(16), Px(6), Px(4), 0) }), nTo));
             g.Controls.Add(Row("تعطیل هفتگی:", wFri = Radio("فقط جمعه", !PickerSettings.ThursdayOff), wThuFri = Radio("پنجشنبه و جمعه", PickerSettings.ThursdayOff)));

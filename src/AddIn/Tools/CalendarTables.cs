@@ -47,7 +47,7 @@ namespace TaldaLor.AddIn.Tools
         /// <summary>
         /// Converts a Gregorian date to Jalali and formats it as a slash-separated string.
         /// </summary>
-        static string Jal(DateTime d)
+        static string JalaliText(DateTime d)
         {
             var j = JalaliCalendar.FromGregorian(d);
             return DateInput.FormatSlash(j.Year, j.Month, j.Day, true);
@@ -71,37 +71,37 @@ namespace TaldaLor.AddIn.Tools
 
             string title;
             object[,] data;
-            int[] pctCols, numCols;
+            int[] dateCols, numCols;
             string tableName;
 
             // A single year gives a title such as "1403", and a range gives "1402-1404".
-            string rng = y1 == y2 ? y1.ToString() : y1 + "-" + y2;
+            string yearText = y1 == y2 ? y1.ToString() : y1 + "-" + y2;
             switch (kind)
             {
                 case CalendarTableKind.DateTable:
                     data = DateTable(y1, y2, mask);
-                    title = "جدول تقویم " + rng;
+                    title = "جدول تقویم " + yearText;
                     tableName = "JalaliCalendar";
                     // These column numbers are 1-based Excel columns that get a date format; each
                     // points at an OADate column. Columns 4 and 5 of the monthly table are its
                     // from and to dates.
-                    pctCols = new[] { 1 };
+                    dateCols = new[] { 1 };
                     numCols = null;
                     break;
                 case CalendarTableKind.Monthly:
                     data = Monthly(y1, y2, mask);
-                    title = "روز کاری " + rng;
+                    title = "روز کاری " + yearText;
                     tableName = "WorkDays";
-                    pctCols = new[] { 4, 5 };
+                    dateCols = new[] { 4, 5 };
                     // The totals row applies only to the monthly columns for total days, weekend
                     // days, holidays and work days.
                     numCols = new[] { 6, 7, 8, 9 };
                     break;
                 default:
                     data = HolidayList(y1, y2, mask);
-                    title = "تعطیلات " + rng;
+                    title = "تعطیلات " + yearText;
                     tableName = "Holidays";
-                    pctCols = new[] { 1 };
+                    dateCols = new[] { 1 };
                     numCols = null;
                     break;
             }
@@ -119,12 +119,12 @@ namespace TaldaLor.AddIn.Tools
 
                 int rows = data.GetLength(0), cols = data.GetLength(1);
                 ExcelIO.WriteBlock(1, 1, data);
-                dynamic start = ws.Range(ws.Cells[1, 1], ws.Cells[rows, cols]);
+                dynamic tableRange = ws.Range(ws.Cells[1, 1], ws.Cells[rows, cols]);
 
-                foreach (int c in pctCols)
+                foreach (int c in dateCols)
                     ws.Range(ws.Cells[2, c], ws.Cells[Math.Max(2, rows), c]).NumberFormat = "yyyy-mm-dd";
 
-                dynamic lo = ws.ListObjects.Add(1, start, Type.Missing, 1);
+                dynamic lo = ws.ListObjects.Add(1, tableRange, Type.Missing, 1);
                 // Naming or styling failures are ignored, so the table still exists with Excel's
                 // default name or style.
                 try { lo.Name = UniqueTableName(app, tableName); }
@@ -137,11 +137,10 @@ namespace TaldaLor.AddIn.Tools
                 {
                     lo.ShowTotals = true;
                     foreach (int c in numCols) lo.ListColumns[c].TotalsCalculation = 1;
-                    dynamic tr = lo.TotalsRowRange;
-                    tr.Cells[1, 1].Value2 = "جمع";
+                    lo.TotalsRowRange.Cells[1, 1].Value2 = "جمع";
                 }
 
-                start.EntireColumn.AutoFit();
+                tableRange.EntireColumn.AutoFit();
                 try { ws.Activate(); app.ActiveWindow.SplitRow = 1; app.ActiveWindow.SplitColumn = 0; app.ActiveWindow.FreezePanes = true; }
                 catch { }
 
@@ -290,8 +289,8 @@ namespace TaldaLor.AddIn.Tools
                     data[row, 6] = (double)wk;
                     data[row, 7] = (double)hol;
                     data[row, 8] = (double)work;
-                    data[row, 9] = Jal(first);
-                    data[row, 10] = Jal(last);
+                    data[row, 9] = JalaliText(first);
+                    data[row, 10] = JalaliText(last);
                     row++;
                 }
             }
@@ -312,7 +311,7 @@ namespace TaldaLor.AddIn.Tools
             {
                 Holiday h = all[i];
                 data[i + 1, 0] = h.Date.ToOADate();
-                data[i + 1, 1] = Jal(h.Date);
+                data[i + 1, 1] = JalaliText(h.Date);
                 data[i + 1, 2] = JalaliCalendar.WeekdayNames[JalaliCalendar.PersianWeekday(h.Date)];
                 data[i + 1, 3] = h.Name;
                 // A custom holiday is labelled as such even if it is also predicted. Otherwise the

@@ -4,7 +4,6 @@
  */
 using System;
 using System.Linq;
-using ExcelDna.Integration;
 using TaldaLor.AddIn.UI;
 
 namespace TaldaLor.AddIn.Tools

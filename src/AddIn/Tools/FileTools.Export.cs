@@ -50,8 +50,8 @@ namespace TaldaLor.AddIn.Tools
                 {
                     // An unsaved workbook has an empty path, so the dialog keeps its default
                     // folder.
-                    string dir0 = book.Path;
-                    if (!string.IsNullOrEmpty(dir0)) fd.SelectedPath = dir0;
+                    string bookFolder = book.Path;
+                    if (!string.IsNullOrEmpty(bookFolder)) fd.SelectedPath = bookFolder;
                 }
                 catch { }
                 if (fd.ShowDialog(new ExcelIO.Owner()) != DialogResult.OK) return;

@@ -3,8 +3,6 @@
  * nothing is found or any call throws.
  */
 using System;
-using System.Collections.Concurrent;
-using System.Web.Script.Serialization;
 
 namespace TaldaLor.AddIn.Tools
 {

@@ -5,7 +5,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using TaldaLor.AddIn.UI;

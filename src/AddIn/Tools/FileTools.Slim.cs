@@ -9,7 +9,6 @@ using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Windows.Forms;
-using ExcelDna.Integration;
 using TaldaLor.AddIn.UI;
 
 namespace TaldaLor.AddIn.Tools;
@@ -36,7 +35,7 @@ internal static partial class FileTools
                     LastRow = LastCell(ws, 1),
                     LastCol = LastCell(ws, 2)
                 };
-                try { sheet.Shapes = Convert.ToInt32(Convert.ToInt32(ws.Shapes.Count)); } catch { }
+                try { sheet.Shapes = Convert.ToInt32(ws.Shapes.Count); } catch { }
                 slimInfos.Add(sheet);
             }
 

@@ -4,7 +4,6 @@
  * other worksheet from row 4. Screen updating is turned off for the whole run and turned back on
  * in a finally block, so it is restored even if a step throws.
  */
-using ExcelDna.Integration;
 using System;
 
 namespace TaldaLor.AddIn.Tools
@@ -13,74 +12,74 @@ namespace TaldaLor.AddIn.Tools
     {
         public static void TableOfContents()
         {
-            dynamic ws = Book();
-            if (ws == null) return;
+            dynamic book = Book();
+            if (book == null) return;
             App.ScreenUpdating = false;
             try
             {
-                dynamic t = null;
+                dynamic indexSheet = null;
                 //یافتن شیت فهرست قبلی در صورت وجود
-                try { t = ws.Worksheets["فهرست"]; } catch { }
-                if (t == null)
+                try { indexSheet = book.Worksheets["فهرست"]; } catch { }
+                if (indexSheet == null)
                 {
                     //تنظیم شیت جدید برای فهرست در قبل از شیت اول
-                    t = ws.Worksheets.Add(Before: ws.Sheets[1]);
-                    t.Name = "فهرست";
+                    indexSheet = book.Worksheets.Add(Before: book.Sheets[1]);
+                    indexSheet.Name = "فهرست";
                 }
                 else
                 {
                     //پاک کردن محتوای شیت فهرست قبلی
-                    t.Cells.Clear();
+                    indexSheet.Cells.Clear();
                 }
-                try { t.DisplayRightToLeft = true; } catch { }
+                try { indexSheet.DisplayRightToLeft = true; } catch { }
                 //لیبل عنوان فایل اکسل
-                t.Range("A1").Value2 = "فهرست شیت‌های " + (string)ws.Name;
-                t.Range("A1").Font.Size = 15;
-                t.Range("A1").Font.Bold = true;
-                t.Range("A1").Font.Color = 7884319;
+                indexSheet.Range("A1").Value2 = "فهرست شیت‌های " + (string)book.Name;
+                indexSheet.Range("A1").Font.Size = 15;
+                indexSheet.Range("A1").Font.Bold = true;
+                indexSheet.Range("A1").Font.Color = 7884319;
                 //لیبل عناوین ستون‌های نمایش مشخصات شیت‌ها
                 var header = new[] { "ردیف", "شیت", "ردیف‌های داده", "ستون‌ها", "وضعیت" };
-                for (int i = 0; i < header.Length; i++) t.Cells[3, i + 1].Value2 = header[i];
-                dynamic h = t.Range("A3:E3");
+                for (int i = 0; i < header.Length; i++) indexSheet.Cells[3, i + 1].Value2 = header[i];
+                dynamic h = indexSheet.Range("A3:E3");
                 h.Font.Bold = true;
                 h.Interior.Color = 15986409;
                 //سطر برای هر شیت
-                var i1 = 4; var q = 1;
-                // The index sheet is itself in this collection, so it is skipped by name; q
-                // numbers only the listed sheets, and i1 is the row being written.
-                foreach (dynamic w in ws.Worksheets)
+                var row = 4; var number = 1;
+                // The index sheet is itself in this collection, so it is skipped by name; number
+                // counts only the listed sheets, and row is the row being written.
+                foreach (dynamic w in book.Worksheets)
                 {
                     string nm = w.Name;
                     if (nm != "فهرست")
                     {
                         int visibility = Convert.ToInt32(w.Visible);
                         var usedRange = w.UsedRange;
-                        t.Cells[i1, 1].Value2 = q++;
+                        indexSheet.Cells[row, 1].Value2 = number++;
                         // -1 is Excel's xlSheetVisible, so both hidden and very hidden sheets take
                         // the plain-name branch.
                         if (visibility == -1)
                         {
                             // اتصال شیت به شیت فهرست
-                            t.Hyperlinks.Add(t.Cells[i1, 2], "", "'" + nm.Replace("'", "''") + "'!A1", "رفتن به " + nm, nm);
+                            indexSheet.Hyperlinks.Add(indexSheet.Cells[row, 2], "", "'" + nm.Replace("'", "''") + "'!A1", "رفتن به " + nm, nm);
                         }
                         else
                         {
                             //برای شیت پنهان فقط نام شیت درج می‌شود
-                            t.Cells[i1, 2].Value2 = nm;
+                            indexSheet.Cells[row, 2].Value2 = nm;
                         }
                         // This is the last used row minus one, treating row 1 as a header: a used
                         // range starting at row 1 with 10 rows gives 1 + 10 - 2 = 9. An empty
                         // sheet gives 0 through Math.Max.
-                        t.Cells[i1, 3].Value2 = Math.Max(0, Convert.ToInt32(usedRange.Row) + Convert.ToInt32(usedRange.Rows.Count) - 2);
-                        t.Cells[i1, 4].Value2 = Convert.ToInt32(usedRange.Columns.Count);
-                        t.Cells[i1, 5].Value2 = (visibility == -1 ? "نمایان" : "پنهان");
-                        i1++;
+                        indexSheet.Cells[row, 3].Value2 = Math.Max(0, Convert.ToInt32(usedRange.Row) + Convert.ToInt32(usedRange.Rows.Count) - 2);
+                        indexSheet.Cells[row, 4].Value2 = Convert.ToInt32(usedRange.Columns.Count);
+                        indexSheet.Cells[row, 5].Value2 = (visibility == -1 ? "نمایان" : "پنهان");
+                        row++;
                     }
                 }
-                t.Columns("A:E").AutoFit();
-                t.Range("C4:C" + i1.ToString()).NumberFormat = "#,##0";
-                t.Activate();
-                t.Range("A1").Select();
+                indexSheet.Columns("A:E").AutoFit();
+                indexSheet.Range("C4:C" + row.ToString()).NumberFormat = "#,##0";
+                indexSheet.Activate();
+                indexSheet.Range("A1").Select();
             }
             finally
             {

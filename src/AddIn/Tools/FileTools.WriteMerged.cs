@@ -7,9 +7,6 @@
  */
 using System;
 using System.Collections.Generic;
-using System.Linq;
-using System.Runtime.InteropServices;
-using ExcelDna.Integration;
 using TaldaLor.AddIn.UI;
 
 namespace TaldaLor.AddIn.Tools

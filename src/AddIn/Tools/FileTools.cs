@@ -23,7 +23,7 @@ namespace TaldaLor.AddIn.Tools
         {
             // An error while reading ActiveWorkbook counts as no workbook, so callers get null
             // after Msg.Info.
-            dynamic b = null; try { b = ((dynamic)App).ActiveWorkbook; } catch { } if (b == null) Msg.Info("هیچ فایلی باز نیست."); return b;
+            dynamic b = null; try { b = App.ActiveWorkbook; } catch { } if (b == null) Msg.Info("هیچ فایلی باز نیست."); return b;
         }
     }
 }

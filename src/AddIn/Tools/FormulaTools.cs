@@ -55,24 +55,24 @@ namespace TaldaLor.AddIn.Tools
             catch { UI.Msg.Info("اول سلول‌ها را انتخاب کنید."); return; }
 
             var cells = new System.Collections.Generic.List<Tuple<dynamic, bool>>(); // cell, isFormula
-            bool doCells = false;
+            bool singleCell = false;
             // CountLarge avoids the overflow that Count can hit on whole-sheet selections. If it
             // still fails, the multi-cell path below is taken.
-            try { doCells = Convert.ToInt64(sel.Cells.CountLarge) == 1; }
+            try { singleCell = Convert.ToInt64(sel.Cells.CountLarge) == 1; }
             catch { }
             // SpecialCells on a one-cell selection searches the whole sheet's used range in Excel,
             // so a single cell is checked directly instead.
-            if (doCells)
+            if (singleCell)
             {
                 dynamic cell = sel.Cells[1, 1];
                 bool hf = false;
                 try
                 {
-                    dynamic g = cell.HasFormula; if (g is bool) hf = (bool)g;
+                    dynamic hasFormula = cell.HasFormula; if (hasFormula is bool) hf = (bool)hasFormula;
                     if (hf)
                         cells.Add(Tuple.Create((object)cell, true));
                     else if (constantsToo)
-                        try { if (((dynamic)cell.Value2) is double) cells.Add(Tuple.Create((object)cell, false)); } catch { }
+                        try { if (cell.Value2 is double) cells.Add(Tuple.Create((object)cell, false)); } catch { }
                 }
                 catch { }
             }
@@ -167,7 +167,7 @@ namespace TaldaLor.AddIn.Tools
             ForSelection("محافظ خطا", false, (cell, isF) =>
             {
                 string cellF = (string)GetF(cell);
-                string up = ((string)cellF).ToUpperInvariant();
+                string up = cellF.ToUpperInvariant();
                 // Formulas whose outer call is already IFERROR or IFNA are skipped, whichever kind
                 // is chosen. Running the tool twice therefore does not nest guards, although a
                 // guard deeper inside a formula is not detected.
@@ -339,14 +339,14 @@ namespace TaldaLor.AddIn.Tools
             dynamic sel;
             try { sel = App.Selection; string a = sel.Address; } catch { UI.Msg.Info("اول سلول‌ها را انتخاب کنید."); return; }
             // Only the first area of the selection is copied.
-            var r1 = sel.Areas[1]; int rows = r1.Rows.Count, cols = r1.Columns.Count;
+            var area = sel.Areas[1]; int rows = area.Rows.Count, cols = area.Columns.Count;
             // The long product avoids int overflow before the 100,000-cell limit is checked.
             if ((long)rows * cols > 100000L) { UI.Msg.Info("محدوده خیلی بزرگ است."); return; }
             clip = new System.Collections.Generic.List<Tuple<int, int, string>>();
             for (int r = 1; r <= rows; r++)
                 for (int c = 1; c <= cols; c++)
                 {
-                    dynamic cell = r1.Cells[r, c];
+                    dynamic cell = area.Cells[r, c];
                     // For a constant, the formula text is the entry itself, so constants are
                     // copied too.
                     string s = (string)GetF(cell);

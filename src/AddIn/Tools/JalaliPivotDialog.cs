@@ -67,21 +67,21 @@ namespace TaldaLor.AddIn.Tools
         public JalaliPivotTool.Choice Choice { get { return new JalaliPivotTool.Choice{ DateCol=cbDate.SelectedIndex, ValueCol=cbValue.SelectedIndex, CategoryCol=cbCat.SelectedIndex-1, Grouping=gYQ.Checked?1:(gY.Checked?2:(gM.Checked?3:0)), Aggregate=cbAgg.SelectedIndex, Chart=cChart.Checked }; } }
         int GuessDateColumn()
         {
-            var o=new SmartDateOptions{NumbersAreExcelDates=false}; int best=-1,bestC=0;
+            var o=new SmartDateOptions{NumbersAreExcelDates=false}; int best=-1,bestScore=0;
             // Values is 1-based and sampling runs over rows 2 to 30 only. A date keyword in the
             // header adds 5, and the strict greater-than keeps the leftmost column on ties. If no
             // column scores, the result is -1.
-            for (int c=1;c<=src.Cols;c++) { int ok=0; for (int r=2;r<=Math.Min(src.Rows,30);r++) if (SmartDate.Parse(src.Values[r,c],false,o).Ok) ok++; if (src.Headers[c-1].Contains("تاریخ")) ok+=5; if(ok>bestC){bestC=ok;best=c-1;} }
+            for (int c=1;c<=src.Cols;c++) { int score=0; for (int r=2;r<=Math.Min(src.Rows,30);r++) if (SmartDate.Parse(src.Values[r,c],false,o).Ok) score++; if (src.Headers[c-1].Contains("تاریخ")) score+=5; if(score>bestScore){bestScore=score;best=c-1;} }
             return best;
         }
         int GuessValueColumn()
         {
             string[] w={"مبلغ","جمع","مقدار","فروش","بدهکار","بستانکار","قیمت","ریال","تومان"};
             for (int c=0;c<src.Cols;c++) if (w.Any(x=>src.Headers[c].Contains(x))) return c;
-            int best=-1,bestC=0;
+            int best=-1,bestScore=0;
             // This fallback runs only when no header keyword matches. The column with the most
             // numbers above 100000 in the sample wins, or -1 if there are none.
-            for (int c=1;c<=src.Cols;c++) { int n2=0; for (int r=2;r<=Math.Min(src.Rows,30);r++) if (src.Values[r,c] is double v && v>100000) n2++; if(n2>bestC){bestC=n2;best=c-1;} }
+            for (int c=1;c<=src.Cols;c++) { int score=0; for (int r=2;r<=Math.Min(src.Rows,30);r++) if (src.Values[r,c] is double v && v>100000) score++; if(score>bestScore){bestScore=score;best=c-1;} }
             return best;
         }
     }

@@ -8,7 +8,6 @@
  * run.
  */
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 using ExcelDna.Integration;
@@ -46,7 +45,7 @@ namespace TaldaLor.AddIn.Tools
                 // Only ch is captured, not the dialog, which is disposed when the using block
                 // ends. Exceptions from the queued work are shown as a message, because no caller
                 // receives them.
-                ExcelAsyncUtil.QueueAsMacro(() => { try { Apply((Source)src, ch, pivot); } catch (Exception ex) { Msg.Error("خطا: " + ex.Message); } });
+                ExcelAsyncUtil.QueueAsMacro(() => { try { Apply(src, ch, pivot); } catch (Exception ex) { Msg.Error("خطا: " + ex.Message); } });
             }
         }
 
@@ -137,7 +136,7 @@ namespace TaldaLor.AddIn.Tools
                     // Columns are written one at a time because reused and added columns need not
                     // be adjacent.
                     ExcelIO.WriteBlock(s.Row, outCols[g], block);
-                    var hdr = (dynamic)s.Sheet.Cells[s.Row, outCols[g]]; hdr.Font.Bold = true;
+                    s.Sheet.Cells[s.Row, outCols[g]].Font.Bold = true;
                 }
                 if (!pivot) { app.ScreenUpdating = true; Msg.Info(string.Format("{0} ستون شمسی اضافه شد.", jNames.Length) + (bad > 0 ? "\n" + string.Format("{0:N0} ردیف تاریخ قابل تشخیص نداشت.", bad) : "")); return; }
 
@@ -147,14 +146,14 @@ namespace TaldaLor.AddIn.Tools
                 // outputs 6–8, the range ends at column 8.
                 dynamic target = s.ListObject != null ? s.ListObject.Range : s.Sheet.Range(s.Sheet.Cells[s.Row, s.Col], s.Sheet.Cells[s.Row + s.Rows - 1, Math.Max(s.Col + s.Cols - 1, outCols.Max())]);
                 string valHeader = s.Headers[ch.ValueCol];
-                dynamic pr = ExcelIO.NewSheet("خلاصه شمسی");
+                dynamic summarySheet = ExcelIO.NewSheet("خلاصه شمسی");
                 // A non-table source uses an absolute external-form address, so the cache can
                 // resolve it from the new sheet.
                 string srcName = s.ListObject != null ? (string)s.ListObject.Name : (string)target.Address(true, true, 1, true);
                 dynamic pc = wb.PivotCaches().Create(1, srcName);
                 // The tick remainder gives up to five digits to vary the name, but it does not
                 // guarantee uniqueness.
-                dynamic pt = pc.CreatePivotTable(pr.Range("A4"), "ST_Jalali_" + (DateTime.Now.Ticks % 100000));
+                dynamic pt = pc.CreatePivotTable(summarySheet.Range("A4"), "ST_Jalali_" + (DateTime.Now.Ticks % 100000));
                 // Grouping 1 selects year and quarter, 2 selects year, and 3 selects month. Any
                 // other value selects year and month. These literal names must match the headers
                 // written from JalaliGrouping.Headers, or the field lookups fail.
@@ -176,22 +175,22 @@ namespace TaldaLor.AddIn.Tools
                 var title = new object[,] { { "خلاصهٔ شمسی — " + aggCap }, { null } };
                 title[1, 0] = "منبع: " + s.Sheet.Name + "  ·  گروه‌بندی بر اساس تقویم شمسی  ·  TaldaLor";
                 ExcelIO.WriteBlock(1, 1, title);
-                pr.Range("A1").Font.Size = 14; pr.Range("A1").Font.Bold = true; pr.Range("A1").Font.Color = 7884319; pr.Range("A2").Font.Color = 8421504;
+                summarySheet.Range("A1").Font.Size = 14; summarySheet.Range("A1").Font.Bold = true; summarySheet.Range("A1").Font.Color = 7884319; summarySheet.Range("A2").Font.Color = 8421504;
                 if (ch.Chart)
                 {
                     try
                     {
                         // The chart is placed 20 points to the right of the pivot's range.
-                        dynamic rng = pt.TableRange1; double w = Convert.ToDouble(rng.Left) + Convert.ToDouble(rng.Width) + 20;
-                        dynamic ch2;
+                        dynamic rng = pt.TableRange1; double chartLeft = Convert.ToDouble(rng.Left) + Convert.ToDouble(rng.Width) + 20;
+                        dynamic chartShape;
                         // If AddChart2 fails, AddChart is tried with the same position and size.
                         // Any chart failure is swallowed, and the summary remains.
-                        try { ch2 = pr.Shapes.AddChart2(201, 51, w, 60, 520, 300); } catch { ch2 = pr.Shapes.AddChart(51, w, 60, 520, 300); }
-                        ch2.Chart.SetSourceData(rng);
+                        try { chartShape = summarySheet.Shapes.AddChart2(201, 51, chartLeft, 60, 520, 300); } catch { chartShape = summarySheet.Shapes.AddChart(51, chartLeft, 60, 520, 300); }
+                        chartShape.Chart.SetSourceData(rng);
                     }
                     catch { }
                 }
-                pr.Range("A1").Select();
+                summarySheet.Range("A1").Select();
                 app.ScreenUpdating = true;
                 if (bad > 0) Msg.Info(string.Format("خلاصه ساخته شد.\n{0:N0} ردیف تاریخ قابل تشخیص نداشت و در خلاصه نیامد.", bad));
             }

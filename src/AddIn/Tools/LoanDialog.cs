@@ -8,7 +8,6 @@
 using TaldaLor.AddIn.UI;
 using TaldaLor.Core;
 using System;
-using System.Drawing;
 using System.Linq;
 using System.Windows.Forms;
 
@@ -96,17 +95,17 @@ namespace TaldaLor.AddIn.Tools
                 // A blank rate is read as "0", so an empty box gives an interest-free loan rather
                 // than invalid input.
                 var rate = Reconciler.Amount(string.IsNullOrWhiteSpace(tRate.Text) ? "0" : tRate.Text);
-                var first = this.first.Value;
+                var firstDate = first.Value;
                 // The amount must be positive, the rate non-negative and a date chosen; any
                 // failure yields null. Method is cast straight from the combo index, so
                 // Loan.MethodNames must list its names in LoanMethod's order.
-                if (amount is null || amount <= 0 || rate is null || rate < 0 || first is null) return null;
+                if (amount is null || amount <= 0 || rate is null || rate < 0 || firstDate is null) return null;
                 return new LoanTool.Input
                 {
                     Amount = amount.Value,
                     Rate = rate.Value,
                     Months = (int)nMonths.Value,
-                    First = JalaliCalendar.FromGregorian(first.Value),
+                    First = JalaliCalendar.FromGregorian(firstDate.Value),
                     Method = (LoanMethod)cbMethod.SelectedIndex,
                     RoundTo = Rounds[cbRound.SelectedIndex],
                     Live = oLive.Checked,

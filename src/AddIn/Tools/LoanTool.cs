@@ -109,12 +109,11 @@ namespace TaldaLor.AddIn.Tools
                     data[i + 1, 5] = (double)row.Balance;
                 }
                 ExcelIO.WriteBlock(first, 1, data);
-                dynamic head1 = ws.Range("A1");
-                head1.Font.Size = 15;
-                head1.Font.Bold = true;
-                head1.Font.Color = 7884319;
-                dynamic t1 = ws.Range("A2:F4");
-                t1.Interior.Color = 16447477;
+                dynamic titleCell = ws.Range("A1");
+                titleCell.Font.Size = 15;
+                titleCell.Font.Bold = true;
+                titleCell.Font.Color = 7884319;
+                ws.Range("A2:F4").Interior.Color = 16447477;
                 foreach (string col in new[] { "A", "C", "E" })
                 {
                     dynamic lb = ws.Range(col + "2:" + col + "4");
@@ -131,12 +130,12 @@ namespace TaldaLor.AddIn.Tools
                 ws.Range("B4").NumberFormat = "#,##0";
                 ws.Range("D4").NumberFormat = "#,##0";
                 dynamic last = ws.Cells[first + r.Rows.Count, 6];
-                dynamic rangeAbs = ws.Range(ws.Cells[first, 1], last);
+                dynamic tableRange = ws.Range(ws.Cells[first, 1], last);
                 try
                 {
                     // Adds a table over the written range with its first row as headers. A failure
                     // here is swallowed, leaving plain formatted cells.
-                    dynamic lo = ws.ListObjects.Add(1, rangeAbs, Type.Missing, 1);
+                    dynamic lo = ws.ListObjects.Add(1, tableRange, Type.Missing, 1);
                     lo.TableStyle = "TableStyleMedium2";
                     lo.ShowTotals = true;
                     try

@@ -7,7 +7,6 @@
  * zero-based column indexes.
  */
 using System;
-using System.Collections.Generic;
 using System.Linq;
 using System.Windows.Forms;
 using TaldaLor.AddIn.UI;

@@ -71,24 +71,22 @@ namespace TaldaLor.AddIn.Tools
             catch { }
             // Input type 8 asks Excel for a range reference; pressing Cancel returns the boolean
             // false, which the next line turns into null.
-            dynamic r = app.InputBox(prompt, title, sel ?? Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, 8);
-            if (r is bool) return null;
-            dynamic sheet = r;
+            dynamic range = app.InputBox(prompt, title, sel ?? Type.Missing, Type.Missing, Type.Missing, Type.Missing, Type.Missing, 8);
+            if (range is bool) return null;
             // With a multi-area selection only the first area is used.
-            if (Convert.ToInt32(sheet.Areas.Count) > 1) sheet = sheet.Areas[1];
+            if (Convert.ToInt32(range.Areas.Count) > 1) range = range.Areas[1];
             var t = new Table
             {
                 Title = name,
-                Sheet = sheet.Worksheet,
-                SheetName = (string)sheet.Worksheet.Name,
-                Row = (int)sheet.Row,
-                Col = (int)sheet.Column,
-                Rows = (int)sheet.Rows.Count,
-                Cols = (int)sheet.Columns.Count,
+                Sheet = range.Worksheet,
+                SheetName = (string)range.Worksheet.Name,
+                Row = (int)range.Row,
+                Col = (int)range.Column,
+                Rows = (int)range.Rows.Count,
+                Cols = (int)range.Columns.Count,
             };
             if (t.Rows < 2) { Msg.Info("جدول باید حداقل دو ردیف داشته باشد."); return null; }
-            object v = sheet.Value2;
-            t.Values = v as object[,];
+            t.Values = range.Value2 as object[,];
             if (t.Values == null) { Msg.Info("جدول خالی است."); return null; }
             t.Headers = new string[t.Cols];
             for (int c = 1; c <= t.Cols; c++)
@@ -124,8 +122,8 @@ namespace TaldaLor.AddIn.Tools
                     var cell = t.Values[r, dateCol + 1];
                     // The second argument tells the parser whether the cell holds a number; a date
                     // that cannot be parsed leaves Date as null instead of skipping the row.
-                    var ok = SmartDate.Parse(cell, cell is double, opts);
-                    if (ok.Ok) date = ok.Date;
+                    var parsed = SmartDate.Parse(cell, cell is double, opts);
+                    if (parsed.Ok) date = parsed.Date;
                 }
                 items.Add(new RecItem
                 {
@@ -142,7 +140,7 @@ namespace TaldaLor.AddIn.Tools
         /// Returns null for a missing date, which leaves the report cell empty, and otherwise the
         /// Jalali date formatted with slashes.
         /// </summary>
-        private static object J(DateTime? d)
+        private static object JalaliText(DateTime? d)
         {
             if (d == null) return null;
             var j = JalaliCalendar.FromGregorian(d.Value);
@@ -187,22 +185,22 @@ namespace TaldaLor.AddIn.Tools
                 lines.Add(new object[] { "فقط در " + a.Title + " (در " + b.Title + " نیست)", null, null, null, null, null, null, null });
                 lines.Add(new object[] { "ردیف", "تاریخ", "مبلغ", "شرح", null, null, null, null });
                 foreach (var it in res.OnlyA)
-                    lines.Add(new object[] { (double)(a.Row + it.Index - 1), J(it.Date), (double)it.Amount, it.Text, null, null, null, null });
+                    lines.Add(new object[] { (double)(a.Row + it.Index - 1), JalaliText(it.Date), (double)it.Amount, it.Text, null, null, null, null });
 
                 lines.Add(new object[8]);
                 int hRowB = lines.Count + 1;
                 lines.Add(new object[] { "فقط در " + b.Title + " (در " + a.Title + " نیست)", null, null, null, null, null, null, null });
                 lines.Add(new object[] { "ردیف", "تاریخ", "مبلغ", "شرح", null, null, null, null });
                 foreach (var it in res.OnlyB)
-                    lines.Add(new object[] { (double)(b.Row + it.Index - 1), J(it.Date), (double)it.Amount, it.Text, null, null, null, null });
+                    lines.Add(new object[] { (double)(b.Row + it.Index - 1), JalaliText(it.Date), (double)it.Amount, it.Text, null, null, null, null });
 
                 lines.Add(new object[8]);
                 int hMatched = lines.Count + 1;
                 lines.Add(new object[] { "تطبیق‌شده", null, null, null, null, null, null, null });
                 lines.Add(new object[] { "ردیف " + a.Title, "تاریخ", "مبلغ", "شرح", "ردیف " + b.Title, "تاریخ", "مبلغ", "شرح" });
                 foreach (var p in res.Matched)
-                    lines.Add(new object[] { (double)(a.Row + p.A.Index - 1), J(p.A.Date), (double)p.A.Amount, p.A.Text,
-                        (double)(b.Row + p.B.Index - 1), J(p.B.Date), (double)p.B.Amount, p.B.Text });
+                    lines.Add(new object[] { (double)(a.Row + p.A.Index - 1), JalaliText(p.A.Date), (double)p.A.Amount, p.A.Text,
+                        (double)(b.Row + p.B.Index - 1), JalaliText(p.B.Date), (double)p.B.Amount, p.B.Text });
 
                 // All lines are written in a single block call from A1 instead of cell by cell.
                 var block = new object[lines.Count, 8];

@@ -1,7 +1,7 @@
 /*
  * A dialog that parses each selected cell's value as a date, previews the result in a grid, and
  * then turns the user's choices into a write plan. The constructor builds the option controls and
- * calls Refresh2. Refresh2 re-parses every cell through SmartDate.Parse and stores one result per
+ * calls RefreshPreview. RefreshPreview re-parses every cell through SmartDate.Parse and stores one result per
  * cell in results. BuildPlan reads those stored results, so it always reflects the options current
  * at the last refresh. The output choice decides the value written for each cell and whether an
  * Excel number format is attached to it.
@@ -29,7 +29,7 @@ namespace TaldaLor.AddIn.Tools
         readonly DataGridView grid;
         readonly Label summary;
         /// <summary>
-        /// One parse result per cell, at the same index. It is null until the first Refresh2, which
+        /// One parse result per cell, at the same index. It is null until the first RefreshPreview, which
         /// the constructor runs.
         /// </summary>
         SmartDateResult[] results;
@@ -43,22 +43,22 @@ namespace TaldaLor.AddIn.Tools
             opts.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
             opts.ColumnStyles.Add(new ColumnStyle(SizeType.Percent, 50));
 
-            var gOut = Group("خروجی"); var s1 = Stack();
+            var gOut = Group("خروجی"); var outputStack = Stack();
             oJText = Radio("متن شمسی  —  1403/05/12", true);
             oJDate = Radio("تاریخ واقعی اکسل با نمایش شمسی (برای مرتب‌سازی و Pivot)");
             oGDate = Radio("تاریخ واقعی اکسل، نمایش میلادی");
             oGText = Radio("متن میلادی  —  2024/08/02");
-            s1.Controls.AddRange(new Control[] { oJText, oJDate, oGDate, oGText });
-            gOut.Controls.Add(s1);
+            outputStack.Controls.AddRange(new Control[] { oJText, oJDate, oGDate, oGText });
+            gOut.Controls.Add(outputStack);
 
-            var gOpt = Group("تنظیمات تشخیص"); var s2 = Stack();
+            var gOpt = Group("تنظیمات تشخیص"); var detectStack = Stack();
             cTwoDigitJ = Check("سال دورقمی (03/05/12) شمسی است", true);
             cDayFirst = Check("تاریخ میلادی مبهم (02/08/2024): اول روز، بعد ماه", true);
             cNumbers = Check("عددهای ساده (مثل 45506) تاریخ اکسل هستند", true);
             cNextCol = Check("نتیجه در ستون بعدی نوشته شود (داده اصلی دست نخورد)");
             cMark = Check("سلول‌های تشخیص‌داده‌نشده زرد شوند", true);
-            s2.Controls.AddRange(new Control[] { cTwoDigitJ, cDayFirst, cNumbers, cNextCol, cMark });
-            gOpt.Controls.Add(s2);
+            detectStack.Controls.AddRange(new Control[] { cTwoDigitJ, cDayFirst, cNumbers, cNextCol, cMark });
+            gOpt.Controls.Add(detectStack);
 
             opts.Controls.Add(gOut, 0, 0);
             opts.Controls.Add(gOpt, 1, 0);
@@ -78,8 +78,8 @@ namespace TaldaLor.AddIn.Tools
             // preview text. BuildPlan reads them only when the plan is built.
             foreach (Control ctl in new Control[] { oJText, oJDate, oGDate, oGText, cTwoDigitJ, cDayFirst, cNumbers })
             {
-                if (ctl is RadioButton rb) rb.CheckedChanged += (s, e) => Refresh2();
-                if (ctl is CheckBox cb) cb.CheckedChanged += (s, e) => Refresh2();
+                if (ctl is RadioButton rb) rb.CheckedChanged += (s, e) => RefreshPreview();
+                if (ctl is CheckBox cb) cb.CheckedChanged += (s, e) => RefreshPreview();
             }
 
             AddButton("تبدیل", true, (s, e) => { DialogResult = DialogResult.OK; Close(); }, 110);
@@ -88,7 +88,7 @@ namespace TaldaLor.AddIn.Tools
 
             // Fills results and the preview once, so BuildPlan has data even if no option is ever
             // toggled.
-            Refresh2();
+            RefreshPreview();
         }
 
         /// <summary>
@@ -109,7 +109,7 @@ namespace TaldaLor.AddIn.Tools
             oGDate.Checked ? SmartOutput.GregorianDate :
             oGText.Checked ? SmartOutput.GregorianText : SmartOutput.JalaliText;
 
-        void Refresh2()
+        void RefreshPreview()
         {
             var opts = Options;
             var output = Output;

@@ -10,7 +10,6 @@ using System.Linq;
 using System.Windows.Forms;
 using ExcelDna.Integration;
 using TaldaLor.AddIn.UI;
-using TaldaLor.Core;
 
 namespace TaldaLor.AddIn.Tools
 {

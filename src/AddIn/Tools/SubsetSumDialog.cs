@@ -52,11 +52,11 @@ namespace TaldaLor.AddIn.Tools
         {
             this.items = items;
             this.sheet = sheet;
-            var sel = items.Sum(i => i.value);
+            var total = items.Sum(i => i.value);
 
             var top = new FlowLayoutPanel { Dock = DockStyle.Top, Height = Px(118), FlowDirection = FlowDirection.TopDown, WrapContents = false };
             AlignRight(top);
-            top.Controls.Add(Note(string.Format("{0:N0} مبلغ انتخاب شده  ·  جمع کل: {1:#,##0.##}", items.Count, sel)));
+            top.Controls.Add(Note(string.Format("{0:N0} مبلغ انتخاب شده  ·  جمع کل: {1:#,##0.##}", items.Count, total)));
             tTarget = Box("", 200);
             tTarget.Font = UiFonts.Fa(11f, true);
             tTol = Box("0", 100);

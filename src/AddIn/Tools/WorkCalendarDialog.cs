@@ -154,20 +154,20 @@ namespace TaldaLor.AddIn.Tools
             lWork.Text = Draw.Fa(work.ToString("N0"));
             lHol.Text = Draw.Fa(hol.ToString("N0"));
             lWeekend.Text = Draw.Fa(wk.ToString("N0"));
-            lSpan.Text = "فاصله: " + JalaliFunctions.J_DATEDIF(Str(a), Str(b), "YMD") +
+            lSpan.Text = "فاصله: " + JalaliFunctions.J_DATEDIF(JalaliText(a), JalaliText(b), "YMD") +
                          (s.Value > e.Value ? "   (تاریخ‌ها جابه‌جا بودند)" : "");
 
             // The deadline uses the original, unswapped dates: from "from" going forward, or from
             // "to" with a negated count. For example, choosing 10 days before "to" calls WorkDay
             // with -10.
             bool before = cbDir.SelectedIndex == 1;
-            DateTime dl = IranHolidays.WorkDay(before ? e.Value : s.Value, before ? -(int)nDays.Value : (int)nDays.Value, mask, null);
-            JDate dlp = JalaliCalendar.FromGregorian(dl);
-            lDeadline.Text = "← " + JalaliCalendar.WeekdayNames[JalaliCalendar.PersianWeekday(dl)] + " " + Draw.Fa(DateInput.FormatSlash(dlp.Year, dlp.Month, dlp.Day, true));
+            DateTime deadline = IranHolidays.WorkDay(before ? e.Value : s.Value, before ? -(int)nDays.Value : (int)nDays.Value, mask, null);
+            JDate jalaliDeadline = JalaliCalendar.FromGregorian(deadline);
+            lDeadline.Text = "← " + JalaliCalendar.WeekdayNames[JalaliCalendar.PersianWeekday(deadline)] + " " + Draw.Fa(DateInput.FormatSlash(jalaliDeadline.Year, jalaliDeadline.Month, jalaliDeadline.Day, true));
 
             foreach (Holiday h in IranHolidays.Between(a, b))
             {
-                int r = grid.Rows.Add(Str(h.Date), JalaliCalendar.WeekdayNames[JalaliCalendar.PersianWeekday(h.Date)],
+                int r = grid.Rows.Add(JalaliText(h.Date), JalaliCalendar.WeekdayNames[JalaliCalendar.PersianWeekday(h.Date)],
                     h.Name + (h.Predicted ? "  (پیش‌بینی)" : "") + (mask[(int)h.Date.DayOfWeek] ? "  — مصادف با تعطیل هفتگی" : ""));
                 // Custom holidays are coloured differently from official ones, and a holiday that
                 // falls on a weekly day off is labelled as such.
@@ -186,7 +186,7 @@ namespace TaldaLor.AddIn.Tools
         /// The same slash format is used for the grid and the formulas, so inserted formulas show
         /// the dates exactly as displayed.
         /// </summary>
-        private static string Str(DateTime d) { JDate j = JalaliCalendar.FromGregorian(d); return DateInput.FormatSlash(j.Year, j.Month, j.Day, true); }
+        private static string JalaliText(DateTime d) { JDate j = JalaliCalendar.FromGregorian(d); return DateInput.FormatSlash(j.Year, j.Month, j.Day, true); }
 
         private void InsertFormula(bool deadline)
         {
@@ -201,7 +201,7 @@ namespace TaldaLor.AddIn.Tools
                 bool before = cbDir.SelectedIndex == 1;
                 // If "before" is chosen but "to" is empty, the formula counts backwards from
                 // "from" instead.
-                string start = before ? Str(e ?? s.Value) : Str(s.Value);
+                string start = before ? JalaliText(e ?? s.Value) : JalaliText(s.Value);
                 // Every argument position is always written, so a Friday-only weekend produces
                 // consecutive commas, for example =J_WORKDAY.IR("start",-10,,,1) for 10 days
                 // before.
@@ -210,7 +210,7 @@ namespace TaldaLor.AddIn.Tools
             else
             {
                 // The weekend argument is added only when Thursday is also off.
-                formula = "=J_NETWORKDAYS.IR(\"" + Str(s.Value) + "\",\"" + Str(e.Value) + "\"" + (weekendArg.Length > 0 ? "," + weekendArg : "") + ")";
+                formula = "=J_NETWORKDAYS.IR(\"" + JalaliText(s.Value) + "\",\"" + JalaliText(e.Value) + "\"" + (weekendArg.Length > 0 ? "," + weekendArg : "") + ")";
             }
             try
             {

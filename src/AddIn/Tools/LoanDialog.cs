@@ -41,7 +41,7 @@ namespace TaldaLor.AddIn.Tools
             nMonths = Number(36, 1, 600, 70);
             // The default first due date is one Jalali month after today, converted to Gregorian
             // because DateField is built from a DateTime.
-            first = new DateField(JalaliFunctions.AddMonths(today, 1).ToGregorian(), S);
+            first = new DateField(JalaliFunctions.AddMonths(today, 1).ToGregorian(), DpiScale);
             cbMethod = Combo(240);
             cbMethod.Items.AddRange(Loan.MethodNames);
             cbMethod.SelectedIndex = 0;

@@ -30,8 +30,8 @@ namespace TaldaLor.AddIn.Tools
             JDate now = JalaliCalendar.FromGregorian(DateTime.Today);
             // When no dates are passed, the range defaults to the first and last day of the
             // current Persian month, converted back to Gregorian for the fields.
-            from = new DateField(start ?? JalaliCalendar.ToGregorian(now.Year, now.Month, 1), S);
-            to   = new DateField(end ?? JalaliCalendar.ToGregorian(now.Year, now.Month, JalaliCalendar.DaysInMonth(now.Year, now.Month)), S);
+            from = new DateField(start ?? JalaliCalendar.ToGregorian(now.Year, now.Month, 1), DpiScale);
+            to   = new DateField(end ?? JalaliCalendar.ToGregorian(now.Year, now.Month, JalaliCalendar.DaysInMonth(now.Year, now.Month)), DpiScale);
 
             // — بخش محاسبه —
             FlowLayoutPanel calc = new FlowLayoutPanel { Dock = DockStyle.Top, Height = Px(268), FlowDirection = FlowDirection.TopDown, WrapContents = false };

@@ -7,7 +7,6 @@
 using System;
 using System.Drawing;
 using System.IO;
-using System.Reflection;
 using System.Windows.Forms;
 using TaldaLor.Core;
 
@@ -79,7 +78,7 @@ namespace TaldaLor.AddIn.UI
         }
 
         // What is in the box, or null when empty/unparseable.
-        public string Text2
+        public string ValidText
         {
             // Returns the raw text only when it parses, so callers never receive unparsed input.
             get { return Value.HasValue ? box.Text : null; }

@@ -47,10 +47,10 @@ namespace TaldaLor.AddIn.UI
         {
             // -------- تشخیص سلول --------
             dynamic app = ExcelDnaUtil.Application;
-            dynamic cells;
+            dynamic cell;
             // A null active cell and a throwing property both end in the same message and an early
             // return.
-            try { cells = app.ActiveCell; if (cells == null) throw new Exception(); }
+            try { cell = app.ActiveCell; if (cell == null) throw new Exception(); }
             catch { SelectionTools.Info("اول یک سلول را انتخاب کنید."); return; }
 
             // Defaults to today with hasSeed false, so the picker can tell a fallback date from
@@ -59,7 +59,7 @@ namespace TaldaLor.AddIn.UI
             bool hasSeed = false;
             try
             {
-                object v = cells.Value2;
+                object v = cell.Value2;
                 string s = v as string;
                 // Text is parsed only when TrySplit accepts it, and the Jalali date is then
                 // converted to Gregorian for the picker.
@@ -83,7 +83,7 @@ namespace TaldaLor.AddIn.UI
             // An explicit anchor wins; otherwise the cursor is used for the context menu and the
             // computed cell corner for every other call.
             Point anchor = anchorOverride
-                ?? (fromContextMenu ? Cursor.Position : CellAnchor(app, cells, excelHwnd));
+                ?? (fromContextMenu ? Cursor.Position : CellAnchor(app, cell, excelHwnd));
 
             Win32Window owner = excelHwnd != IntPtr.Zero
                 ? new Win32Window(excelHwnd) : null;
@@ -123,7 +123,7 @@ namespace TaldaLor.AddIn.UI
             {
                 dynamic win = app.ActiveWindow;
                 dynamic pane = win.ActivePane;
-                double zoom = (double)(Convert.ToDouble(win.Zoom) / 100.0);
+                double zoom = Convert.ToDouble(win.Zoom) / 100.0;
                 float dpi;
                 using (Graphics g = Graphics.FromHwnd(IntPtr.Zero))
                     dpi = g.DpiX;
@@ -131,18 +131,18 @@ namespace TaldaLor.AddIn.UI
                 // zoom at 144 DPI gives 3.0.
                 double ppt = zoom * dpi / 72.0;
 
-                int originX = (int)Convert.ToInt32(pane.PointsToScreenPixelsX(0));
-                int originY = (int)Convert.ToInt32(pane.PointsToScreenPixelsY(0));
+                int originX = Convert.ToInt32(pane.PointsToScreenPixelsX(0));
+                int originY = Convert.ToInt32(pane.PointsToScreenPixelsY(0));
 
-                double cellLeft = (double)Convert.ToDouble(cell.Left);
-                double cellTop = (double)Convert.ToDouble(cell.Top);
-                double cellWidth = (double)Convert.ToDouble(cell.Width);
-                double cellHeight = (double)Convert.ToDouble(cell.Height);
+                double cellLeft = Convert.ToDouble(cell.Left);
+                double cellTop = Convert.ToDouble(cell.Top);
+                double cellWidth = Convert.ToDouble(cell.Width);
+                double cellHeight = Convert.ToDouble(cell.Height);
 
                 dynamic vis = win.VisibleRange;
-                double vLeft = (double)Convert.ToDouble(vis.Left);
-                double vTop = (double)Convert.ToDouble(vis.Top);
-                bool rtl = (bool)Convert.ToBoolean(win.DisplayRightToLeft);
+                double vLeft = Convert.ToDouble(vis.Left);
+                double vTop = Convert.ToDouble(vis.Top);
+                bool rtl = Convert.ToBoolean(win.DisplayRightToLeft);
 
                 // This is the cell's bottom edge: with cellTop 45, vTop 15, height 15 and ppt
                 // 1.333, y is originY + 60.

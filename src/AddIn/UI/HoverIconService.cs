@@ -8,7 +8,6 @@
  */
 using System;
 using System.Drawing;
-using System.Linq;
 using System.Text;
 using System.Windows.Forms;
 using ExcelDna.Integration;
@@ -262,10 +261,9 @@ namespace TaldaLor.AddIn.UI
         /// تشخیص تاریخ شمسی: متن به شکل سال چهاررقمی/ماه/روز که تاریخ شمسی معتبر باشد،
         /// یا عدد با قالب نمایش شمسی (fa-IR). سلول ادغام‌شده یک سلول حساب می‌شود.
         /// </summary>
-        static bool LooksLikeJalaliDate(dynamic cellObj, out string why)
+        static bool LooksLikeJalaliDate(dynamic r, out string why)
         {
             why = "";
-            dynamic r = cellObj;
             try
             {
                 // A multi-cell range is rejected unless MergeCells is true, so a merged area
@@ -282,10 +280,10 @@ namespace TaldaLor.AddIn.UI
                     // is 8.
                     if (s.Length < 6 || s.Length > 12) { why = "متن تاریخ نیست"; return false; }
                     string y, mm, d;
-                    if (!TaldaLor.Core.DateInput.TrySplit(s, out y, out mm, out d) || y.Length != 4) { why = "قالب تاریخ شمسی نیست"; return false; }
+                    if (!DateInput.TrySplit(s, out y, out mm, out d) || y.Length != 4) { why = "قالب تاریخ شمسی نیست"; return false; }
                     // The result is discarded. Any exception it throws lands in the catch, giving
                     // false with a read-error reason.
-                    TaldaLor.Core.DateInput.ParseJalali(s, null);
+                    DateInput.ParseJalali(s, null);
                     return true;
                 }
                 else if (v is double)

@@ -35,7 +35,7 @@ namespace TaldaLor.AddIn.UI
 
             var company = Sized(Group("تعطیلات اختصاصی شرکت"), 230);
             var hs = Stack();
-            var day = new DateField(null, S);
+            var day = new DateField(null, DpiScale);
             var name = Box("", 150);
             var add = Plain(new Button { Text = "افزودن", Width = Px(70), Height = Px(28), FlatStyle = FlatStyle.Flat, UseVisualStyleBackColor = false });
             add.Click += delegate

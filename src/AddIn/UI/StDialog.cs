@@ -1,6 +1,6 @@
 /*
  * Builds a right-to-left dialog shell that derived dialogs fill with content. The constructor
- * measures the screen DPI into S first, because every size after that goes through Px. It then
+ * measures the screen DPI into DpiScale first, because every size after that goes through Px. It then
  * docks a painted header, a button bar and a body panel. The protected helpers return controls
  * that are scaled by Px and styled through Plain, and the caller adds them to Body or ButtonBar.
  * AlignRight and RightAlignCells attach event handlers that keep children and grid cells
@@ -32,7 +32,7 @@ namespace TaldaLor.AddIn.UI
         /// DPI scale factor, set once in the constructor and read by Px; for example 1.5 on a
         /// 144-dpi screen.
         /// </summary>
-        protected readonly float S;
+        protected readonly float DpiScale;
 
         /// <summary>
         /// Alignment that renders right-aligned under the form's RightToLeft setting.
@@ -47,12 +47,10 @@ namespace TaldaLor.AddIn.UI
             this.title = title;
             this.subtitle = subtitle;
 
-            // S must be set before the first Px call at ClientSize, otherwise Px would multiply by
+            // DpiScale must be set before the first Px call at ClientSize, otherwise Px would multiply by
             // zero.
-            float s;
             using (Graphics g = CreateGraphics())
-            { s = g.DpiX / 96f; }
-            this.S = s;
+            { DpiScale = g.DpiX / 96f; }
 
             Text = "TaldaLor – " + title;
             RightToLeft = RightToLeft.Yes;
@@ -101,7 +99,7 @@ namespace TaldaLor.AddIn.UI
         }
 
         /// <summary>Scales a 96-dpi design measurement to the current screen DPI.</summary>
-        protected int Px(float v) { return (int)System.Math.Round(v * S); }
+        protected int Px(float v) { return (int)System.Math.Round(v * DpiScale); }
 
         /// <summary>
         /// Escape closes the dialog with Cancel whichever control has focus; returning true marks
@@ -404,44 +402,44 @@ namespace TaldaLor.AddIn.UI
         /// </summary>
         private sealed class HeaderPanel : Panel
         {
-            private readonly StDialog d;
+            private readonly StDialog dialog;
 
-            public HeaderPanel(StDialog d)
+            public HeaderPanel(StDialog dialog)
             {
-                this.d = d;
+                this.dialog = dialog;
                 // Double buffering lets the gradient repaint without flicker.
                 DoubleBuffered = true;
             }
 
             protected override void OnPaint(PaintEventArgs e)
             {
-                Graphics G = e.Graphics;
-                G.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
-                G.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
+                Graphics g = e.Graphics;
+                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.AntiAlias;
+                g.TextRenderingHint = System.Drawing.Text.TextRenderingHint.AntiAliasGridFit;
 
                 Rectangle r = ClientRectangle;
 
                 using (System.Drawing.Drawing2D.LinearGradientBrush br =
                     new System.Drawing.Drawing2D.LinearGradientBrush(r, Palette.HeaderTop, Palette.HeaderBottom,
                         System.Drawing.Drawing2D.LinearGradientMode.Vertical))
-                { G.FillRectangle(br, r); }
+                { g.FillRectangle(br, r); }
 
                 // Accent strip 56 by 3 units along the bottom, ending 14 units before the right
                 // edge; at scale 1 with a right edge of 400, it spans x 330 to 386.
                 using (System.Drawing.SolidBrush accent = new System.Drawing.SolidBrush(Palette.Accent))
-                { G.FillRectangle(accent, r.Right - d.Px(70), r.Bottom - d.Px(3), d.Px(56), d.Px(3)); }
+                { g.FillRectangle(accent, r.Right - dialog.Px(70), r.Bottom - dialog.Px(3), dialog.Px(56), dialog.Px(3)); }
 
                 using (Font tf = UiFonts.Fa(12.5f, true))
                 using (Font sf = UiFonts.Fa(8.5f, false))
                 {
                     // The title box is inset 14 units at each side and 30 units tall, starting 6
                     // units from the top.
-                    Draw.Text(G, d.title, tf, Color.White,
-                        new RectangleF(d.Px(14), d.Px(6), r.Width - d.Px(28), d.Px(30)), -1, true);
+                    Draw.Text(g, dialog.title, tf, Color.White,
+                        new RectangleF(dialog.Px(14), dialog.Px(6), r.Width - dialog.Px(28), dialog.Px(30)), -1, true);
                     // The subtitle is drawn in white with alpha 215, so it shows slightly dimmer
                     // than the title in the band below it.
-                    Draw.Text(G, d.subtitle, sf, Color.FromArgb(215, 255, 255, 255),
-                        new RectangleF(d.Px(14), d.Px(34), r.Width - d.Px(28), d.Px(22)), -1, true);
+                    Draw.Text(g, dialog.subtitle, sf, Color.FromArgb(215, 255, 255, 255),
+                        new RectangleF(dialog.Px(14), dialog.Px(34), r.Width - dialog.Px(28), dialog.Px(22)), -1, true);
                 }
             }
         }

@@ -6,7 +6,6 @@
  * runs from a queued macro that has no handler of its own.
  */
 using System;
-using System.Drawing;
 using System.Threading;
 using System.Windows.Forms;
 using TaldaLor.AddIn.Licensing;

@@ -44,7 +44,7 @@ namespace TaldaLor.Core
         {
             // TimeSpan.Days drops any fractional day, and the result is negative when the end
             // comes before the start.
-            return (int)(Gregorian(endDate) - Gregorian(startDate)).Days;
+            return (Gregorian(endDate) - Gregorian(startDate)).Days;
         }
 
         // DATE(y,m,d) worksheet semantics.
@@ -124,13 +124,13 @@ namespace TaldaLor.Core
         {
             JDate j = DateInput.ParseJalali(jdate, null);
             DateTime g = j.ToGregorian();
-            DateTime jan1 = JalaliCalendar.ToGregorian(j.Year, 1, 1);
+            DateTime farvardin1 = JalaliCalendar.ToGregorian(j.Year, 1, 1);
             int ws = WeekStart(returnType);
             // Days from the week start back to Farvardin 1, so week boundaries line up with the
             // chosen start. Example: Farvardin 1 on a Wednesday with a Saturday start gives (3 - 6
             // + 7) % 7 = 4, so Farvardin 4, a Saturday, is in week (3 + 4) / 7 + 1 = 2.
-            int jan1Offset = ((int)jan1.DayOfWeek - ws + 7) % 7; // days before ws in this year
-            return ((int)(g - jan1).Days + jan1Offset) / 7 + 1;
+            int farvardin1Offset = ((int)farvardin1.DayOfWeek - ws + 7) % 7; // days before ws in this year
+            return ((g - farvardin1).Days + farvardin1Offset) / 7 + 1;
         }
         public static int J_ISOWEEKNUM(object jdate)
         {
@@ -141,15 +141,15 @@ namespace TaldaLor.Core
             // on or after the next year's week 1 belongs to that week. The year bound keeps the
             // lookahead from asking for year 3178.
             if (g < start) start = IsoWeek1Start(j.Year - 1);
-            else if (j.Year < 3177 && g >= IsoWeek1Start(j.Year + 1))
+            else if (j.Year < JalaliCalendar.MaxYear && g >= IsoWeek1Start(j.Year + 1))
                 start = IsoWeek1Start(j.Year + 1);
-            return (int)(g - start).Days / 7 + 1;
+            return (g - start).Days / 7 + 1;
         }
         private static DateTime IsoWeek1Start(int jy)
         {
-            DateTime jan1 = JalaliCalendar.ToGregorian(jy, 1, 1);
-            int daysSinceSat = ((int)jan1.DayOfWeek - (int)DayOfWeek.Saturday + 7) % 7;
-            DateTime saturday = jan1.AddDays(-daysSinceSat);
+            DateTime farvardin1 = JalaliCalendar.ToGregorian(jy, 1, 1);
+            int daysSinceSat = ((int)farvardin1.DayOfWeek - (int)DayOfWeek.Saturday + 7) % 7;
+            DateTime saturday = farvardin1.AddDays(-daysSinceSat);
             // Week 1 is the Saturday-start week that holds at least four days of the new year. If
             // Farvardin 1 is a Tuesday (3 days past Saturday), that Saturday is kept; if it is a
             // Wednesday (4), week 1 moves to the next Saturday.
@@ -286,7 +286,7 @@ namespace TaldaLor.Core
             // The Jalali and Gregorian forms are swapped together, so the fraction is never
             // negative.
             if (b < a) { JDate tj = ja; ja = jb; jb = tj; DateTime tg = a; a = b; b = tg; }
-            int days = (int)(b - a).Days;
+            int days = (b - a).Days;
             switch (basis)
             {
                 // The 30/360 bases go through J_DAYS360, which parses the JDate text form again.
@@ -340,8 +340,8 @@ namespace TaldaLor.Core
             double frac = serial - Math.Floor(serial);
             // Rounding to whole seconds can reach 86400 just before midnight, so the value is held
             // at 86399 to keep the hour below 24.
-            int secs0 = (int)Math.Round(frac * 86400.0); if (secs0 >= 86400) secs0 = 86399;
-            int hh = secs0 / 3600, mi = (secs0 / 60) % 60, ss = secs0 % 60;
+            int secs = (int)Math.Round(frac * 86400.0); if (secs >= 86400) secs = 86399;
+            int hh = secs / 3600, mi = (secs / 60) % 60, ss = secs % 60;
             int dow = JalaliCalendar.PersianWeekday(j.ToGregorian()); // 0=Sat..6=Fri
             StringBuilder sb = new StringBuilder();
             format = format ?? "yyyy/mm/dd";
@@ -408,11 +408,11 @@ namespace TaldaLor.Core
             }
             string result = sb.ToString();
             if (!persianDigits) return result;
-            StringBuilder ped = new StringBuilder(result.Length);
+            StringBuilder persian = new StringBuilder(result.Length);
             // Each ASCII digit moves to the same position in the U+06F0 block, and all other
             // characters pass through unchanged.
-            foreach (char ch in result) ped.Append(ch >= '0' && ch <= '9' ? (char)(0x06F0 + (ch - '0')) : ch);
-            return ped.ToString();
+            foreach (char ch in result) persian.Append(ch >= '0' && ch <= '9' ? (char)(0x06F0 + (ch - '0')) : ch);
+            return persian.ToString();
         }
 
         /// <summary>

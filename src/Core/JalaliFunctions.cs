@@ -98,7 +98,7 @@ namespace TaldaLor.Core
                 double d = (double)yearOrDate;
                 // Whole numbers from 1 to 3177 are taken as years; any other input is parsed as a
                 // date and its year is tested.
-                if (d >= 1 && d <= 3177 && d == Math.Floor(d))
+                if (d >= JalaliCalendar.MinYear && d <= JalaliCalendar.MaxYear && d == Math.Floor(d))
                     return JalaliCalendar.IsLeapYear((int)d);
             }
             return JalaliCalendar.IsLeapYear(DateInput.ParseJalali(yearOrDate, null).Year);
@@ -128,16 +128,16 @@ namespace TaldaLor.Core
             // 1402/07/20 is past the end, so there is 1 whole month and 21 days remain from
             // 1402/06/20.
             if (AddMonths(s, wholeMonths).ToGregorian() > ge) wholeMonths--;
-            int remDays = (int)(ge - AddMonths(s, wholeMonths).ToGregorian()).Days;
+            int remDays = (ge - AddMonths(s, wholeMonths).ToGregorian()).Days;
             switch ((unit ?? "D").Trim().ToUpperInvariant())
             {
                 case "Y": return wholeMonths / 12;
                 case "M": return wholeMonths;
-                case "D": return (int)(ge - gs).Days;
+                case "D": return (ge - gs).Days;
                 case "YM": return wholeMonths % 12;
                 case "MD": return remDays;
                 // Days since the last whole-year anniversary of the start.
-                case "YD": return (int)(ge - AddMonths(s, (wholeMonths / 12) * 12).ToGregorian()).Days;
+                case "YD": return (ge - AddMonths(s, (wholeMonths / 12) * 12).ToGregorian()).Days;
                 case "YMD":
                 {
                     List<string> parts = new List<string>();

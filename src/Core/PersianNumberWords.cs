@@ -122,7 +122,7 @@ namespace TaldaLor.Core
             // then twenty-five hundredths.
             string text = fracZero ? IntegerWords(ip)
                 : (intZero ? IntegerWords(fp) + " " + FractionUnits[fp.Length]
-                : IntegerWords(ip) + " ممیز " + IntegerWords(fp) + " " + FractionUnits[fp.Length]);
+                : IntegerWords(ip) + " " + DecimalPoint + " " + IntegerWords(fp) + " " + FractionUnits[fp.Length]);
             // A value that is zero in both parts gets no negative prefix, so "-0.00" reads as
             // plain zero.
             if (neg && !(intZero && fracZero)) text = Negative + " " + text;

@@ -3,8 +3,8 @@
  * the kind of input it was recognised as, and a note on any guess that was made. Parse chooses the
  * path by the value's type: a DateTime is used as is, a double goes to FromNumber, and a string
  * goes to FromText. FromText uses Normalize, then tries month names, then Latin text, then groups
- * of digits. Every path ends in Compact, Build or Build2, which check the day, month and year and
- * convert Jalali dates through JalaliCalendar. Output and OutputPreview turn a result back into a
+ * of digits. Every path ends in Compact, Build or BuildTwoDigitYear, which check the day, month
+ * and year and convert Jalali dates through JalaliCalendar. Output and OutputPreview turn a result back into a
  * cell value or a label.
  */
 using System;
@@ -85,8 +85,8 @@ namespace TaldaLor.Core
         {
             // A whole number in the 8-digit yyyymmdd range or the 6-digit range is always sent to
             // Compact, whatever the cell format. If Compact fails, that failure is returned and
-            // the Excel-date check below is never reached. For example, 123456 becomes Build2(12,
-            // 34, 56) and fails on month 34.
+            // the Excel-date check below is never reached. For example, 123456 becomes
+            // BuildTwoDigitYear(12, 34, 56) and fails on month 34.
             if (d == Math.Floor(d))
             {
                 long whole = (long)d;
@@ -122,10 +122,10 @@ namespace TaldaLor.Core
             }
             if (digits.Length == 6)
             {
-                // For 6 digits, the first two are a two-digit year, and Build2 settles its century
-                // and calendar from the options.
+                // For 6 digits, the first two are a two-digit year, and BuildTwoDigitYear settles
+                // its century and calendar from the options.
                 int yy = int.Parse(digits.Substring(0, 2)), m = int.Parse(digits.Substring(2, 2)), d = int.Parse(digits.Substring(4, 2));
-                var a = Build2(yy, m, d, o);
+                var a = BuildTwoDigitYear(yy, m, d, o);
                 if (!a.Ok) return a;
                 return SmartDateResult.Make(SmartKind.CompactNumber, a.Date.Value, a.Note);
             }
@@ -219,8 +219,8 @@ namespace TaldaLor.Core
                 // With three short parts, the first is the year unless it is 31 or less while the
                 // last is above 31. So "04/4/23" gives year 04 and, with the defaults, Jalali
                 // 1404/4/23, while "23/4/99" gives year 99 and Jalali 1399/4/23.
-                if (a > 31 || (c <= 31 && a <= 31)) return Tag(Build2(a, b, c, o));
-                return Tag(Build2(c, b, a, o));
+                if (a > 31 || (c <= 31 && a <= 31)) return Tag(BuildTwoDigitYear(a, b, c, o));
+                return Tag(BuildTwoDigitYear(c, b, a, o));
             }
             if (lenA == 3 || lenC == 3) return SmartDateResult.Fail("سال سه رقمی");
             return SmartDateResult.Fail("قالب ناشناخته");
@@ -234,7 +234,7 @@ namespace TaldaLor.Core
         private static SmartDateResult Build(int y, int m, int d, bool? jalali, SmartDateOptions o, string note = null)
         {
             // When no calendar is given, years from 1200 up to but not including 1600 are Jalali.
-            // Build2 passes true or false so that its widened years skip this guess.
+            // BuildTwoDigitYear passes true or false so that its widened years skip this guess.
             if (jalali.HasValue ? jalali.Value : (y >= 1200 && y < 1600))
             {
                 if (!JalaliCalendar.IsValid(y, m, d)) return SmartDateResult.Fail("تاریخ شمسی نامعتبر");
@@ -248,7 +248,7 @@ namespace TaldaLor.Core
             return SmartDateResult.Make(SmartKind.GregorianText, new DateTime(y, m, d), note);
         }
 
-        private static SmartDateResult Build2(int yy, int m, int d, SmartDateOptions o)
+        private static SmartDateResult BuildTwoDigitYear(int yy, int m, int d, SmartDateOptions o)
         {
             // Years 00 to 49 go to the later century and 50 to 99 to the earlier one. For example,
             // 03 becomes Jalali 1403 or Gregorian 2003, and 75 becomes Jalali 1375 or Gregorian

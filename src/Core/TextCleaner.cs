@@ -60,9 +60,8 @@ namespace TaldaLor.Core
                 if (o.CodeMelli) { string cm = CodeMelli(ds); if (cm != null) { if (applied != null) applied.Add(5); return cm; } }
                 return value;
             }
-            var txt = value as string;
-            if (txt == null) return value;
-            var s = txt;
+            var s = value as string;
+            if (s == null) return value;
             if (o.ArabicLetters) { var a = Arabic(s); if (a != s) { if (applied != null) applied.Add(0); s = a; } }
             if (o.Digits != DigitTarget.Off) { var g = DigitsTo(s, o.Digits); if (g != s) { if (applied != null) applied.Add(1); s = g; } }
             // Invisible runs before Spaces so that removing a character from between two spaces,
@@ -77,7 +76,7 @@ namespace TaldaLor.Core
             var digitsOnly = OnlyDigits(DigitsTo(s, DigitTarget.Latin), true);
             // A match returns at once and skips TextToNumber. The rule index is recorded only when
             // the result is different from the already-cleaned text.
-            if (o.Mobile && digitsOnly != null) { var m2 = Mobile(digitsOnly, o.CodeMelli); if (m2 != null) { if (m2 != s && applied != null) applied.Add(6); return m2; } }
+            if (o.Mobile && digitsOnly != null) { var mobile = Mobile(digitsOnly, o.CodeMelli); if (mobile != null) { if (mobile != s && applied != null) applied.Add(6); return mobile; } }
             if (o.CodeMelli && digitsOnly != null) { string cm = CodeMelli(digitsOnly); if (cm != null) { if (cm != s && applied != null) applied.Add(5); return cm; } }
             // TextToNumber comes last, and a match returns a double instead of text.
             if (o.TextToNumber) { var d = ToNumber(s); if (d != null) { if (applied != null) applied.Add(4); return d.Value; } }
@@ -100,9 +99,9 @@ namespace TaldaLor.Core
                 // Each digit from the three supported scripts becomes its value 0 to 9, kept as a
                 // char. 255 marks a character that is not a digit, and it is copied as is. For any
                 // target other than Persian, ASCII digits are written.
-                char ascii = ch >= '0' && ch <= '9' ? (char)(ch - '0') : ch >= '۰' && ch <= '۹' ? (char)(ch - '۰') : ch >= '٠' && ch <= '٩' ? (char)(ch - '٠') : (char)255;
-                if (ascii == 255) b.Append(ch);
-                else b.Append(target == DigitTarget.Persian ? (char)('۰' + ascii) : (char)('0' + ascii));
+                char digit = ch >= '0' && ch <= '9' ? (char)(ch - '0') : ch >= '۰' && ch <= '۹' ? (char)(ch - '۰') : ch >= '٠' && ch <= '٩' ? (char)(ch - '٠') : (char)255;
+                if (digit == 255) b.Append(ch);
+                else b.Append(target == DigitTarget.Persian ? (char)('۰' + digit) : (char)('0' + digit));
             }
             return b.ToString();
         }

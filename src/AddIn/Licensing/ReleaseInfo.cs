@@ -2,7 +2,6 @@
  * Holds a release's version, date, notes, URL, SHA-256 text and size.
  */
 using System;
-using System.Security.Cryptography;
 
 namespace TaldaLor.AddIn.Licensing
 {

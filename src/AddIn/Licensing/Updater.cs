@@ -14,7 +14,6 @@ using System.Net;
 using System.Security.Cryptography;
 using System.Threading;
 using ExcelDna.Integration;
-using Microsoft.Win32;
 using TaldaLor.AddIn.UI;
 
 namespace TaldaLor.AddIn.Licensing

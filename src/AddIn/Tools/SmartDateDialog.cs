@@ -1,8 +1,8 @@
 /*
  * A dialog that parses each selected cell's value as a date, previews the result in a grid, and
  * then turns the user's choices into a write plan. The constructor builds the option controls and
- * calls RefreshPreview. RefreshPreview re-parses every cell through SmartDate.Parse and stores one result per
- * cell in results. BuildPlan reads those stored results, so it always reflects the options current
+ * calls RefreshPreview. RefreshPreview re-parses every cell through SmartDate.Parse and stores one
+ * result per cell in results. BuildPlan reads those stored results, so it always reflects the options current
  * at the last refresh. The output choice decides the value written for each cell and whether an
  * Excel number format is attached to it.
  */
@@ -29,8 +29,8 @@ namespace TaldaLor.AddIn.Tools
         readonly DataGridView grid;
         readonly Label summary;
         /// <summary>
-        /// One parse result per cell, at the same index. It is null until the first RefreshPreview, which
-        /// the constructor runs.
+        /// One parse result per cell, at the same index. It is null until the first RefreshPreview,
+        /// which the constructor runs.
         /// </summary>
         SmartDateResult[] results;
 

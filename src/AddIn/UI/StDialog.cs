@@ -1,7 +1,7 @@
 /*
  * Builds a right-to-left dialog shell that derived dialogs fill with content. The constructor
- * measures the screen DPI into DpiScale first, because every size after that goes through Px. It then
- * docks a painted header, a button bar and a body panel. The protected helpers return controls
+ * measures the screen DPI into DpiScale first, because every size after that goes through Px. It
+ * then docks a painted header, a button bar and a body panel. The protected helpers return controls
  * that are scaled by Px and styled through Plain, and the caller adds them to Body or ButtonBar.
  * AlignRight and RightAlignCells attach event handlers that keep children and grid cells
  * right-aligned after layout changes. HeaderPanel reads the title, the subtitle and Px from the
@@ -47,8 +47,8 @@ namespace TaldaLor.AddIn.UI
             this.title = title;
             this.subtitle = subtitle;
 
-            // DpiScale must be set before the first Px call at ClientSize, otherwise Px would multiply by
-            // zero.
+            // DpiScale must be set before the first Px call at ClientSize, otherwise Px would multiply
+            // by zero.
             using (Graphics g = CreateGraphics())
             { DpiScale = g.DpiX / 96f; }
 

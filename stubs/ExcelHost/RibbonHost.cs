@@ -29,10 +29,10 @@ namespace ExcelHost
             public XElement Xml;
             public bool? Image;      // null: declares no getImage
             public bool? Pressed;    // toggle buttons and check boxes
-            public string A(string name) => (string)Xml.Attribute(name);
+            public string Attr(string name) => (string)Xml.Attribute(name);
         }
 
-        readonly object ribbon;
+        readonly ExcelRibbon ribbon;
         public readonly List<Control> Controls = new List<Control>();
         static readonly HashSet<string> Skip = new HashSet<string> { "customUI", "ribbon", "tabs", "contextMenus", "menuSeparator", "separator", "commands", "backstage" };
 
@@ -41,7 +41,7 @@ namespace ExcelHost
 
         public void Load()
         {
-            string xml = ribbon is ExcelRibbon r ? r.GetCustomUI("Microsoft.Excel.Workbook") : null;
+            string xml = ribbon.GetCustomUI("Microsoft.Excel.Workbook");
             if (string.IsNullOrEmpty(xml)) return;
             var doc = XDocument.Parse(xml);
             foreach (var e in doc.Descendants())
@@ -61,16 +61,16 @@ namespace ExcelHost
         /// <summary>Asks the callbacks again for the control's label, image and pressed state.</summary>
         void Refresh(Control c)
         {
-            c.Label = c.A("label");
-            if (c.A("getLabel") != null && Call(c.A("getLabel"), c.Id, Ctl(c)) is string l) c.Label = l;
-            if (c.A("getImage") != null)
+            c.Label = c.Attr("label");
+            if (c.Attr("getLabel") != null && Call(c.Attr("getLabel"), c.Id, Ctl(c)) is string l) c.Label = l;
+            if (c.Attr("getImage") != null)
             {
-                object img = Call(c.A("getImage"), c.Id, Ctl(c));
+                object img = Call(c.Attr("getImage"), c.Id, Ctl(c));
                 c.Image = img != null;
                 (img as IDisposable)?.Dispose();
             }
-            else if (c.A("imageMso") != null || c.A("image") != null) c.Image = true;
-            if (c.A("getPressed") != null && Call(c.A("getPressed"), c.Id, Ctl(c)) is bool p) c.Pressed = p;
+            else if (c.Attr("imageMso") != null || c.Attr("image") != null) c.Image = true;
+            if (c.Attr("getPressed") != null && Call(c.Attr("getPressed"), c.Id, Ctl(c)) is bool p) c.Pressed = p;
             else if (c.Kind == "toggleButton" || c.Kind == "checkBox") c.Pressed = c.Pressed ?? false;
         }
 
@@ -86,7 +86,7 @@ namespace ExcelHost
         /// <summary>A click: onAction(control), or for a toggle button onAction(control, !pressed).</summary>
         public void Click(Control c)
         {
-            string action = c.A("onAction");
+            string action = c.Attr("onAction");
             if (action == null) { Console.Error.WriteLine("control '" + c.Id + "' has no onAction"); return; }
             if (c.Kind == "toggleButton" || c.Kind == "checkBox") { Toggle(c, !(c.Pressed ?? false)); return; }
             Call(action, c.Id, Ctl(c));
@@ -94,7 +94,7 @@ namespace ExcelHost
 
         public void Toggle(Control c, bool pressed)
         {
-            string action = c.A("onAction");
+            string action = c.Attr("onAction");
             if (action == null) { Console.Error.WriteLine("control '" + c.Id + "' has no onAction"); return; }
             c.Pressed = pressed;
             Call(action, c.Id, Ctl(c), pressed);

@@ -3,7 +3,6 @@
  * (cheque average due date, the J_RAS functions) and Dso (days sales outstanding by the
  * count-back method, J_DSO). Arguments are passed as Excel-DNA marshals them.
  */
-using System;
 using ExcelDna.Integration;
 using TaldaLor.AddIn;
 using Xunit;

@@ -4,10 +4,8 @@
  * function, then the mode rules and error paths they share.
  */
 using System;
-using System.Linq;
 using ExcelDna.Integration;
 using TaldaLor.AddIn;
-using TaldaLor.Core;
 using Xunit;
 using static TaldaLor.Tests.TestKit;
 

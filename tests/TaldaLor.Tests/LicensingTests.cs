@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using ExcelDna.Integration;
 using Microsoft.Win32;
 using SiteServer;
 using TaldaLor.AddIn;

@@ -52,7 +52,7 @@ namespace TaldaLor.Tests
         private static string Pairs(RecResult r) => string.Join(" ", r.Matched.Select(p => p.A.Index + "-" + p.B.Index));
         private static string Idx(List<RecItem> l) => string.Join(",", l.Select(x => x.Index));
 
-        // V-J8: bank rows (1403/05/01 1,000,000), (05/03 −5,000), (05/10 250,000); books rows
+        // Bank rows (1403/05/01 1,000,000), (05/03 −5,000), (05/10 250,000); books rows
         // (05/02 1,000,000), (05/20 250,000); the date window decides whether 250,000 pairs.
         [Theory]
         [InlineData(3, "2-2", "3,4", "3")]
@@ -122,7 +122,7 @@ namespace TaldaLor.Tests
         private static string Combos(SubsetSumResult r) => string.Join("|", r.Combinations.Select(c => string.Join(",", c)));
 
         [Theory]
-        // V-J9: fewest items first; indices ascending inside a combination.
+        // Fewest items first; indices ascending inside a combination.
         [InlineData("100,250,400,150,50", "400", "0", 0, 50, "2|1,3|0,1,4", true)]
         [InlineData("100,250,400,150,50", "1", "0", 0, 50, "", true)]
         [InlineData("10,21,33", "32", "1", 0, 50, "2|0,1", true)]
@@ -317,7 +317,7 @@ namespace TaldaLor.Tests
             else Assert.EndsWith(": " + (value == expected ? 0 : 1) + " سلول تغییر کرد.", first);
         }
 
-        // V-J5/V-J6: the conversions touch the selection only, a lone selected cell too.
+        // The conversions touch the selection only, a lone selected cell too.
         [Fact]
         public void TextToDateAndBack_ConvertOnlyTheSelectedCells()
         {
@@ -345,7 +345,7 @@ namespace TaldaLor.Tests
             Assert.Equal(5.0, app.Range("A1").Value2);
         }
 
-        // V-J13/V-J14: a format is set; the same format again goes back to #,##0.
+        // A format is set; the same format again goes back to #,##0.
         [Fact]
         public void SetFormat_TogglesBackToThousands()
         {
@@ -360,7 +360,7 @@ namespace TaldaLor.Tests
             Assert.Equal("0.0%", app.Range("B2").NumberFormat);
         }
 
-        // V-J30: two equal areas swap formulas (unshifted) and their uniform formats.
+        // Two equal areas swap formulas (unshifted) and their uniform formats.
         [Fact]
         public void Swap_ExchangesTwoAreas()
         {
@@ -389,7 +389,7 @@ namespace TaldaLor.Tests
             SelectionTools.WriteFunctionSheet();
             RunMacros();
             Assert.Equal("راهنمای توابع TaldaLor", app.ActiveSheet.Name);
-            Assert.Equal(FunctionCatalog.Items.Length + 1, (int)app.ActiveSheet.UsedRange.Rows.Count);
+            Assert.Equal(FunctionCatalog.Items.Length + 1, app.ActiveSheet.UsedRange.Rows.Count);
             Assert.Equal(FunctionCatalog.Header[0], app.Range("A1").Value2);
         }
     }

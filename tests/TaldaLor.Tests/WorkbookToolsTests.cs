@@ -11,7 +11,6 @@ using System.IO;
 using System.Linq;
 using System.Reflection;
 using System.Windows.Forms;
-using ExcelDna.Integration;
 using ExcelStandIn;
 using TaldaLor.AddIn.Tools;
 using Xunit;
@@ -74,7 +73,7 @@ namespace TaldaLor.Tests
 
         static void Fill(Worksheet ws, string address, object[,] values) => ws.Range(address).Value2 = values;
 
-        // ---------------------------------------------------------------- calendar tables (V-J3)
+        // ---------------------------------------------------------------- calendar tables
         [Fact]
         public void CalendarTables_BuildEachTableOnItsOwnSheet()
         {
@@ -104,7 +103,7 @@ namespace TaldaLor.Tests
             ws = app.ActiveSheet;
             Assert.Equal(("تعطیلات 1403 2", "Holidays2"), (ws.Name, ws.ListObjects[1].Name));   // a second table gets free names
             Assert.Equal("45373|1403/01/03|جمعه|عید نوروز|رسمی|بله", Lines(ws, "A4:F4")[0]);
-            Assert.Equal(-4105, Convert.ToInt32(app.Calculation));   // calculation restored
+            Assert.Equal(Xl.CalculationAutomatic, Convert.ToInt32(app.Calculation));   // calculation restored
         }
 
         [Fact]
@@ -143,7 +142,7 @@ namespace TaldaLor.Tests
             Assert.Equal("بله", CalendarTables.HolidayList(1403, 1403, thu)[2, 5]);   // 1403/01/02 is a Thursday
         }
 
-        // ---------------------------------------------------------------- reconciliation (V-J8)
+        // ---------------------------------------------------------------- reconciliation
         [Fact]
         public void Reconcile_PicksTwoTablesAndReports()
         {
@@ -169,7 +168,7 @@ namespace TaldaLor.Tests
                 new[] { Color(bank, "A2:C2"), Color(bank, "A3:C4"), Color(bank, "C4"), Color(books, "A2:C2"), Color(books, "A3:C3"), Color(books, "A1") });
         }
 
-        // ---------------------------------------------------------------- subset sum (V-J9)
+        // ---------------------------------------------------------------- subset sum
         [Fact]
         public void SubsetSum_FindsSelectsColoursAndReports()
         {
@@ -191,7 +190,7 @@ namespace TaldaLor.Tests
                                  "3|Sheet1!A1|100", "3|Sheet1!A2|250", "3|Sheet1!A5|50", "|جمع ترکیب 3|400" }, Lines(app.ActiveSheet, "A1:C10"));
         }
 
-        // ---------------------------------------------------------------- loan (V-J10)
+        // ---------------------------------------------------------------- loan
         [Fact]
         public void Loan_TableOnANewSheetAndLiveFormula()
         {
@@ -224,7 +223,7 @@ namespace TaldaLor.Tests
             Assert.Equal(2, app.ActiveWorkbook.Worksheets.Count);   // no new sheet
         }
 
-        // ---------------------------------------------------------------- Jalali columns and pivot (V-J11, V-J12)
+        // ---------------------------------------------------------------- Jalali columns and pivot
         [Fact]
         public void JalaliCols_AddsThenReusesColumnsAndRefusesABusyOne()
         {
@@ -266,16 +265,16 @@ namespace TaldaLor.Tests
             });
             Assert.Equal("$A$1:$F$4", ws.ListObjects[1].Range.Address);   // the table grew by the three columns
             Assert.Equal("1403|2-تابستان|04-تیر", Lines(ws, "D3:F3")[0]);
-            var pr = app.ActiveSheet;
-            Assert.Equal("خلاصه شمسی", pr.Name);
-            Assert.Equal(new[] { "خلاصهٔ شمسی — تعداد مبلغ", "منبع: Sheet1  ·  گروه‌بندی بر اساس تقویم شمسی  ·  TaldaLor" }, Lines(pr, "A1:A2"));
-            string listing = Listing.Sheet(pr, null);
+            var summarySheet = app.ActiveSheet;
+            Assert.Equal("خلاصه شمسی", summarySheet.Name);
+            Assert.Equal(new[] { "خلاصهٔ شمسی — تعداد مبلغ", "منبع: Sheet1  ·  گروه‌بندی بر اساس تقویم شمسی  ·  TaldaLor" }, Lines(summarySheet, "A1:A2"));
+            string listing = Listing.Sheet(summarySheet, null);
             Assert.Contains(" at A4 from Table1; rows: سال شمسی (hiding (blank)), فصل شمسی (hiding (blank)); columns: شعبه;", listing);
             Assert.Contains("data: تعداد مبلغ (Count of مبلغ, #,##0); style PivotStyleMedium2", listing);
-            Assert.Equal(1, pr.Shapes.Count);
+            Assert.Equal(1, summarySheet.Shapes.Count);
         }
 
-        // ---------------------------------------------------------------- file tools (V-J25 .. V-J29)
+        // ---------------------------------------------------------------- file tools
         [Fact]
         public void TableOfContents_ListsSheetsFirstAndIsReused()
         {
@@ -286,15 +285,15 @@ namespace TaldaLor.Tests
             var hidden = wb.Worksheets.Add(After: data); hidden.Name = "Hidden"; hidden.Range("A1:B2").Value2 = 1.0; hidden.Visible = 0;
             wb.Worksheets.Add(After: hidden).Name = "Empty";
             for (int run = 0; run < 2; run++) FileTools.TableOfContents();
-            var t = app.ActiveSheet;
-            Assert.Equal(("فهرست", 1, 4), (t.Name, t.Index, wb.Worksheets.Count));
+            var indexSheet = app.ActiveSheet;
+            Assert.Equal(("فهرست", 1, 4), (indexSheet.Name, indexSheet.Index, wb.Worksheets.Count));
             Assert.Equal(new[] { "فهرست شیت‌های Book1||||", "||||", "ردیف|شیت|ردیف‌های داده|ستون‌ها|وضعیت",
-                                 "1|Data|10|3|نمایان", "2|Hidden|1|2|پنهان", "3|Empty|0|1|نمایان" }, Lines(t, "A1:E6"));
-            var links = t.Hyperlinks.Cast<Hyperlink>().Select(h => h.SubAddress + " " + h.ScreenTip);
+                                 "1|Data|10|3|نمایان", "2|Hidden|1|2|پنهان", "3|Empty|0|1|نمایان" }, Lines(indexSheet, "A1:E6"));
+            var links = indexSheet.Hyperlinks.Cast<Hyperlink>().Select(h => h.SubAddress + " " + h.ScreenTip);
             Assert.Equal(new[] { "'Data'!A1 رفتن به Data", "'Empty'!A1 رفتن به Empty" }, links);
         }
 
-        // V-J26: Jan (Name, Amount), Feb (Amount, Name, Note) with an empty row; matched by header or by position.
+        // Jan (Name, Amount), Feb (Amount, Name, Note) with an empty row; matched by header or by position.
         [Theory]
         [InlineData(true, "شیت|Name|Amount|Note", "Jan|Reza|20|", "Feb|Sara|30|x")]
         [InlineData(false, "شیت|Name|Amount|Note", "Jan|Reza|20|", "Feb|30|Sara|x")]
@@ -314,7 +313,7 @@ namespace TaldaLor.Tests
             Assert.Equal(new[] { head, jan2, feb1 }, new[] { l[0], l[2], l[3] });
         }
 
-        // V-J27: sheets S1, S2 grouped, exported into a folder where some names are taken.
+        // Sheets S1, S2 grouped, exported into a folder where some names are taken.
         [Theory]
         [InlineData(1, "Book1.pdf", "Book1 (2).pdf")]
         [InlineData(0, "Book1 - S1.pdf", "Book1 - S1 (2).pdf|Book1 - S2.pdf")]
@@ -380,7 +379,7 @@ namespace TaldaLor.Tests
             Assert.Equal("2 تاریخ تبدیل شد.\n1 سلول تشخیص داده نشد و زرد شد.", texts.Last());
         }
 
-        // V-J29: data in A1:C5 and one formatted cell further out; the surplus rows / columns go.
+        // Data in A1:C5 and one formatted cell further out; the surplus rows / columns go.
         [Theory]
         [InlineData("Z100", true)]
         [InlineData("B50", true)]

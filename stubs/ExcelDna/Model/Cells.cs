@@ -207,7 +207,7 @@ namespace ExcelStandIn
         }
 
         /// <summary>An error as the COM Value2 gives it: an Int32 (e.g. #DIV/0! = -2146826281).</summary>
-        public static object ToValue2(object v) => v is ExcelError e ? (object)(unchecked((int)0x800A0000) + 2000 + (int)e) : v;
+        public static object ToValue2(object v) => v is ExcelError e ? unchecked((int)0x800A0000) + 2000 + (int)e : v;
 
         public static string ErrorText(ExcelError e)
         {

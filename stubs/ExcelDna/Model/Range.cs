@@ -608,8 +608,8 @@ namespace ExcelStandIn
         internal Font(Range r) { range = r; }
         public object Bold { get => range.StyleOf(c => c.Bold); set { bool b = Convert.ToBoolean(value); range.Style(c => c.Bold = b); } }
         public object Italic { get => range.StyleOf(c => c.Italic); set { bool b = Convert.ToBoolean(value); range.Style(c => c.Italic = b); } }
-        public object Color { get => range.StyleOf(c => (object)(c.FontColor ?? 0)); set { int v = Convert.ToInt32(value); range.Style(c => c.FontColor = v); } }
-        public object Size { get => range.StyleOf(c => (object)(c.FontSize ?? 11.0)); set { double v = Convert.ToDouble(value); range.Style(c => c.FontSize = v); } }
+        public object Color { get => range.StyleOf(c => c.FontColor ?? 0); set { int v = Convert.ToInt32(value); range.Style(c => c.FontColor = v); } }
+        public object Size { get => range.StyleOf(c => c.FontSize ?? 11.0); set { double v = Convert.ToDouble(value); range.Style(c => c.FontSize = v); } }
         public object Name { get; set; } = "Calibri";
     }
 
@@ -618,11 +618,11 @@ namespace ExcelStandIn
         readonly Range range;
         internal Interior(Range r) { range = r; }
         /// <summary>A BGR colour; 16777215 (white) when there is no fill.</summary>
-        public object Color { get => range.StyleOf(c => (object)(c.Fill ?? 16777215)); set { int v = Convert.ToInt32(value); range.Style(c => c.Fill = v); } }
+        public object Color { get => range.StyleOf(c => c.Fill ?? 16777215); set { int v = Convert.ToInt32(value); range.Style(c => c.Fill = v); } }
         /// <summary>xlNone (-4142) removes the fill.</summary>
         public object ColorIndex
         {
-            get => range.StyleOf(c => (object)(c.Fill == null ? -4142 : 0));
+            get => range.StyleOf(c => c.Fill == null ? -4142 : 0);
             set { if (Convert.ToInt32(value) == -4142) range.Style(c => c.Fill = null); }
         }
         public object Pattern { get; set; } = 1;

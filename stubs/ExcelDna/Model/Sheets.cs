@@ -149,21 +149,21 @@ namespace ExcelStandIn
         readonly Workbook book;
         readonly List<Worksheet> fixedList;
         internal Sheets(Workbook wb, List<Worksheet> list = null) { book = wb; fixedList = list; }
-        List<Worksheet> L => fixedList ?? book.SheetList;
+        List<Worksheet> Items => fixedList ?? book.SheetList;
 
-        public int Count => L.Count;
+        public int Count => Items.Count;
         public Worksheet this[object index]
         {
             get
             {
-                if (index is string s) return L.FirstOrDefault(w => string.Equals(w.Name, s, StringComparison.OrdinalIgnoreCase))
+                if (index is string s) return Items.FirstOrDefault(w => string.Equals(w.Name, s, StringComparison.OrdinalIgnoreCase))
                                               ?? throw A1.Fail("Subscript out of range: no sheet '" + s + "'");
                 int i = Convert.ToInt32(index);
-                if (i < 1 || i > L.Count) throw A1.Fail("Subscript out of range: sheet " + i);
-                return L[i - 1];
+                if (i < 1 || i > Items.Count) throw A1.Fail("Subscript out of range: sheet " + i);
+                return Items[i - 1];
             }
         }
-        public IEnumerator GetEnumerator() => L.ToList().GetEnumerator();
+        public IEnumerator GetEnumerator() => Items.ToList().GetEnumerator();
 
         /// <summary>A new sheet before the active one (or Before / After the given sheet); it becomes active.</summary>
         public Worksheet Add(object Before = null, object After = null, object Count = null, object Type = null)
@@ -177,7 +177,7 @@ namespace ExcelStandIn
             return ws;
         }
 
-        public void Select(object Replace = null) { book.selected = L.ToList(); book.active = L[0]; }
+        public void Select(object Replace = null) { book.selected = Items.ToList(); book.active = Items[0]; }
     }
 
     public class Worksheet : DynamicObject
